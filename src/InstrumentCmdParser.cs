@@ -1534,7 +1534,7 @@ namespace Brimerel.MIP.Reader.VarioskanFlash.Instrument
         
         public static void ParseCmdPSetDefaultPmtVoltage(out CommandType commandType, out string commandString)
         {
-            ParseCmdPSetPmtVoltage(0, out commandType, out commandString);
+            ParseCmdPSetPmtVoltage(PMT_DEFAULT, out commandType, out commandString);
         }
 
         public static void ParseCmdPlateIn(out CommandType commandType, out string commandString)
@@ -1925,7 +1925,7 @@ namespace Brimerel.MIP.Reader.VarioskanFlash.Instrument
         public static void ParseCmdGetDispenserReports(out CommandType commandType, out string commandString)
         {
             commandType = CommandType.GetReport;
-            commandString = String.Format("{0} {1}", CommandTypeToString(commandType), (int)Reports.DispenserParameters);
+            commandString = String.Format("{0} {1}", CommandTypeToString(commandType), (int)Reports.CurrentDispenserParameters);
         }
         /// <summary>
         /// Layout from token 2: dispenser, slope, start, top, aspirate, cutoff, syringe size, tip
@@ -1987,7 +1987,7 @@ namespace Brimerel.MIP.Reader.VarioskanFlash.Instrument
         {
             commandType = CommandType.GetReport;
             commandString = String.Format("{0} {1}",
-                CommandTypeToString(commandType), (int)Reports.ResultScalingFactor);
+                CommandTypeToString(commandType), (int)Reports.ResultScalingFactors);
         }
 
         public static void ParseReportResultScalingFactor(string response, out MeasureMethod method, out float scalingFactor, out DateTime dateWhenSet)
@@ -2050,7 +2050,7 @@ namespace Brimerel.MIP.Reader.VarioskanFlash.Instrument
         public static void ParseCmdGetMechAndElectParamsDefaultPlateParams(out CommandType commandType, out string commandString)
         {
             commandType = CommandType.GetReport;
-            commandString = String.Format("{0} {1}", CommandTypeToString(commandType), (int)Reports.ConstPlateParameter);
+            commandString = String.Format("{0} {1}", CommandTypeToString(commandType), (int)Reports.MechAndElectParamsDefaultPlateParams);
         }
         /// <summary>
         /// Tokens 2..11 hold the ten plate values in DefaultPlateParams order, and tokens 12 and 13
@@ -2083,7 +2083,7 @@ namespace Brimerel.MIP.Reader.VarioskanFlash.Instrument
         public static void ParseCmdGetMechAndElectHeatingElements(out CommandType commandType, out string commandString)
         {
             commandType = CommandType.GetReport;
-            commandString = String.Format("{0} {1}", CommandTypeToString(commandType), (int)Reports.TemperatureControlParametersForHeater);
+            commandString = String.Format("{0} {1}", CommandTypeToString(commandType), (int)Reports.TemperatureControlParameters);
         }
 
         /// <summary>
@@ -2123,7 +2123,7 @@ namespace Brimerel.MIP.Reader.VarioskanFlash.Instrument
         public static void ParseCmdGetMechAndElectParamsPlateMotors(out CommandType commandType, out string commandString)
         {
             commandType = CommandType.GetReport;
-            commandString = String.Format("{0} {1}", CommandTypeToString(commandType), (int)Reports.PlateMotors);
+            commandString = String.Format("{0} {1}", CommandTypeToString(commandType), (int)Reports.MechAndElectParamsPlateMotors);
         }
         public static void ParseReportMechAndElectParamsPlateMotors(string response,
                     out float calibratedX, out float calibratedY, out int alignX, out int alignY, out int xOffsetTopPhotoMetricFluo,
@@ -2154,7 +2154,7 @@ namespace Brimerel.MIP.Reader.VarioskanFlash.Instrument
         public static void ParseCmdGetMechAndElectParamsGratingControlsOffset(out CommandType commandType, out string commandString)
         {
             commandType = CommandType.GetReport;
-            commandString = String.Format("{0} {1}", CommandTypeToString(commandType), (int)Reports.GratingControlsOffset);
+            commandString = String.Format("{0} {1}", CommandTypeToString(commandType), (int)Reports.MechAndElectParamsGratingControlsOffset);
         }
         public static void ParseReportMechAndElectParamsGratingControlsOffset(string response, out List<int> values)
         {
@@ -2172,7 +2172,7 @@ namespace Brimerel.MIP.Reader.VarioskanFlash.Instrument
         public static void ParseCmdGetMechAndElectParamsGratingControlsHomeReference(out CommandType commandType, out string commandString)
         {
             commandType = CommandType.GetReport;
-            commandString = String.Format("{0} {1}", CommandTypeToString(commandType), (int)Reports.GratingHomeLimitSwitchPositionReference);
+            commandString = String.Format("{0} {1}", CommandTypeToString(commandType), (int)Reports.MechAndElectParamsGratingControlsHomeReference);
         }
         /// <summary>
         /// Tokens arrive as four (sign flag, value) pairs starting at index 2. A flag of 1 keeps
@@ -2194,7 +2194,7 @@ namespace Brimerel.MIP.Reader.VarioskanFlash.Instrument
         public static void ParseCmdGetMechAndElectParamsGratingControlsConst(out CommandType commandType, out string commandString)
         {
             commandType = CommandType.GetReport;
-            commandString = String.Format("{0} {1}", CommandTypeToString(commandType), (int)Reports.ControlParameters);
+            commandString = String.Format("{0} {1}", CommandTypeToString(commandType), (int)Reports.MechAndElectParamsGratingControlsConst);
         }
         public static void ParseReportMechAndElectParamsGratingControlsConst(string response, out List<float> values)
         {
@@ -2228,7 +2228,7 @@ namespace Brimerel.MIP.Reader.VarioskanFlash.Instrument
         public static void ParseCmdGetMeasurementParamsADConverterSteps(out CommandType commandType, out string commandString)
         {
             commandType = CommandType.GetReport;
-            commandString = String.Format("{0} {1}", CommandTypeToString(commandType), (int)Reports.ADconverterStepsForMeasurement);
+            commandString = String.Format("{0} {1}", CommandTypeToString(commandType), (int)Reports.MeasurementParamsADConverter);
         }
 
         public static void ParseReportMeasurementParamsADConverterPosSteps(string response, out List<string> values)
@@ -2245,7 +2245,7 @@ namespace Brimerel.MIP.Reader.VarioskanFlash.Instrument
         public static void ParseCmdGetActualMotorPosSteps(out CommandType commandType, out string commandString)
         {
             commandType = CommandType.GetReport;
-            commandString = String.Format("{0} {1}", CommandTypeToString(commandType), (int)Reports.ActualMotorPositionAndSteps);
+            commandString = String.Format("{0} {1}", CommandTypeToString(commandType), (int)Reports.ActualMotorPosSteps);
         }
         public static void ParseReportActualMotorPosSteps(string response, out List<string> values)
         {
@@ -2316,7 +2316,7 @@ namespace Brimerel.MIP.Reader.VarioskanFlash.Instrument
         public static void ParseCmdGetMeasurementParamsFactoryCalibrationData(out CommandType commandType, out string commandString)
         {
             commandType = CommandType.GetReport;
-            commandString = String.Format("{0} {1}", CommandTypeToString(commandType), (int)Reports.FactoryCalibrationData);
+            commandString = String.Format("{0} {1}", CommandTypeToString(commandType), (int)Reports.MeasurementParamsFactoryCalibrationData);
         }
         public static void ParseReportMeasurementParamsFactoryCalibrationData(string response, out int pmt405, out int pmt695, out DateTime factoryCalibrationDate)
         {
@@ -2329,7 +2329,7 @@ namespace Brimerel.MIP.Reader.VarioskanFlash.Instrument
         public static void ParseCmdGetMechAndElectParamsTemperatureADOffsetLimits(out CommandType commandType, out string commandString)
         {
             commandType = CommandType.GetReport;
-            commandString = String.Format("{0} {1}", CommandTypeToString(commandType), (int)Reports.TemperatureADOffsetsLimits);
+            commandString = String.Format("{0} {1}", CommandTypeToString(commandType), (int)Reports.MechAndElectParamsTemperatureADOffsetsAndLimits);
         }
         public static void ParseReportMechAndElectParamsTemperatureADOffsetsLimits(string response, out List<int> values)
         {
@@ -2342,7 +2342,7 @@ namespace Brimerel.MIP.Reader.VarioskanFlash.Instrument
         public static void ParseCmdGetFlashLampRelativeInstensity(out CommandType commandType, out string commandString)
         {
             commandType = CommandType.GetReport;
-            commandString = String.Format("{0} {1}", CommandTypeToString(commandType), (int)Reports.RelativeInstensityFlashLamp);
+            commandString = String.Format("{0} {1}", CommandTypeToString(commandType), (int)Reports.FlashLampRelativeIntensity);
         }
         public static void ParseReportFlashLampRelativeInstensity(string response, out uint lampIntensity)
         {
@@ -2353,7 +2353,7 @@ namespace Brimerel.MIP.Reader.VarioskanFlash.Instrument
         public static void ParseCmdGetBandwidthSelection(out CommandType commandType, out string commandString)
         {
             commandType = CommandType.GetReport;
-            commandString = String.Format("{0} {1}", CommandTypeToString(commandType), (int)Reports.BandwidthSelectionReadings);
+            commandString = String.Format("{0} {1}", CommandTypeToString(commandType), (int)Reports.MeasurementParamsBandwidthSelection);
         }
 
         /// <summary>
@@ -2470,7 +2470,7 @@ namespace Brimerel.MIP.Reader.VarioskanFlash.Instrument
         public static void ParseCmdGetMeasurementParamsADConverterSDmVSteps(out CommandType commandType, out string commandString)
         {
             commandType = CommandType.GetReport;
-            commandString = String.Format("{0} {1}", CommandTypeToString(commandType), (int)Reports.LuminoModuleReport);
+            commandString = String.Format("{0} {1}", CommandTypeToString(commandType), (int)Reports.MeasurementParamsADConverterSDmV);
         }
         public static void ParseReportMeasurementParamsADConverterSDmVSteps(string response, out MeasurementParamsADConverterSDmV method, out float noise, out float offset)
         {
