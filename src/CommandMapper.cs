@@ -318,7 +318,7 @@ namespace Brimerel.MIP.Reader.VarioskanFlash.Instrument
                 return true;
             }
 
-            if (response.CommandType == CommandType.GetVersion)
+            if (response.CommandType == CommandType.Version)
             {
                 string name;
                 UInt32 major, minor, build;
@@ -338,7 +338,7 @@ namespace Brimerel.MIP.Reader.VarioskanFlash.Instrument
                 base.StopTimer();
             }
 
-            if (response.CommandType == CommandType.RepGetPlateTrayCode)
+            if (response.CommandType == CommandType.PlateTrayCode)
             {
                 UInt32 plateTrayCode;
 
@@ -347,7 +347,7 @@ namespace Brimerel.MIP.Reader.VarioskanFlash.Instrument
                 this.VarioInstrument.SetPlateTrayCode(plateTrayCode);
             }
 
-            if (response.CommandType == CommandType.CmdGetLumiSensSerialNumber)
+            if (response.CommandType == CommandType.GetParameters)
             {
                 string lumiSensSerial;
                 bool error;
@@ -364,7 +364,7 @@ namespace Brimerel.MIP.Reader.VarioskanFlash.Instrument
                 }
             }
 
-            if (response.CommandType == CommandType.RpyLuminomoduleCalibration || response.CommandType == CommandType.RpyLuminomoduleAlignment)
+            if (response.CommandType == CommandType.LuminoModuleCalibration || response.CommandType == CommandType.LuminoModuleAlign)
             {
                 string command;
                 InstrumentCmdParser.ParseRpyLuminomoduleCalibOrAlign(response.ResponseString, out command);
@@ -372,7 +372,7 @@ namespace Brimerel.MIP.Reader.VarioskanFlash.Instrument
                 base.Instrument.AddInstrumentMessage(command);
             }
 
-            if (response.CommandType == CommandType.RpyLog)
+            if (response.CommandType == CommandType.Log)
             {
                 string commandEventMessage;
                 string commandErrType;
@@ -386,7 +386,7 @@ namespace Brimerel.MIP.Reader.VarioskanFlash.Instrument
                 this.VarioInstrument.ReportGenerator.AddErrorLog(statusCode, time, this.VarioInstrument.GetErrorMessage((int)statusCode, isError, isWarning));
             }
 
-            if (response.CommandType == CommandType.RpyPlateInNotification)
+            if (response.CommandType == CommandType.PlateIn)
             {
                 bool isAppInitiated, CanReportContinued;
                 InstrumentCmdParser.ParseRpyPlateIn(response.ResponseString, out isAppInitiated, out CanReportContinued);
@@ -504,7 +504,7 @@ namespace Brimerel.MIP.Reader.VarioskanFlash.Instrument
 
                     // Only the bottom plate and the two ceiling heaters are kept. Other heating
                     // elements in the report are parsed and then ignored.
-                    if (element == InstrumentCmdParser.TemperatureElements.BottomHeatingPlate ||
+                    if (element == InstrumentCmdParser.TemperatureElements.TrayTemperature ||
                         element == InstrumentCmdParser.TemperatureElements.LeftCeilingTemperature ||
                         element == InstrumentCmdParser.TemperatureElements.RightCeilingTemperature)
                     {
@@ -730,7 +730,7 @@ namespace Brimerel.MIP.Reader.VarioskanFlash.Instrument
                     // from the reply is discarded.
                     if (stepForType == InstrumentCmdParser.MeasurementParamsADConverterSDmV.AboveMeasRef ||
                         stepForType == InstrumentCmdParser.MeasurementParamsADConverterSDmV.BelowMeasRef ||
-                        stepForType == InstrumentCmdParser.MeasurementParamsADConverterSDmV.Top ||
+                        stepForType == InstrumentCmdParser.MeasurementParamsADConverterSDmV.EmissionModPMT ||
                         stepForType == InstrumentCmdParser.MeasurementParamsADConverterSDmV.PhotoDetector ||
                         stepForType == InstrumentCmdParser.MeasurementParamsADConverterSDmV.InternalCalibrationSignal)
                     {
@@ -753,7 +753,7 @@ namespace Brimerel.MIP.Reader.VarioskanFlash.Instrument
 
                     // Only the luminescence factor is stored on the instrument. Every method's
                     // factor still goes to the report.
-                    if(measureMethod == MeasureMethod.Luminescence)
+                    if(measureMethod == MeasureMethod.LuminometricUsingLuminoOptics)
                     {
                         this.VarioInstrument.LuminoScalingFactor = resultScalingFactor;
                     }
@@ -858,6 +858,32 @@ namespace Brimerel.MIP.Reader.VarioskanFlash.Instrument
             }
 
             return queue;
+        }
+
+        /// <summary>
+        /// Maps an instrument procedure to its queue of commands.
+        /// </summary>
+        /// <param name="procedure">The procedure and what it carries</param>
+        /// <returns>A queue of instrument commands</returns>
+        public override Queue<IInstrumentCommand> Map(IInstrumentProcedure procedure)
+        {
+            switch (procedure.Procedure)
+            {
+                case InstrumentAsyncProcedures.AlignLuminoModule: return this.AlignLuminoModule(((AlignLuminoModuleProcedure)procedure).Plate);
+                case InstrumentAsyncProcedures.CalibrateLuminoModule: return this.CalibrateLuminoModule(((CalibrateLuminoModuleProcedure)procedure).SerialNumber);
+                case InstrumentAsyncProcedures.SetLuminoScalingFactor: return this.ScalingFactorLuminoModule(((LuminoScalingFactorProcedure)procedure).ScalingFactor);
+                case InstrumentAsyncProcedures.ExportInstrumentReport: return this.GetReports(((ExportReportProcedure)procedure).Reports);
+                case InstrumentAsyncProcedures.SetDispenserSpeed: var speed = (DispenserSpeedProcedure)procedure; return this.SetDispenserSpeed(speed.Dispensers, speed.Speed);
+                case InstrumentAsyncProcedures.Wash: var wash = (WashProcedure)procedure; return this.Wash(wash.Dispensers, wash.Cycles, wash.SoakTime);
+                case InstrumentAsyncProcedures.Prime: var prime = (PrimeProcedure)procedure; return this.Prime(prime.Dispensers, prime.Speed);
+                case InstrumentAsyncProcedures.Empty: var empty = (EmptyProcedure)procedure; return empty.Speed.HasValue ? this.Empty(empty.Dispensers, empty.Speed.Value) : this.Empty(empty.Dispensers);
+                case InstrumentAsyncProcedures.UpdateDispenserConfiguration: return this.UpdateDispenserConfiguration(((UpdateDispenserConfigurationProcedure)procedure).Configurations);
+                case InstrumentAsyncProcedures.DefineLuminometricFilters: return this.DefineLuminometricFilters((DefineFiltersProcedure)procedure);
+                case InstrumentAsyncProcedures.UpdateInstrumentTemperature:
+                case InstrumentAsyncProcedures.UpdateInstrumentAutoPrime: return this.InstrumentExtraSettingsUpdate(procedure);
+                case InstrumentAsyncProcedures.PositionStepper: return this.PositionStepper((PositionStepperProcedure)procedure);
+                default: return this.PreExecutionChecks((PreExecutionCheckProcedure)procedure);
+            }
         }
 
         /// <summary>
@@ -996,7 +1022,7 @@ namespace Brimerel.MIP.Reader.VarioskanFlash.Instrument
             var type = response.CommandType;
             switch (type)
             {
-                case CommandType.GetMeasurementRelA1Temperature:
+                case CommandType.SetTemperature:
                     UInt32 trayTemperature, leftCeilingTemperature, rightCeilingTemperature, internalTemperature;
                     bool trayBelowRange, trayOverRange, leftCeilingBelowRange, leftCeilingOverRange, rightCeilingBelowRange, rightCeilingOverRange, internalBelowRange, internalOverRange;
 
@@ -1070,7 +1096,7 @@ namespace Brimerel.MIP.Reader.VarioskanFlash.Instrument
                     }
 
                     break;
-                case CommandType.TemperatureChanged:
+                case CommandType.Calibrate:
                     // A notification is logged when it carries data, or when it completes with an
                     // error. The text after the prefix is removed and trimmed to form the message.
                     if (response.HasData || (response.IsCompleted && response.IsError))
@@ -1136,7 +1162,7 @@ namespace Brimerel.MIP.Reader.VarioskanFlash.Instrument
                 {
                     switch (cmd)
                     {
-                        case CommandType.GetMeasurementRelA1Temperature:
+                        case CommandType.SetTemperature:
                             string cmdStringTemperature;
                             CommandType cdmTypeTemperature;
                             InstrumentCmdParser.ParseCmdGetTemperature(out cdmTypeTemperature, out cmdStringTemperature);
@@ -1239,7 +1265,7 @@ namespace Brimerel.MIP.Reader.VarioskanFlash.Instrument
                 case ReportType.BackupReport: // 0
                     reportDatas.Insert(0, this.VarioInstrument.ReportGenerator.BuildData(report));
                     break;
-                case ReportType.CurrentReport: //1
+                case ReportType.General: //1
                     this.VarioInstrument.ReportGenerator.ClearPmtVoltages();
                     reps.Add(Reports.DefaultPMTvoltages);
 
@@ -1248,15 +1274,15 @@ namespace Brimerel.MIP.Reader.VarioskanFlash.Instrument
 
                     reps.Add(Reports.FlashLampRelativeIntensity);
                     break;
-                case ReportType.CummulativeErrorLog: // 3
+                case ReportType.InstrumentErrorLog: // 3
                     this.VarioInstrument.ReportGenerator.ClearErrorLogs();
                     extraReps.Add(CommandType.RequestLog);
                     break;
-                case ReportType.StepperPosition: // 6
+                case ReportType.ActualMotorPosSteps: // 6
                     this.VarioInstrument.ReportGenerator.ClearActualMotorPosSteps();
                     reps.Add(Reports.ActualMotorPosSteps);
                     break;
-                case ReportType.FactoryCalibration: // 4
+                case ReportType.MeasurementParams: // 4
                     this.VarioInstrument.ReportGenerator.ClearMeasurementParamsADConverter();
                     this.VarioInstrument.ReportGenerator.ClearMeasurementParamsADConverterSDmV();
                     this.VarioInstrument.ReportGenerator.ClearMeasurementParamsFactoryCalibrationData();
@@ -1271,7 +1297,7 @@ namespace Brimerel.MIP.Reader.VarioskanFlash.Instrument
                     reps.Add(Reports.ExpandedDynamicRangeVoltages);
                     reps.Add(Reports.LuminoModuleReport);
                     break;
-                case ReportType.MechanicalAndElectricParameters: // 7
+                case ReportType.MechanicalElectronicsParams: // 7
                     this.VarioInstrument.ReportGenerator.ClearMechAndElectParamsPlateMotors();
                     this.VarioInstrument.ReportGenerator.ClearMechAndElectParamsGratingControls();
                     this.VarioInstrument.ReportGenerator.ClearMechAndElectTemperatureADOffsetsLimits();
@@ -1284,7 +1310,7 @@ namespace Brimerel.MIP.Reader.VarioskanFlash.Instrument
                     reps.Add(Reports.MechAndElectParamsGratingControlsConst);
                     reps.Add(Reports.MechAndElectParamsTemperatureADOffsetsAndLimits);
                     reps.Add(Reports.TemperatureControlParameters);
-                    extraReps.Add(CommandType.GetMeasurementRelA1Temperature);
+                    extraReps.Add(CommandType.SetTemperature);
                     reps.Add(Reports.MechAndElectParamsDefaultPlateParams);
                     break;
                 // The position of the default label does not affect matching; OpticalParameters is
@@ -1292,7 +1318,7 @@ namespace Brimerel.MIP.Reader.VarioskanFlash.Instrument
                 default:
                     // Others not applicable
                     break;
-                case ReportType.OpticalParameters:
+                case ReportType.MeasurementGraphs:
                     // All report data is cleared here, which includes data gathered for reports
                     // processed earlier in the same request.
                     this.VarioInstrument.ReportGenerator.ClearAllReportData();
@@ -1650,7 +1676,7 @@ namespace Brimerel.MIP.Reader.VarioskanFlash.Instrument
                 CommandType lsfmCmdType;
                 // The measurement method must be set first, because the scaling factor is written
                 // for the current method.
-                InstrumentCmdParser.SetMeasurementMethod(MeasureMethod.Luminescence, out lsfmCmdType, out lsfmCmdString);
+                InstrumentCmdParser.SetMeasurementMethod(MeasureMethod.LuminometricUsingLuminoOptics, out lsfmCmdType, out lsfmCmdString);
                 InstrumentCommand instCmdMeasurementMethod = new InstrumentCommand(
                     new CommandInformation
                     {

@@ -43,7 +43,7 @@ namespace Brimerel.MIP.Reader.VarioskanFlash.Instrument
             // calibration runs before the mode is set.
             if (_calibrate && _childSteps.Count > 0)
             {
-                cmds.AddRange(ExecutableVarioskanFlashStepBase.CreateCalibrationCmds(this._childSteps, _measurementMethodMapper));
+                cmds.AddRange(this.CreateCalibrationCmds(this._childSteps, _measurementMethodMapper));
             }
 
             IEnumerable<MeasureMethod> measureMethods = null;

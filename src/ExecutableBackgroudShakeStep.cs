@@ -159,7 +159,7 @@ namespace Brimerel.MIP.Reader.VarioskanFlash.Instrument
                 {
                     // A 96-well plate type always uses 96 for the amplitude lookup, whatever the
                     // layout's well count; other plates use the counted wells.
-                    int? amp = ShakeAmplitudeCalculator.GetShakeAmplitude(_plateType == PlateTemplateType.Microwell96 ? 96 : (int)_numberOfWells, FrequencyRPM, this.Force);
+                    int? amp = ShakeAmplitudeCalculator.GetShakeAmplitude(_plateType == PlateTemplateType.MicroWell96 ? 96 : (int)_numberOfWells, FrequencyRPM, this.Force);
                     if (amp.HasValue)
                     {
                         ParseCmdShake(amp, out cmdType, out cmdStr);

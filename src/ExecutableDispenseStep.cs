@@ -222,7 +222,7 @@ namespace Brimerel.MIP.Reader.VarioskanFlash.Instrument
 
         protected override bool HandleReplyData(IResponse response)
         {
-            if (response.CommandType == CommandType.CmdRequestDispense)
+            if (response.CommandType == CommandType.Dispense)
             {
                 uint group, relTime, well, cur;
                 // The reply is parsed with the fourth and fifth values swapped relative to the

@@ -165,7 +165,7 @@ namespace Brimerel.MIP.Reader.VarioskanFlash.Instrument {
         {
             // Only measure replies in the emission-wavelength format are parsed here; every other
             // reply goes to the base handler.
-            if (response.CommandType == CommandType.Meas || response.CommandType == CommandType.FAutoMeasure)
+            if (response.CommandType == CommandType.Measure || response.CommandType == CommandType.DispenseMeasure)
             {
                 if (InstrumentCmdParser.GetMeasureResponseFormat(response.ResponseString) == InstrumentCmdParser.MEAFormats.EmissionWaveLength)
                 {

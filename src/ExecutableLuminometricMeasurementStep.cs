@@ -246,11 +246,11 @@ namespace Brimerel.MIP.Reader.VarioskanFlash.Instrument {
         /// <returns> indicates if something was done or not</returns>
         protected override bool HandleReplyData(IResponse response)
         {
-            if (response.CommandType == CommandType.Meas || response.CommandType == CommandType.FAutoMeasure)
+            if (response.CommandType == CommandType.Measure || response.CommandType == CommandType.DispenseMeasure)
             {
                 // Luminescence replies use the format without optional parameters; any other
                 // format falls through to the base handler.
-                if (InstrumentCmdParser.GetMeasureResponseFormat(response.ResponseString) == InstrumentCmdParser.MEAFormats.NoOptionalParameter)
+                if (InstrumentCmdParser.GetMeasureResponseFormat(response.ResponseString) == InstrumentCmdParser.MEAFormats.NoOptionalParametersPresent)
                 {
                     bool saturation;
                     double measurementValue;

@@ -133,7 +133,7 @@ namespace Brimerel.MIP.Reader.VarioskanFlash.Instrument
             var retVal = new List<ICommandInformation>();
             var step = (LuminometricSpectrumMeasurementStep)DomainStep;
             CommandInformation cmdInfo;
-            if (step.DynamicRange == DynamicRangeType.Dynamic)
+            if (step.DynamicRange == DynamicRangeType.Extended)
             {
                 InstrumentCmdParser.SetExpandedDynamicRange(true, out var cmdType, out var cmdStr);
                 cmdInfo = new CommandInformation { CommandType = cmdType, CommandString = cmdStr };
@@ -165,12 +165,12 @@ namespace Brimerel.MIP.Reader.VarioskanFlash.Instrument
         {
             // A premature stop can still carry a final measurement, so it is parsed the same way
             // as a normal measure reply.
-            if (response.CommandType == CommandType.Measure || response.CommandType == CommandType.StopMeasurementPrematurely)
+            if (response.CommandType == CommandType.Measure || response.CommandType == CommandType.DispenseMeasure)
             {
                 var responseFormat = InstrumentCmdParser.GetMeasureResponseFormat(response.ResponseString);
                 // Only the basic luminescence format is parsed here; any other format, such as a
                 // dispensing end, falls through to the base handler.
-                if (responseFormat == InstrumentCmdParser.MEAFormats.Basic_Luminescence_measurement)
+                if (responseFormat == InstrumentCmdParser.MEAFormats.NoOptionalParametersPresent)
                 {
                     InstrumentCmdParser.ParseRpyMeasureWithNoOptionalParameters(response.ResponseString,
                         out var isLUMSat, out var lum, out var dur, out uint mea, out uint wel, out uint itm, out uint msr);

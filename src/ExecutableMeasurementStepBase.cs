@@ -120,7 +120,7 @@ namespace Brimerel.MIP.Reader.VarioskanFlash.Instrument
 
                 // As handling of "EndDispensing" response can trigger 2 round well loop iteration together
                 // The "EndDispensing" response need to skip checking notification because it is handled separately in ExecutableTimedDispenseMeasureStep.cs
-                if (IsInstrumentLoops && (response.CommandType != CommandType.StopMeasurementPrematurely
+                if (IsInstrumentLoops && (response.CommandType != CommandType.DispenseMeasure
                     || InstrumentCmdParser.GetMeasureResponseFormat(response.ResponseString) != InstrumentCmdParser.MEAFormats.DispensingEnd))
                 {
                     HandleLoopNotifications(response.MeasurementData.Iteration, response.MeasurementData.PlateId,

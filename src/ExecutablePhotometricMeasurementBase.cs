@@ -101,10 +101,10 @@ namespace Brimerel.MIP.Reader.VarioskanFlash.Instrument
         {
             // Photometric replies are recognised by the luminescence response format; msr is
             // stored as the excitation wavelength here.
-            if (response.CommandType == CommandType.Measure || response.CommandType == CommandType.StopMeasurementPrematurely)
+            if (response.CommandType == CommandType.Measure || response.CommandType == CommandType.DispenseMeasure)
             {
                 var responseFormat = InstrumentCmdParser.GetMeasureResponseFormat(response.ResponseString);
-                if (responseFormat == InstrumentCmdParser.MEAFormats.Basic_Luminescence_measurement)
+                if (responseFormat == InstrumentCmdParser.MEAFormats.NoOptionalParametersPresent)
                 {
                     InstrumentCmdParser.ParseRpyMeasureWithNoOptionalParameters(response.ResponseString,
                                             out var isABSSat, out var abs, out var dur, out uint mea, out uint wel, out uint itm, out uint msr);

@@ -325,7 +325,7 @@ namespace Brimerel.MIP.Reader.VarioskanFlash.Instrument
         {
             // Only the dispensing end replies of dispense runs are handled here; other formats and
             // commands fall through to the base handler.
-            if (response.CommandType == CommandType.MeasureDispense || response.CommandType == CommandType.MeasureDispenseSync)
+            if (response.CommandType == CommandType.Measure || response.CommandType == CommandType.DispenseMeasure)
             {
                 if (InstrumentCmdParser.GetMeasureResponseFormat(response.ResponseString) == InstrumentCmdParser.MEAFormats.DispensingEnd)
                 {

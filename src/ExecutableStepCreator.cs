@@ -360,11 +360,11 @@ namespace Brimerel.MIP.Reader.VarioskanFlash.Instrument
                         // Any reading other than Top maps to Bottom.
                         if (fluoDomainStep.Reading == ReadingType.Top)
                         {
-                            measureMethod = MeasureMethod.Top;
+                            measureMethod = MeasureMethod.FluorometricAbovePlate;
                         }
                         else
                         {
-                            measureMethod = MeasureMethod.Bottom;
+                            measureMethod = MeasureMethod.FluorometricBelowPlate;
                         }
 
                         break;
@@ -374,11 +374,11 @@ namespace Brimerel.MIP.Reader.VarioskanFlash.Instrument
                     {
                         if (IsUseLuminoModule(step))
                         {
-                            measureMethod = MeasureMethod.LuminoFilter;
+                            measureMethod = MeasureMethod.LuminometricUsingLuminoOptics;
                         }
                         else
                         {
-                            measureMethod = MeasureMethod.Photon;
+                            measureMethod = MeasureMethod.LuminometricUsingFluoroEmissionOptics;
                         }
 
                         break;
@@ -386,7 +386,7 @@ namespace Brimerel.MIP.Reader.VarioskanFlash.Instrument
 
                 case StepType.LuminescenceSpectrum:
                     {
-                        measureMethod = MeasureMethod.Photon;
+                        measureMethod = MeasureMethod.LuminometricUsingFluoroEmissionOptics;
                         break;
                     }
 
@@ -394,7 +394,7 @@ namespace Brimerel.MIP.Reader.VarioskanFlash.Instrument
                 case StepType.AbsorbanceSpectrum:
                 case StepType.Standard:
                     {
-                        measureMethod = MeasureMethod.Absorbance;
+                        measureMethod = MeasureMethod.Photometric;
                         break;
                     }
 
@@ -404,11 +404,11 @@ namespace Brimerel.MIP.Reader.VarioskanFlash.Instrument
                         TRFMeasurementStep trfDomainStep = step as TRFMeasurementStep;
                         if (trfDomainStep.Reading == ReadingType.Top)
                         {
-                            measureMethod = MeasureMethod.TRFTop;
+                            measureMethod = MeasureMethod.TRF_AbovePlate;
                         }
                         else
                         {
-                            measureMethod = MeasureMethod.TRFBottom;
+                            measureMethod = MeasureMethod.TRF_BelowPlate;
                         }
 
                         break;

@@ -63,7 +63,7 @@ namespace Brimerel.MIP.Reader.VarioskanFlash.Instrument
             {
                 case BandwidthSelection.Normal:
                     return true;
-                case BandwidthSelection.High:
+                case BandwidthSelection.Reduced:
                     return false;
                 default:
                     throw new ArgumentOutOfRangeException("Unknown bandwitdth selection");
@@ -80,7 +80,7 @@ namespace Brimerel.MIP.Reader.VarioskanFlash.Instrument
         {
             var cmds = new List<ICommandInformation>();
 
-            HandleSettleDelay(cmds, Phase.PrePlateMovement);
+            HandleSettleDelay(cmds, Phase.Before);
             cmds.Add(CreateDefinePlateCmd());
             cmds.AddRange(CreateSelectMeasurePointsCmd());
             cmds.Add(CreateSelectMeasurementMethodCmd());
@@ -103,7 +103,7 @@ namespace Brimerel.MIP.Reader.VarioskanFlash.Instrument
                 cmds.AddRange(CreateSetDispenserParametersCmd());
             }
             cmds.Add(CreateMeasureCmd());
-            HandleSettleDelay(cmds, Phase.PostPlateMovement);
+            HandleSettleDelay(cmds, Phase.After);
 
             return cmds;
         }
@@ -115,7 +115,7 @@ namespace Brimerel.MIP.Reader.VarioskanFlash.Instrument
         protected override bool HandleReplyData(IResponse response)
         {
             if ((response.CommandType == CommandType.Measure) ||
-                (response.CommandType == CommandType.PMeasE))
+                (response.CommandType == CommandType.DispenseMeasure))
             {
                 switch (InstrumentCmdParser.GetMeasureResponseFormat(response.ResponseString))
                 {
@@ -220,7 +220,7 @@ namespace Brimerel.MIP.Reader.VarioskanFlash.Instrument
             CommandType type;
             string cmd;
 
-            if (thisstep.DynamicRange == DynamicRangeType.Auto)
+            if (thisstep.DynamicRange == DynamicRangeType.Extended)
             {
                 InstrumentCmdParser.SetExpandedDynamicRange(true, out type, out cmd);
                 ICommandInformation expandeddynamicrange = new CommandInformation { CommandType = type, CommandString = cmd };

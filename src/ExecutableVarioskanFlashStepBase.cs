@@ -197,28 +197,28 @@ namespace Brimerel.MIP.Reader.VarioskanFlash.Instrument
             MeasureMethod method;
             switch (step.Type)
             {
-                case StepType.FluorometricIntensityMeasurement:
-                case StepType.FluorometricKineticIntensityMeasurement:
+                case StepType.FluorescenceMultiWavelength:
+                case StepType.FluorescenceSpectrum:
                     method = ((step as FluorometricMeasurementStep).Reading == ReadingType.Top)
-                                 ? MeasureMethod.FluoroTop
-                                 : MeasureMethod.FluoroBottom;
+                                 ? MeasureMethod.FluorometricAbovePlate
+                                 : MeasureMethod.FluorometricBelowPlate;
                     break;
-                case StepType.LuminometricMeasurement:
-                    method = IsUseLuminoModule(step) ? MeasureMethod.Lumino : MeasureMethod.LuminoFast;
+                case StepType.Luminescence:
+                    method = IsUseLuminoModule(step) ? MeasureMethod.LuminometricUsingLuminoOptics : MeasureMethod.LuminometricUsingFluoroEmissionOptics;
                     break;
-                case StepType.LuminometricKineticMeasurement:
-                    method = MeasureMethod.LuminoFast;
+                case StepType.LuminescenceSpectrum:
+                    method = MeasureMethod.LuminometricUsingFluoroEmissionOptics;
                     break;
-                case StepType.PhotometricMultiWavelengthMeasurement:
-                case StepType.PhotometricSpectrumMeasurement:
-                case StepType.PhotometricAutofocusMeasurement:
-                    method = MeasureMethod.Photo;
+                case StepType.Absorbance:
+                case StepType.AbsorbanceSpectrum:
+                case StepType.Standard:
+                    method = MeasureMethod.Photometric;
                     break;
-                case StepType.TimeResolvedFluorometricIntensityMeasurement:
-                case StepType.TimeResolvedFluorometricKineticIntensityMeasurement:
+                case StepType.TimeResolvedFluorescence:
+                case StepType.TimeResolvedFluorescenceSpectrum:
                     method = ((step as TRFMeasurementStep).Reading == ReadingType.Top)
-                                 ? MeasureMethod.TrfTop
-                                 : MeasureMethod.TrfBottom;
+                                 ? MeasureMethod.TRF_AbovePlate
+                                 : MeasureMethod.TRF_BelowPlate;
                     break;
                 default:
                     throw new ArgumentOutOfRangeException("No measurement method for this step type");
@@ -286,7 +286,7 @@ namespace Brimerel.MIP.Reader.VarioskanFlash.Instrument
 
             var photometricwavelengths = new List<uint>();
 
-            var multiwlsteps = steps.Where((s) => s.Type == StepType.PhotometricMultiWavelengthMeasurement);
+            var multiwlsteps = steps.Where((s) => s.Type == StepType.Absorbance);
             foreach (PhotometricMultiWavelengthMeasurementStep step in multiwlsteps)
             {
                 foreach (var wl in step.Wavelengths)
@@ -296,7 +296,7 @@ namespace Brimerel.MIP.Reader.VarioskanFlash.Instrument
             }
 
             var photometricspectra = new List<Tuple<uint, uint, uint>>();
-            var spectrumsteps = steps.Where(s => s.Type == StepType.PhotometricSpectrumMeasurement);
+            var spectrumsteps = steps.Where(s => s.Type == StepType.AbsorbanceSpectrum);
             foreach (PhotometricSpectrumMeasurementStep Step in spectrumsteps)
             {
                 photometricspectra.Add(new Tuple<uint, uint, uint>(
@@ -309,7 +309,7 @@ namespace Brimerel.MIP.Reader.VarioskanFlash.Instrument
             // calibration.
             if ((photometricwavelengths.Any()) || (photometricspectra.Any()))
             {
-                cmds.Add(CreateSelectMeasurementMethodCmd(MeasureMethod.Photo));
+                cmds.Add(CreateSelectMeasurementMethodCmd(MeasureMethod.Photometric));
                 if (photometricwavelengths.Any())
                 {
                     // Multi-wavelength values from all steps are sorted and de-duplicated, then
@@ -330,13 +330,13 @@ namespace Brimerel.MIP.Reader.VarioskanFlash.Instrument
 
             var measurementMethods = GetMeasurementMethods(steps, measurementMethodMapper);
             // Photo is skipped here because it was already handled above.
-            foreach (var measurementMethod in measurementMethods.Where(m => m != MeasureMethod.Photo))
+            foreach (var measurementMethod in measurementMethods.Where(m => m != MeasureMethod.Photometric))
             {
                 cmds.Add(CreateSelectMeasurementMethodCmd(measurementMethod));
 
                 // Expanded dynamic range is turned on before calibrating every method except
                 // Lumino.
-                if (measurementMethod != MeasureMethod.Lumino)
+                if (measurementMethod != MeasureMethod.LuminometricUsingLuminoOptics)
                 {
                     cmds.Add(CreateSetAutoGainOnCmd());
                 }
@@ -372,7 +372,7 @@ namespace Brimerel.MIP.Reader.VarioskanFlash.Instrument
         {
             // Move replies carry no data and are accepted here. Any other reply that reaches this
             // base handler throws.
-            if (response.CommandType == CommandType.Move)
+            if (response.CommandType == CommandType.Calibrate)
             {
                 return true;
             }

@@ -34,7 +34,7 @@ namespace Brimerel.MIP.Reader.VarioskanFlash.Instrument
             // int.MinValue stands for "no set temperature yet"; GetInstrument and
             // PostHandshakeModelUpdate test for this exact value.
             IncubatorSetTemperature = int.MinValue;
-            AutoPrimeSetting = Platform.Domain.AutoPrimeVolume.AutoPrimeOn100uL;
+            AutoPrimeSetting = Platform.Domain.AutoPrimeVolume.PrimeVol_150ul;
 
             _reportGenerator = new ReportDataBuilder(this);
             DispenserParameters = new ConcurrentBag<IDispenserParameters>();
@@ -127,7 +127,7 @@ namespace Brimerel.MIP.Reader.VarioskanFlash.Instrument
             {
                 // The luminometer is detected only from the reported measurement methods, so it
                 // stays absent until AddMeasurementMethods has been called.
-                return MeasurementMethods.Any(s => s == MeasureMethod.Luminescence);
+                return MeasurementMethods.Any(s => s == MeasureMethod.LuminometricUsingLuminoOptics);
             }
         }
 
@@ -158,9 +158,9 @@ namespace Brimerel.MIP.Reader.VarioskanFlash.Instrument
                 {
                     switch (method)
                     {
-                        case MeasureMethod.FADottyInt:
-                        case MeasureMethod.FALutein:
-                        case MeasureMethod.FABottomReadAlpha680:
+                        case MeasureMethod.FluorometricBelowPlate:
+                        case MeasureMethod.TRF_BelowPlate:
+                        case MeasureMethod.TRFDecay_BelowPlate:
                             return true;
                     }
                 }

@@ -538,8 +538,6 @@ namespace Brimerel.MIP.Reader.VarioskanFlash.Instrument
             isWarning = false;
             statusCode = 0;
 
-            // Throws ArgumentOutOfRangeException for PositionInstrumentStepper, because that type
-            // is in neither list below.
             hasData = IsDataCarryingCommand(commandType);
         }
 
@@ -600,6 +598,7 @@ namespace Brimerel.MIP.Reader.VarioskanFlash.Instrument
                 case CommandType.Empty:
                 case CommandType.Wash:
                 case CommandType.CheckErrors:
+                case CommandType.PositionInstrumentStepper:
                     return false;
                 default:
                     throw new ArgumentOutOfRangeException("Unknown command type");
@@ -3292,7 +3291,7 @@ namespace Brimerel.MIP.Reader.VarioskanFlash.Instrument
             if (!found)
             { elementRest = versionString; }
 
-            var theVersionElements = elementRest.Split(new[] { '.' });
+            var theVersionElements = versionString.Split(new[] { '.' });
             if ((theVersionElements.Length < 2) || (theVersionElements.Length > 3))
             { return false; }
             foreach (var versionElement in theVersionElements)

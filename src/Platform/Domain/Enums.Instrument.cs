@@ -42,6 +42,7 @@ namespace Brimerel.MIP.Platform.Domain
         CheckErrors,
         PositionInstrumentStepper,
         RequestLog,
+        GasTransferated,
     }
 
     /// <summary>
@@ -66,6 +67,9 @@ namespace Brimerel.MIP.Platform.Domain
         Dispense2 = 15,
         Dispense3 = 16,
         RemoteInjection = 17,
+        Endpoint = 18,
+        CavityEndpoint = 19,
+        MeasureWhileMoving = 20,
     }
 
     /// <summary>
