@@ -34,6 +34,11 @@ namespace Brimerel.MIP.Platform.Instrument
             }
         }
 
+        /// <summary>
+        /// Raised for every reply line once the mapper and the step have handled it.
+        /// </summary>
+        public event EventHandler<IResponse> ReplyHandled;
+
         public IInstrument Instrument { get; private set; }
 
         /// <summary>
@@ -251,10 +256,12 @@ namespace Brimerel.MIP.Platform.Instrument
             this.HandleReplyData(response);
             if (command == null || response.IsInformationOnly)
             {
+                this.ReplyHandled?.Invoke(this, response);
                 return;
             }
 
             command.Step?.HandleReply(response, this.Token);
+            this.ReplyHandled?.Invoke(this, response);
             if (this._firstReply)
             {
                 this._firstReply = false;

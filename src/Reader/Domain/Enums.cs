@@ -1,4 +1,5 @@
-namespace Brimerel.MIP.Reader.Domain {
+namespace Brimerel.MIP.Reader.Domain
+{
     /// <summary>Width of the excitation or emission band of a fluorometric or TRF measurement.</summary>
     public enum BandwidthSelection
     {

@@ -1,4 +1,5 @@
-namespace Brimerel.MIP.Reader.Domain {
+namespace Brimerel.MIP.Reader.Domain
+{
     using System;
     using System.Collections.Generic;
     using Brimerel.MIP.Platform.Common;

@@ -1,4 +1,5 @@
-namespace Brimerel.MIP.Reader.Domain {
+namespace Brimerel.MIP.Reader.Domain
+{
     using System;
 
     /// <summary>Spacing and coordinates of the points measured inside one well.</summary>

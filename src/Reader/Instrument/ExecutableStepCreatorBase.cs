@@ -1,4 +1,5 @@
-namespace Brimerel.MIP.Reader.Instrument {
+namespace Brimerel.MIP.Reader.Instrument
+{
     using System;
     using System.Collections.Generic;
     using Brimerel.MIP.Platform.Domain;

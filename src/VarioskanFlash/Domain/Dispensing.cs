@@ -1,4 +1,5 @@
-namespace Brimerel.MIP.Reader.VarioskanFlash.Domain {
+namespace Brimerel.MIP.Reader.VarioskanFlash.Domain
+{
     using System;
     using Brimerel.MIP.Platform.Domain;
 
