@@ -116,6 +116,7 @@ namespace Brimerel.MIP.Reader.VarioskanFlash.Instrument
       switch (type)
       {
         // Preface
+        case ReportType.BackupReport:
         case ReportType.Preface:
           data.Add(Vario_Instrument.REP_PrefaceInstrumentName, Instrument.Name);
           data.Add(Vario_Instrument.REP_PrefaceSerialNumber, Instrument.SerialNumber);

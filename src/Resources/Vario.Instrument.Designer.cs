@@ -404,7 +404,7 @@ namespace Brimerel.MIP.Reader.VarioskanFlash.Instrument.Resources {
         }
         
         /// <summary>
-        ///   Looks up a localized string similar to Excitation Bandwidth Selector.
+        ///   Looks up a localized string similar to Excitation Beam Width Selector.
         /// </summary>
         public static string ExcitationBeamWidthSelector {
             get {
