@@ -61,7 +61,7 @@ namespace Brimerel.MIP.Reader.VarioskanFlash.Simulator
 
         private uint Dispense(string[] a, List<string> data)
         {
-            // DIS dispenser volume -> "DIS <dispenser> <refTime> <row> <column>" (last measured point).
+            // DIS dispenser volume -> one "DIS <dispenser> <refTime> <row> <column>" per selected point.
             Args(a, 2);
             var d = this.Installed(U(a[0]));
             U(a[1]);
@@ -70,14 +70,20 @@ namespace Brimerel.MIP.Reader.VarioskanFlash.Simulator
                 throw new Reject(ErrorPlateOut);
             }
 
-            data.Add(string.Format(Inv, "DIS {0} 0 {1} {2}", a[0], this.lastRow, this.lastColumn));
+            var points = this.SelectedPoints();
+            uint wellInterval = Math.Max(1, this.measureParameters[3]);
+            for (int i = 0; i < points.Count; i++)
+            {
+                data.Add(string.Format(Inv, "DIS {0} {1} {2} {3}", a[0], (uint)i * wellInterval, points[i].Item2, points[i].Item1));
+            }
+
             return d.Primed == 0 && this.autoPrimeVolume == 0 ? WarningNotPrimed : StatusOk;
         }
 
         private uint DispenseMeasure(string[] a, List<string> data)
         {
             // DME (dispenser volume iteration)+ : a measurement that dispenses into each point before
-            // measuring it in kinetic round <iteration> (0-based, as P:1350's example reads).
+            // measuring it in kinetic round <iteration> (1-based, as the driver sends DispenseStep.MeasurementIteration).
             if (a.Length == 0 || a.Length % 3 != 0)
             {
                 throw new Reject(ErrorBadParameter);
@@ -98,8 +104,8 @@ namespace Brimerel.MIP.Reader.VarioskanFlash.Simulator
         /// <summary>
         /// Carries out MEA (doses null) or DME. Per kinetic round (SET 0 kinetic count, at least
         /// one), per selected point row by row, per channel: one MEA line in the layout of the
-        /// method. DME adds "DME 5 dispenser refTime row column" before the point's lines in the
-        /// round a dose names.
+        /// method. DME adds one "DME 5 dispenser refTime row column" per dose in the round it names,
+        /// when dispensing ends: before the lines of the last point, which it names.
         /// </summary>
         private uint Measure(List<uint[]> doses, List<string> data)
         {
@@ -129,7 +135,7 @@ namespace Brimerel.MIP.Reader.VarioskanFlash.Simulator
                     uint refTime = (k * kineticInterval) + ((uint)i * wellInterval);
                     foreach (var dose in doses ?? new List<uint[]>())
                     {
-                        if (dose[2] == k)
+                        if (dose[2] == k + 1 && i == points.Count - 1)
                         {
                             data.Add(string.Format(Inv, "DME {0} {1} {2} {3} {4}", FormatDispensingEnd, dose[0], refTime, row, column));
                         }
@@ -162,9 +168,6 @@ namespace Brimerel.MIP.Reader.VarioskanFlash.Simulator
                                 break;
                         }
                     }
-
-                    this.lastRow = row;
-                    this.lastColumn = column;
                 }
             }
 

@@ -78,7 +78,6 @@ namespace Brimerel.MIP.Reader.VarioskanFlash.Simulator
         private string instrumentSerial, instrumentName, macAddress = "00-0B-DD-12-34-56";
         private uint pendingError;                            // last error status not yet acknowledged (EAK)
         private readonly List<Tuple<uint, DateTime, string>> errorLog = new List<Tuple<uint, DateTime, string>>();
-        private uint lastRow, lastColumn;                     // last measured point, for DIS replies
 
         public SimulatedReader(SimulatorSettings settings = null)
         {
