@@ -96,10 +96,10 @@ namespace Brimerel.MIP.Reader.VarioskanFlash.Simulator
         }
 
         /// <summary>
-        /// Carries out MEA (doses null) or DME. Per kinetic round (SET 0 kinetic count, at least
-        /// one), per selected point row by row, per channel: one MEA line in the layout of the
-        /// method. DME adds "DME 5 dispenser refTime row column" before the point's lines in the
-        /// round a dose names.
+        /// Carries out MEA (doses null) or DME. Per block of wells (SET 0 group size), per kinetic
+        /// round (SET 0 kinetic count, at least one), per selected point row by row, per channel:
+        /// one MEA line in the layout of the method. DME adds "DME 5 dispenser refTime row column"
+        /// before the point's lines in the round a dose names.
         /// </summary>
         private uint Measure(List<uint[]> doses, List<string> data)
         {
@@ -120,10 +120,21 @@ namespace Brimerel.MIP.Reader.VarioskanFlash.Simulator
             uint rounds = Math.Max(1, this.measureParameters[5]);
             uint kineticInterval = this.measureParameters[6], wellInterval = Math.Max(1, this.measureParameters[3]);
             float scaling = this.scalingFactors.TryGetValue(this.method, out var f) ? f : 1f;
+            // SET 0 group size (the well loop): the wells, in the order of their first point, are
+            // measured in blocks of that many, each block through every kinetic round before the next.
+            var wells = points.Select(pt => Tuple.Create(pt.Item1 / p[6], pt.Item2 / p[7])).ToList();
+            var blocks = wells.Distinct().ToList();
+            int blockSize = this.measureParameters[0] == 0 ? blocks.Count : (int)this.measureParameters[0];
+            for (int g = 0; g * blockSize < blocks.Count; g++)
             for (uint k = 0; k < rounds; k++)
             {
                 for (int i = 0; i < points.Count; i++)
                 {
+                    if (blocks.IndexOf(wells[i]) / blockSize != g)
+                    {
+                        continue;
+                    }
+
                     uint column = points[i].Item1, row = points[i].Item2;
                     // refTime is derived plainly from the SET 0 intervals (hundredths of a second), not timed.
                     uint refTime = (k * kineticInterval) + ((uint)i * wellInterval);
