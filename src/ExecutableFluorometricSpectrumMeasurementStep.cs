@@ -80,8 +80,9 @@ namespace Brimerel.MIP.Reader.VarioskanFlash.Instrument {
             CommandType cmdType;
             string cmdOut;
 
-            // The fixed wavelength goes on the emission side for an emission-fixed spectrum and on
-            // the excitation side otherwise; the parsers take their arguments in different order.
+            // FixedWavelengthType names the scanned side: an emission scan keeps the fixed wavelength
+            // on the excitation side, an excitation scan on the emission side; the parsers take their
+            // arguments in different order.
             switch (step.FixedWavelengthType)
             {
                 case WavelengthType.Emission:

@@ -40,7 +40,7 @@ namespace Brimerel.MIP.Reader.VarioskanFlash.Instrument
         #endregion Constructor
 
         /// <summary>
-        /// True means normal bandwidth and false means high. This property and the one below assume
+        /// True means normal bandwidth and false means reduced. This property and the one below assume
         /// the domain step is a TRFMeasurementStep; any other type fails with a null dereference.
         /// </summary>
         protected bool UseNormalExcitationBandWidth
@@ -54,7 +54,7 @@ namespace Brimerel.MIP.Reader.VarioskanFlash.Instrument
         }
 
         /// <summary>
-        /// Only Normal and High map to a flag. Any other enum value throws, so the bandwidth
+        /// Only Normal and Reduced map to a flag. Any other enum value throws, so the bandwidth
         /// command is never sent with a guessed setting.
         /// </summary>
         private static bool BandwidthToBool(BandwidthSelection select)
