@@ -18,18 +18,19 @@ namespace Brimerel.MIP.Reader.VarioskanFlash.Simulator
     /// </summary>
     public partial class SimulatedReader : IInstrumentCommunication
     {
-        // Status codes this reader answers with (the parser only fixes the ranges).
+        // Status codes this reader answers with (the parser only fixes the ranges), from the
+        // code table of ErrorProvider, which gives their messages.
         public const uint StatusOk = 0;
         public const uint ErrorUnknownCommand = 1;      // unknown code (the parser itself cannot read such a reply)
         public const uint ErrorBadParameter = 2;        // malformed line, missing or out-of-range value
-        public const uint ErrorPlateOut = 10;           // the command needs the plate in
-        public const uint ErrorPlateAlreadyIn = 11;     // PIN while the plate is in
+        public const uint ErrorPlateOut = 11;           // the command needs the plate in
+        public const uint ErrorPlateAlreadyIn = 4;      // PIN while the plate is in (not allowed in this state)
         public const uint ErrorPlateAlreadyOut = 12;    // POU while the plate is out
         public const uint ErrorNoSuchDispenser = 20;    // dispenser not installed
-        public const uint ErrorNotReady = 30;           // measurement not set up: method, wavelengths, points
-        public const uint ErrorMethodNotInstalled = 31; // SET 2 / SET 3 with a method not in the settings
+        public const uint ErrorNotReady = 4;            // measurement not set up: method, wavelengths, points
+        public const uint ErrorMethodNotInstalled = 2;  // SET 2 / SET 3 with a method not in the settings
         public const uint ErrorNoLuminoModule = 32;     // lumino command without the module (CM uses 32 for the same case)
-        public const uint WarningNotPrimed = 121;       // dispensing from a dispenser that was not primed
+        public const uint WarningNotPrimed = 103;       // dispensing from a dispenser that was not primed
 
         private const string CrLf = "\r\n";
         private static readonly CultureInfo Inv = CultureInfo.InvariantCulture;
@@ -660,11 +661,15 @@ namespace Brimerel.MIP.Reader.VarioskanFlash.Simulator
                 this.temperatureInterval = U(a[1]);
             }
 
-            // No heating model: the plate reaches the set point at once, and sits at 25.0 when off.
-            var tray = Math.Max(this.incubatorSetPoint, 250);
-            data.Add(string.Format(Inv, "TEM {0} {1} {2} {3}", tray, tray + 1, tray - 1, 280));
+            // No heating model: the plate reaches the set point at once, and sits at room
+            // temperature when off. A sensor outside 10.0..50.0 degrees reads "<MIN" or ">MAX".
+            var room = this.settings.RoomTemperature;
+            var tray = Math.Max(this.incubatorSetPoint, room);
+            data.Add("TEM " + string.Join(" ", new[] { tray, tray + 1, tray - 1, room + 30 }.Select(Sensor)));
             return StatusOk;
         }
+
+        private static string Sensor(int t) => t < 100 ? "<MIN" : t > 500 ? ">MAX" : t.ToString(Inv);
 
         private uint Shake(string[] a)
         {

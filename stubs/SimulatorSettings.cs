@@ -50,6 +50,9 @@ namespace Brimerel.MIP.Reader.VarioskanFlash.Simulator
         /// <summary>Code the TRA command reports (0: no plate adapter).</summary>
         public uint PlateTrayCode { get; set; } = 0;
 
+        /// <summary>Room temperature in tenths of a degree: the plate's temperature while the heater is off.</summary>
+        public int RoomTemperature { get; set; } = 250;
+
         /// <summary>Whether a plate lies on the carrier (first value of the PIN reply).</summary>
         public bool PlatePresent { get; set; } = true;
 

@@ -111,8 +111,16 @@ namespace Brimerel.MIP.Platform.Instrument
 
         protected abstract void HandshakeDone(bool success = true, int errorCode = 0, string errorMessage = null);
 
+        /// <summary>
+        /// Runs before the instrument's own handling of a reply: a temperature report gets a run
+        /// log entry while the instrument logs temperatures; the instrument's mapper fills it in.
+        /// </summary>
         protected virtual void PreProcessResponse(IResponse response)
         {
+            if (response.CommandType == CommandType.SetTemperature && response.HasData && this.Instrument.IsTemperatureLoggingRequired)
+            {
+                response.RunLogData = new RunLogData { Severity = Severity.Information, Type = MessageType.InstrumentTemperatureChanged, Time = DateTime.UtcNow, StepId = Guid.Empty };
+            }
         }
 
         protected IInstrumentCommand CreateEAKCommand()
