@@ -370,8 +370,8 @@ namespace Brimerel.MIP.Reader.VarioskanFlash.Instrument
         /// <returns>Returns whether the response has been handled.</returns>
         protected override bool HandleReplyData(IResponse response)
         {
-            // Move replies carry no data and are accepted here. Any other reply that reaches this
-            // base handler throws.
+            // Calibration replies carry nothing for the step and are accepted here. Any other
+            // reply that reaches this base handler throws.
             if (response.CommandType == CommandType.Calibrate)
             {
                 return true;

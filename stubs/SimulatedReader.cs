@@ -261,7 +261,7 @@ namespace Brimerel.MIP.Reader.VarioskanFlash.Simulator
 
                     this.IsPlateIn = true;
                     this.steppers[0] = this.steppers[1] = 0;
-                    data.Add(string.Format("PIN {0} 0", this.settings.PlatePresent || !this.plateSensing ? 1 : 0));
+                    data.Add(string.Format("PIN {0} {1}", this.settings.PlatePresent || !this.plateSensing ? 1 : 0, this.settings.WasteWellsInserted ? 1 : 0));
                     return StatusOk;
                 case "POU":
                     Args(a, 0);

@@ -53,6 +53,9 @@ namespace Brimerel.MIP.Reader.VarioskanFlash.Simulator
         /// <summary>Whether a plate lies on the carrier (first value of the PIN reply).</summary>
         public bool PlatePresent { get; set; } = true;
 
+        /// <summary>Whether waste wells are inserted (second value of the PIN reply).</summary>
+        public bool WasteWellsInserted { get; set; }
+
         /// <summary>
         /// File with one value per well: one plate row per line, values separated by white space,
         /// '#' starts a comment line. Defaults to plate-data.txt beside this assembly.

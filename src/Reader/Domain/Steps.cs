@@ -500,4 +500,21 @@ namespace Brimerel.MIP.Reader.Domain
         /// <summary>Gets or sets the time from the start of one block to the start of the next.</summary>
         public TimeSpan? BlockInterval { get; set; }
     }
+
+    /// <summary>A step that carries nothing but its kind: plate in, plate out or user input.</summary>
+    public class ProtocolStep : IProtocolStep
+    {
+        /// <summary>Initializes a new instance of the <see cref="ProtocolStep"/> class with a new id.</summary>
+        public ProtocolStep(StepType type)
+        {
+            Id = Guid.NewGuid();
+            Type = type;
+        }
+
+        /// <summary>Gets or sets the step id.</summary>
+        public Guid Id { get; set; }
+
+        /// <summary>Gets or sets the step type.</summary>
+        public StepType Type { get; set; }
+    }
 }
