@@ -51,20 +51,6 @@ namespace Brimerel.MIP.Platform.Instrument
         /// </summary>
         public CancellationToken Token { get; set; }
 
-        /// <summary>
-        /// True while commands are queued or running.
-        /// </summary>
-        public bool IsBusy
-        {
-            get
-            {
-                lock (this._lock)
-                {
-                    return this._current != null || this._queues.Any(q => q.Count > 0) || this.NextCommands.Count > 0;
-                }
-            }
-        }
-
         protected bool HandshakeInProgress { get; set; }
 
         protected bool ErrorDuringHandshake { get; set; }
