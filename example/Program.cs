@@ -5,6 +5,7 @@ namespace Brimerel.MIP.Reader.VarioskanFlash.Example
 {
     using System;
     using System.Collections.Generic;
+    using System.Diagnostics;
     using System.Linq;
     using Brimerel.MIP.Platform.Common;
     using Brimerel.MIP.Platform.Domain;
@@ -19,7 +20,7 @@ namespace Brimerel.MIP.Reader.VarioskanFlash.Example
         public static int Main()
         {
             var reader = new SimulatedReader();
-            var instrument = new Brimerel.MIP.Reader.VarioskanFlash.Instrument.Instrument(reader, null);
+            var instrument = new Brimerel.MIP.Reader.VarioskanFlash.Instrument.Instrument(reader, new TraceLog());
             var mapper = new CommandMapper(instrument);
             var creator = new ExecutableStepCreator();
 
@@ -99,6 +100,17 @@ namespace Brimerel.MIP.Reader.VarioskanFlash.Example
             mapper.Execute(mapper.Byebye());
             Console.WriteLine("Goodbye (taking commands: {0})", instrument.TakingCommands);
             return 0;
+        }
+
+        /// <summary>
+        /// The host's log: every line sent and received goes to the trace listeners.
+        /// </summary>
+        private sealed class TraceLog : ILog
+        {
+            public void Write(string category, string message)
+            {
+                Trace.WriteLine(category + " " + message);
+            }
         }
     }
 }
