@@ -19,11 +19,6 @@ namespace Brimerel.MIP.Platform.Common
 
         public static int ToCentiSeconds(this TimeSpan time, int resolution = 1)
         {
-            if (resolution < 1)
-            {
-                throw new ArgumentOutOfRangeException(nameof(resolution), resolution, "Resolution must be at least one centisecond.");
-            }
-
             double steps = Math.Round(time.TotalMilliseconds / 10.0 / resolution, MidpointRounding.AwayFromZero);
             return checked((int)steps * resolution);
         }

@@ -240,22 +240,22 @@ namespace Brimerel.MIP.Platform.Instrument
                 return;
             }
 
-            var command = this._current;
-            if (command != null && !response.IsInformationOnly)
+            // Information-only lines (temperature, plate sensing) belong to no command.
+            var command = response.IsInformationOnly ? null : this._current;
+            if (command != null)
             {
                 ((Response)response).CommandId = command.CommandInformation.Id;
             }
 
             this.PreProcessResponse(response);
             this.HandleReplyData(response);
-            if (command == null || response.IsInformationOnly)
+            command?.Step?.HandleReply(response, this.Token);
+            this.ReplyHandled?.Invoke(this, response);
+            if (command == null)
             {
-                this.ReplyHandled?.Invoke(this, response);
                 return;
             }
 
-            command.Step?.HandleReply(response, this.Token);
-            this.ReplyHandled?.Invoke(this, response);
             if (this._firstReply)
             {
                 this._firstReply = false;
