@@ -55,7 +55,7 @@ namespace Brimerel.MIP.Reader.VarioskanFlash.Instrument.Tests
         [Theory]
         [InlineData(true)]
         [InlineData(false)]
-        public void SilentReaderFailsHandshakeOnlyThroughTimeout(bool silent)
+        public void SilentReaderFailsHandshakeOnlyThroughTimeoutAndTheNextHandshakeRuns(bool silent)
         {
             var reader = new SimulatedReader { Silent = silent };
             var ins = new Instrument(reader, null);
@@ -69,6 +69,10 @@ namespace Brimerel.MIP.Reader.VarioskanFlash.Instrument.Tests
 
             Assert.Equal(!silent, Assert.Single(done).Success);
             Assert.Equal(!silent, ins.TakingCommands);
+
+            reader.Silent = false;
+            mapper.Execute(mapper.Handshake());
+            Assert.True(done.Last().Success && ins.TakingCommands);
         }
 
         // ---- 2. Post-handshake ----
@@ -243,7 +247,7 @@ namespace Brimerel.MIP.Reader.VarioskanFlash.Instrument.Tests
             {
             }
 
-            public void Expire() => this.HandleTimeout();
+            public void Expire() => this.TimerElapsed();
         }
     }
 }

@@ -281,6 +281,19 @@ namespace Brimerel.MIP.Reader.VarioskanFlash.Instrument.Tests
             Assert.DoesNotContain("SET 3 1", rig.Reader.Sent);
         }
 
+        [Fact]
+        public void UnsetDynamicRangeSendsNoPmtLineAndTheNextStepRuns()
+        {
+            var step = new FluorometricMultiWLMeasurementStep { DynamicRange = DynamicRangeType.NotSet, Wavelengths = { new ExEmWavelength { ExcitationWavelength = 485, EmissionWavelength = 535 } } };
+            var rig = Measure(step);
+
+            rig.Run(rig.Creator.CreateExecutableStep(new ProtocolStep(StepType.PlateOut), 0));
+
+            Assert.Equal(Wells.Length, rig.Results.Count);
+            Assert.DoesNotContain(string.Empty, rig.Reader.Sent);
+            Assert.Equal("POU", rig.Reader.Sent.Last());
+        }
+
         /// <summary>
         /// A fixed dynamic range switches the expanded range off and sets its PMT level, the
         /// bandwidths go out as 1 normal / 2 reduced, and the settle delay of the plate follows

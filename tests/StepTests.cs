@@ -71,6 +71,20 @@ namespace Brimerel.MIP.Reader.VarioskanFlash.Instrument.Tests
             Assert.True(this.rig.Instrument.IsPlateIn && this.rig.Instrument.IsWasteWellsInserted);
         }
 
+        [Theory]
+        [InlineData(true)]
+        [InlineData(false)]
+        public void PlateInWithTheCheckFailsWhenNoPlateLies(bool present)
+        {
+            this.rig.Reader.Settings.PlatePresent = present;
+
+            var step = this.Run(this.rig.Creator.CreatePlateInStep(0, true));
+
+            Assert.True(step.IsExecuted);
+            Assert.Equal(present ? 0 : 1, this.rig.StepErrors.Count);
+            Assert.All(this.rig.StepErrors, r => Assert.StartsWith("PIN 0", r.ResponseString));
+        }
+
         [Fact]
         public void PlateOutMovesThePlateOut()
         {

@@ -170,7 +170,23 @@ namespace Brimerel.MIP.Platform.Instrument
         protected void StartTimer(TimeSpan time)
         {
             this.StopTimer();
-            this._timer = new Timer(_ => this.HandleTimeout(), null, time, Timeout.InfiniteTimeSpan);
+            this._timer = new Timer(_ => this.TimerElapsed(), null, time, Timeout.InfiniteTimeSpan);
+        }
+
+        /// <summary>
+        /// The timer ran out: the unanswered command and all queued behind it are dropped, so the
+        /// next connection starts afresh, then the mapper handles the timeout.
+        /// </summary>
+        protected void TimerElapsed()
+        {
+            lock (this._lock)
+            {
+                this._current = null;
+                this._queues.Clear();
+                this.NextCommands.Clear();
+            }
+
+            this.HandleTimeout();
         }
 
         protected void StopTimer()
@@ -249,7 +265,13 @@ namespace Brimerel.MIP.Platform.Instrument
 
             this.PreProcessResponse(response);
             this.HandleReplyData(response);
-            command?.Step?.HandleReply(response, this.Token);
+
+            // A step fails a reply by returning false; it reports error replies itself.
+            if (command?.Step?.HandleReply(response, this.Token) == false && !response.IsError)
+            {
+                (command.Step as ExecutableStepBase)?.FireErrorEvent(response);
+            }
+
             this.ReplyHandled?.Invoke(this, response);
             if (command == null)
             {

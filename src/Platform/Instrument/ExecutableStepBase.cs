@@ -56,11 +56,12 @@ namespace Brimerel.MIP.Platform.Instrument
         protected bool IsInstrumentLoops => this.IsKineticLoopHandledInInstrument || this.IsWellLoopHandledInInstrument;
 
         /// <summary>
-        /// Adds the step's commands to the list and remembers them as sent; false when it has none.
+        /// Adds the step's commands to the list and remembers them as sent, leaving out those with
+        /// no command string; false when it has none.
         /// </summary>
         public bool GetCommands(List<ICommandInformation> commands)
         {
-            var created = this.CreateCommands().Where(c => c != null).ToList();
+            var created = this.CreateCommands().Where(c => !string.IsNullOrEmpty(c?.CommandString)).ToList();
             created.ForEach(this.SentCmds.Enqueue);
             commands.AddRange(created);
             return created.Count > 0;
@@ -140,7 +141,7 @@ namespace Brimerel.MIP.Platform.Instrument
             return false;
         }
 
-        protected void FireErrorEvent(IResponse response)
+        protected internal void FireErrorEvent(IResponse response)
         {
             this.Error?.Invoke(this, response);
         }
