@@ -1149,11 +1149,11 @@ namespace Brimerel.MIP.Reader.VarioskanFlash.Instrument
         protected Queue<IInstrumentCommand> BuildReportExportCommand(IEnumerable<ReportType> reports, List<ReportData> reportDatas, List<Reports> reps, List<CommandType> extraReps)
         {
             Queue<IInstrumentCommand> queue = new Queue<IInstrumentCommand>();
-            // The export command is sent only when more than one report type is requested. With
-            // zero or one, the procedure completes at once with no error, using whatever
-            // reportDatas already holds. For a single backup report, that is the entry inserted by
+            // The export command is sent when a report other than the backup report is requested.
+            // Otherwise the procedure completes at once with no error, using whatever reportDatas
+            // already holds. For a single backup report, that is the entry inserted by
             // BuildReportContent.
-            if (reports.Count() > 1)
+            if (reports.Any(report => report != ReportType.BackupReport))
             {
                 // The temperature and log commands are queued ahead of the report command. Their
                 // replies are then parsed into the generator before the export's Executed handler
@@ -2068,11 +2068,11 @@ namespace Brimerel.MIP.Reader.VarioskanFlash.Instrument
                 queue.Enqueue(dispenserCommand);
             }
 
-            // Dispensers are cleared even when nothing was queued. The refresh report is requested
-            // only when at least one configuration was sent.
-            VarioInstrument.ClearDispensers();
+            // Dispensers are cleared and the refresh report is requested only when at least one
+            // configuration was sent.
             if (queue.Count > 0)
             {
+                VarioInstrument.ClearDispensers();
                 // Get report of available dispensers
                 string cmdStringReport;
                 CommandType commandTypeDispensers;

@@ -164,6 +164,17 @@ namespace Brimerel.MIP.Reader.VarioskanFlash.Instrument.Tests
         }
 
         [Fact]
+        public void UpdateDispenserConfigurationThatSendsNothingKeepsTheDispensers()
+        {
+            var conf = new DispenserConfigurations { Dispenser = 3, SetSyringeSize = true, SyringeSize = 1000 };
+
+            var sent = this.SentAfter(() => this.rig.Run(new UpdateDispenserConfigurationProcedure(new List<DispenserConfigurations> { conf })));
+
+            Assert.Empty(sent);
+            Assert.Equal(new uint[] { 1, 2 }, this.rig.Instrument.GetDispenserParameters().Select(d => d.Dispenser).OrderBy(d => d));
+        }
+
+        [Fact]
         public void PreExecutionChecksAskEachRequestAndUpdateTheInstrument()
         {
             this.Prime(2, 300);

@@ -194,10 +194,10 @@ namespace Brimerel.MIP.Reader.VarioskanFlash.Instrument.Tests
 
         private static ReportData Chapter(ReaderRig rig, ReportType type)
         {
-            var reports = Export(rig, ReportType.BackupReport, type);
+            var report = Assert.Single(Export(rig, type));
             Assert.False(rig.Procedures.Last().IsError);
-            Assert.Equal(new[] { ReportType.BackupReport, type }, reports.Select(r => r.ReportType));
-            return reports[1];
+            Assert.Equal(type, report.ReportType);
+            return report;
         }
 
         private static string Label(Motor motor)
