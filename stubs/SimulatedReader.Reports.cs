@@ -36,7 +36,7 @@ namespace Brimerel.MIP.Reader.VarioskanFlash.Simulator
 
         private IEnumerable<string> ReportLines(Reports report)
         {
-            var installed = this.settings.MeasureMethods.Select(m => (int)m).ToList();
+            var installed = this.Methods.Select(m => (int)m).ToList();
             switch (report)
             {
                 case Reports.InstrumentSerialNumber:

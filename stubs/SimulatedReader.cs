@@ -157,6 +157,9 @@ namespace Brimerel.MIP.Reader.VarioskanFlash.Simulator
 
         private DateTime Now => DateTime.Now + this.clockOffset;
 
+        /// <summary>The settings' methods, less those that need the lumino module when it is not installed.</summary>
+        private IEnumerable<MeasureMethod> Methods => this.settings.MeasureMethods.Where(m => this.settings.LuminoModuleInstalled || !m.ToString().EndsWith("UsingLuminoOptics", StringComparison.Ordinal));
+
         private string Execute(string line)
         {
             var text = line.Trim();
@@ -303,6 +306,7 @@ namespace Brimerel.MIP.Reader.VarioskanFlash.Simulator
                     }
 
                     this.plate = p;
+                    this.selectMask.Clear(); // a new plate drops the old selection
                     return StatusOk;
                 case "SEL":
                     return this.Select(a);
@@ -757,7 +761,7 @@ namespace Brimerel.MIP.Reader.VarioskanFlash.Simulator
 
         private void NeedInstalled(int m)
         {
-            if (!this.settings.MeasureMethods.Any(x => (int)x == m))
+            if (!this.Methods.Any(x => (int)x == m))
             {
                 throw new Reject(ErrorMethodNotInstalled);
             }

@@ -26,7 +26,7 @@ namespace Brimerel.MIP.Reader.VarioskanFlash.Simulator
         /// <summary>Firmware version "major.minor.build", the form ParseResponseGetVersion needs.</summary>
         public string FirmwareVersion { get; set; } = "4.1.2";
 
-        /// <summary>Methods the reader reports in REP 20 and accepts in SET 2, in this order.</summary>
+        /// <summary>Methods the reader reports in REP 20 and accepts in SET 2 / SET 3, in this order; without the lumino module, less those using its optics.</summary>
         public List<MeasureMethod> MeasureMethods { get; set; } = new List<MeasureMethod>
         {
             MeasureMethod.Photometric,
@@ -38,7 +38,7 @@ namespace Brimerel.MIP.Reader.VarioskanFlash.Simulator
             MeasureMethod.TRF_BelowPlate,
         };
 
-        /// <summary>Lumino module present: REA D205, LCA, LXY, LFI, REP 8 and REP 37 depend on it.</summary>
+        /// <summary>Lumino module present: REA D205, LCA, LXY, LFI, REP 8, REP 37 and the methods using its optics depend on it.</summary>
         public bool LuminoModuleInstalled { get; set; } = true;
 
         /// <summary>Serial of the lumino module, given by "GET InstalledLumiSens" while the module is installed.</summary>

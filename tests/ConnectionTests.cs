@@ -145,6 +145,19 @@ namespace Brimerel.MIP.Reader.VarioskanFlash.Instrument.Tests
             Assert.Null(model.ExtraSettings);
         }
 
+        [Fact]
+        public void ReaderWithoutLuminoModuleGivesNoLuminoMethodAndTakesNoScalingFactor()
+        {
+            var rig = new ReaderRig(new SimulatorSettings { LuminoModuleInstalled = false });
+            var sent = rig.Reader.Sent.Count;
+
+            rig.Run(new LuminoScalingFactorProcedure(1.25f));
+
+            Assert.Equal(sent, rig.Reader.Sent.Count);
+            Assert.DoesNotContain(MeasureMethod.LuminometricUsingLuminoOptics, rig.Instrument.MeasurementMethods);
+            Assert.DoesNotContain(rig.Instrument.GetInstrument().InstrumentModules, x => x.MeasurementMethods.HasFlag(MeasurementMethods.Lum) || x.MeasurementMethods.HasFlag(MeasurementMethods.LumiSens));
+        }
+
         // ---- 4. Status and temperature ----
 
         [Fact]

@@ -282,6 +282,20 @@ namespace Brimerel.MIP.Reader.VarioskanFlash.Instrument.Tests
         }
 
         [Fact]
+        public void EmptySelectionOnANewPlateIsRefusedAndMeasuresNoWell()
+        {
+            var step = new PhotometricMultiWavelengthMeasurementStep { Wavelengths = { new SingleWavelength { Wavelength = 405 } } };
+            var rig = Measure(step);
+            rig.Results.Clear();
+            rig.Creator.SetLayout(ReaderRig.Plate96());
+
+            rig.Run(rig.Creator.CreateExecutableStep(step, 0));
+
+            Assert.Empty(rig.Results);
+            Assert.Equal((int)Simulator.SimulatedReader.ErrorNotReady, Assert.Single(rig.StepErrors).StatusCode);
+        }
+
+        [Fact]
         public void UnsetDynamicRangeSendsNoPmtLineAndTheNextStepRuns()
         {
             var step = new FluorometricMultiWLMeasurementStep { DynamicRange = DynamicRangeType.NotSet, Wavelengths = { new ExEmWavelength { ExcitationWavelength = 485, EmissionWavelength = 535 } } };
