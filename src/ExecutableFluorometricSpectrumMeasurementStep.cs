@@ -80,17 +80,16 @@ namespace Brimerel.MIP.Reader.VarioskanFlash.Instrument {
             CommandType cmdType;
             string cmdOut;
 
-            // FixedWavelengthType names the scanned side: an emission scan keeps the fixed wavelength
-            // on the excitation side, an excitation scan on the emission side; the parsers take their
-            // arguments in different order.
+            // The fixed wavelength goes on the emission side for an emission-fixed spectrum and on
+            // the excitation side otherwise; the parsers take their arguments in different order.
             switch (step.FixedWavelengthType)
             {
-                case WavelengthType.Emission:
+                case WavelengthType.Excitation:
                 {
                     InstrumentCmdParser.ParseCmdSelectFluorometricEmissionSpectrum(FixedWavelength, StartWavelength, EndWavelength, StepSize, out cmdType, out cmdOut);
                     break;
                 }
-                case WavelengthType.Excitation:
+                case WavelengthType.Emission:
                 {
                     InstrumentCmdParser.ParseCmdSelectFluorometricExcitationSpectrum(StartWavelength, EndWavelength, StepSize, FixedWavelength, out cmdType, out cmdOut);
                     break;

@@ -54,14 +54,15 @@ namespace Brimerel.MIP.Reader.VarioskanFlash.Instrument
         {
             CommandType commandtype;
             string parametersString;
-            // The fixed wavelength is the first parser argument for an emission spectrum and the
-            // last for an excitation spectrum. The two argument orders are not interchangeable.
+            // The fixed wavelength is the first parser argument for an emission spectrum (fixed
+            // excitation) and the last for an excitation spectrum (fixed emission). The two
+            // argument orders are not interchangeable.
             switch (((TRFSpectrumMeasurementStep)DomainStep).FixedWavelengthType)
             {
-                case WavelengthType.Emission:
+                case WavelengthType.Excitation:
                     InstrumentCmdParser.ParseCmdSelectFluorometricEmissionSpectrum(FixedWavelength, StartWavelength, EndWavelength, StepSize, out commandtype, out parametersString);
                     break;
-                case WavelengthType.Excitation:
+                case WavelengthType.Emission:
                     InstrumentCmdParser.ParseCmdSelectFluorometricExcitationSpectrum(StartWavelength, EndWavelength, StepSize, FixedWavelength, out commandtype, out parametersString);
                     break;
                 default:

@@ -96,13 +96,13 @@ namespace Brimerel.MIP.Reader.VarioskanFlash.Instrument.Tests
         [Theory]
         [InlineData(WavelengthType.Excitation)]
         [InlineData(WavelengthType.Emission)]
-        public void FluorescenceSpectrumScansTheSideFixedWavelengthTypeNames(WavelengthType scanned)
+        public void FluorescenceSpectrumKeepsTheSideFixedWavelengthTypeNamesAndScansTheOther(WavelengthType fixedType)
         {
-            var step = new FluorometricSpectrumMeasurementStep { FixedWavelengthType = scanned, FixedWavelength = 600, StartWavelength = 400, EndWavelength = 420, StepSize = 10 };
+            var step = new FluorometricSpectrumMeasurementStep { FixedWavelengthType = fixedType, FixedWavelength = 600, StartWavelength = 400, EndWavelength = 420, StepSize = 10 };
             var scan = new[] { 400, 410, 420 };
             var fixedSide = new[] { 600, 600, 600 };
-            var ex = scanned == WavelengthType.Excitation ? scan : fixedSide;
-            AssertPerWell(step, Measure(step), ex, scanned == WavelengthType.Excitation ? fixedSide : scan, ex);
+            var ex = fixedType == WavelengthType.Excitation ? fixedSide : scan;
+            AssertPerWell(step, Measure(step), ex, fixedType == WavelengthType.Excitation ? scan : fixedSide, ex);
         }
 
         [Fact]
@@ -157,7 +157,7 @@ namespace Brimerel.MIP.Reader.VarioskanFlash.Instrument.Tests
         [Fact]
         public void TrfSpectrumGivesEachWellAtEachStep()
         {
-            var step = new TRFSpectrumMeasurementStep { FixedWavelengthType = WavelengthType.Excitation, FixedWavelength = 615, StartWavelength = 320, EndWavelength = 340, StepSize = 10, Delay = 400, Integration = 1000 };
+            var step = new TRFSpectrumMeasurementStep { FixedWavelengthType = WavelengthType.Emission, FixedWavelength = 615, StartWavelength = 320, EndWavelength = 340, StepSize = 10, Delay = 400, Integration = 1000 };
             AssertPerWell(step, Measure(step), new[] { 320, 330, 340 }, new[] { 615, 615, 615 }, new[] { 320, 330, 340 });
         }
 

@@ -160,10 +160,9 @@ namespace Brimerel.MIP.Reader.Domain
 
     /// <summary>Fluorometric spectrum scanning one side while the other stays at FixedWavelength.</summary>
     /// <remarks>
-    /// FixedWavelengthType names the side that is scanned from StartWavelength to EndWavelength in
-    /// StepSize steps: Emission scans the emission with FixedWavelength as the excitation,
-    /// Excitation scans the excitation with FixedWavelength as the emission (as the command
-    /// builders send it).
+    /// FixedWavelengthType names the side that stays at FixedWavelength; the other side is scanned
+    /// from StartWavelength to EndWavelength in StepSize steps: Emission scans the excitation,
+    /// Excitation scans the emission.
     /// </remarks>
     public class FluorometricSpectrumMeasurementStep : FluorometricMeasurementStep
     {
@@ -173,7 +172,7 @@ namespace Brimerel.MIP.Reader.Domain
         {
         }
 
-        /// <summary>Gets or sets the scanned side (see the class summary).</summary>
+        /// <summary>Gets or sets the fixed side (see the class summary).</summary>
         public WavelengthType FixedWavelengthType { get; set; }
 
         /// <summary>Gets or sets the wavelength of the side that is not scanned, in nm.</summary>
@@ -329,7 +328,7 @@ namespace Brimerel.MIP.Reader.Domain
 
     /// <summary>TRF spectrum with one delay and integration time.</summary>
     /// <remarks>
-    /// FixedWavelengthType names the scanned side, as for <see
+    /// FixedWavelengthType names the fixed side, as for <see
     /// cref="FluorometricSpectrumMeasurementStep"/>.
     /// </remarks>
     public class TRFSpectrumMeasurementStep : TRFMeasurementStep
@@ -340,7 +339,7 @@ namespace Brimerel.MIP.Reader.Domain
         {
         }
 
-        /// <summary>Gets or sets the scanned side.</summary>
+        /// <summary>Gets or sets the fixed side.</summary>
         public WavelengthType FixedWavelengthType { get; set; }
 
         /// <summary>Gets or sets the wavelength of the side that is not scanned, in nm.</summary>
