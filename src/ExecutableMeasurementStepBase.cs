@@ -19,8 +19,8 @@ namespace Brimerel.MIP.Reader.VarioskanFlash.Instrument
         // Notification properties
         private int? _currentIteration;
         /// <summary>
-        /// Null means no measurement has arrived yet in this step; -1 is written once all commands
-        /// complete, so the next run's first reply goes down a non-null path.
+        /// Null means no measurement has arrived yet in this run; -1 is written once all commands
+        /// complete, for the closing notification, then null again, so a next run starts afresh.
         /// </summary>
         private int? _currentWellLoopIteration;
         private int? _currentWellIndexInGroup;
@@ -160,6 +160,9 @@ namespace Brimerel.MIP.Reader.VarioskanFlash.Instrument
                         {
                             Notify(false, true, -1);
                         }
+
+                        _currentIteration = null;
+                        _currentWellLoopIteration = null;
                     }
 
                     HandleStepEnd(token);

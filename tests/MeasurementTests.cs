@@ -216,6 +216,24 @@ namespace Brimerel.MIP.Reader.VarioskanFlash.Instrument.Tests
         // ---- Rules, branches and error paths the jobs rest on ----
 
         /// <summary>
+        /// A step run again after its last well block was partial (3 wells in blocks of 2) counts
+        /// its well loop from iteration 0 again.
+        /// </summary>
+        [Fact]
+        public void WellLoopRunAgainAfterAPartialBlockStartsAtIterationZero()
+        {
+            var rig = PlateIn(ReaderRig.Plate96(new Point2D(0, 0), new Point2D(1, 0), new Point2D(2, 0)));
+            var step = new PhotometricMultiWavelengthMeasurementStep();
+            step.Wavelengths.Add(new SingleWavelength { Wavelength = 405 });
+            var executable = rig.Creator.CreateExecutableLoopStep(step, 0, null, new WellLoopStep { WellCount = 2 });
+            var notes = new List<int?>();
+            ((ExecutableStepBase)executable).StepIterationChanged += (s, e) => notes.Add(e.WellLoopIteration);
+            rig.Run(executable);
+            rig.Run(executable);
+            Assert.Equal(new int?[] { 0, 1, -1, 0, 1, -1 }, notes);
+        }
+
+        /// <summary>
         /// An error status ends the step with its error and no result; a warning status is no
         /// error and the results stand.
         /// </summary>
