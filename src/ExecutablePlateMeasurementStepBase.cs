@@ -492,7 +492,7 @@ namespace Brimerel.MIP.Reader.VarioskanFlash.Instrument
         {
             // Only the first dispense step decides priming for the whole run; returns null when
             // there are no dispense steps, so callers must skip a null command.
-            var step = this.DispenseStepList.FirstOrDefault();
+            var step = this.DispenseStepList?.FirstOrDefault();
             if (step != null)
             {
                 return this.CreateSetAutoPrimeCmd(step);

@@ -125,6 +125,7 @@ namespace Brimerel.MIP.Reader.VarioskanFlash.Instrument.Tests
         [Theory]
         [InlineData("VER Varioskan Flash 2.4.5 1234567", "Varioskan Flash", 2u, 4u, 5u, "1234567")]
         [InlineData("VER Varioskan Flash 2.4.5", "Varioskan Flash", 2u, 4u, 5u, "")]
+        [InlineData("VER Varioskan Flash V-2.4.5 1234567", "Varioskan Flash", 2u, 4u, 5u, "1234567")]
         [InlineData("VER", "", 0u, 0u, 0u, "")]
         public void VersionReplyReadsFromTheEnd(string reply, string name, uint major, uint minor, uint build, string serial)
         {
