@@ -2530,7 +2530,7 @@ namespace Brimerel.MIP.Reader.VarioskanFlash.Instrument
             {
                 string version;
                 ParseInstrumentVersionInfo(responseData, out instrumentName, out version, out serialNumber);
-                var versionTokens = version.Substring(version.LastIndexOf('-') + 1).Split(new[] { '.' });
+                var versionTokens = FindElement(version, new[] { '-' }, true, out _, out _).Split(new[] { '.' });
 
                 majorVersion = Convert.ToUInt32(versionTokens[0]);
                 minorVersion = Convert.ToUInt32(versionTokens[1]);
