@@ -902,15 +902,15 @@ namespace Brimerel.MIP.Reader.VarioskanFlash.Instrument
         /// </summary>
         public static void SetPlateMoveParameters(uint acceleration, TimeSpan settleDelay, out CommandType commandType, out string commandString)
         {
-            var settleMilliseconds = ToCentiseconds(settleDelay);
-            SetPlateMoveParameters(acceleration, 100, settleMilliseconds, out commandType, out commandString); 
+            var settleCentiseconds = ToCentiseconds(settleDelay);
+            SetPlateMoveParameters(acceleration, 100, settleCentiseconds, out commandType, out commandString); 
         }
 
         public static void ParseCmdSetSettleDelay(TimeSpan settleDelay, out CommandType commandType, out string commandString)
         {
-            var settleMilliseconds = ToCentiseconds(settleDelay);
+            var settleCentiseconds = ToCentiseconds(settleDelay);
             // Uses fixed acceleration 4 and speed 100. A settle delay of zero disables it.
-            SetPlateMoveParameters(4, 100, settleMilliseconds, out commandType, out commandString); 
+            SetPlateMoveParameters(4, 100, settleCentiseconds, out commandType, out commandString); 
         }
 
         public static void ParseCmdDoNotUseSettleDelay( out CommandType commandType, out string commandString)
