@@ -2090,12 +2090,12 @@ namespace Brimerel.MIP.Reader.VarioskanFlash.Instrument
         /// tenths, so 372 gives 37.2. Temperature is left unset when the dictionary has no entry
         /// for this element.
         /// </summary>
-        public static void ParseReportMechAndElectParamsHeatingElements(string response, Dictionary<TemperatureElements, TemperatureRawData> temperatoryData,
-                                                                out TemperatureElements method, out HeatingElementParameter values)
+        public static void ParseReportMechAndElectParamsHeatingElements(string response, Dictionary<TemperatureElements, TemperatureRawData> temperatureData,
+                                                                out TemperatureElements element, out HeatingElementParameter parameters)
         {
             var responseTokens = response.Trim().Split(new[] { InstrumentCmdParser.SpaceCharacter });
-            method = (TemperatureElements)Convert.ToInt16(responseTokens[2]);
-            HeatingElementParameter element = new HeatingElementParameter()
+            element = (TemperatureElements)Convert.ToInt16(responseTokens[2]);
+            HeatingElementParameter elementParameters = new HeatingElementParameter()
             {
                 Offset = (StringToFloat(responseTokens[3]))/100.0f,
                 SlopeStart = (StringToFloat(responseTokens[4]))/100.0f,
@@ -2103,11 +2103,11 @@ namespace Brimerel.MIP.Reader.VarioskanFlash.Instrument
                 LastChange = FromInstrumentDateTime(String.Format("{0} {1}", responseTokens[6], responseTokens[7])),
             };
             TemperatureRawData tempRawData;
-            if (temperatoryData.TryGetValue(method, out tempRawData))
+            if (temperatureData.TryGetValue(element, out tempRawData))
             {
-                element.Temperature = tempRawData.Temperature/10.0f;
+                elementParameters.Temperature = tempRawData.Temperature/10.0f;
             }                
-            values = element; 
+            parameters = elementParameters; 
         }
         public static void ParseReportLuminometricUserFilter(string response, out uint filterPosition, out uint wavelength, out uint halfBandwidth, out string description, out DateTime creationDate)
         {
