@@ -1305,13 +1305,13 @@ namespace Brimerel.MIP.Reader.VarioskanFlash.Instrument
             return cmd.ToString();
         }
 
-        public static void SetScalingFactoryParameters(NonVolatileParameters method, float scalingFactor, out CommandType commandType, out string commandString)
+        public static void SetScalingFactoryParameters(NonVolatileParameters parameter, float scalingFactor, out CommandType commandType, out string commandString)
         {
             commandType = CommandType.SetNonVolatileParameters;
             // Fixed to the en-US culture so that the factor always uses '.' as the decimal mark,
             // whatever the host locale.
             commandString = String.Format(CultureInfo.GetCultureInfo("en-US"),
-                                            "{0} {1} {2}", CommandTypeToString(CommandType.SetNonVolatileParameters), (int)method, scalingFactor);
+                                            "{0} {1} {2}", CommandTypeToString(CommandType.SetNonVolatileParameters), (int)parameter, scalingFactor);
         }
 
         public static void ParseCmdDispense(uint dispenser, uint volume, out CommandType commandType, out string commandString)
@@ -2471,10 +2471,10 @@ namespace Brimerel.MIP.Reader.VarioskanFlash.Instrument
             commandType = CommandType.GetReport;
             commandString = String.Format("{0} {1}", CommandTypeToString(commandType), (int)Reports.MeasurementParamsADConverterSDmV);
         }
-        public static void ParseReportMeasurementParamsADConverterSDmVSteps(string response, out MeasurementParamsADConverterSDmV method, out float noise, out float offset)
+        public static void ParseReportMeasurementParamsADConverterSDmVSteps(string response, out MeasurementParamsADConverterSDmV signal, out float noise, out float offset)
         {
             var responseTokens = response.Trim().Split(new[] { InstrumentCmdParser.SpaceCharacter });
-            method = (MeasurementParamsADConverterSDmV)Convert.ToInt16(responseTokens[2]);
+            signal = (MeasurementParamsADConverterSDmV)Convert.ToInt16(responseTokens[2]);
             noise = StringToFloat(responseTokens[3]);
             offset = StringToFloat(responseTokens[4]);
         }
