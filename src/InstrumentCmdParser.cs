@@ -3034,16 +3034,14 @@ namespace Brimerel.MIP.Reader.VarioskanFlash.Instrument
             var newInfo = (NumberFormatInfo)CultureInfo.CurrentCulture.NumberFormat.Clone();
             newInfo.NumberDecimalSeparator = ".";
 
-            var myResult = double.Parse(numericString, newInfo);
-            return myResult;
+            return double.Parse(numericString, newInfo);
         }
 
         protected static float StringToFloat(string floatAsString)
         {
             var newInfo = (NumberFormatInfo)CultureInfo.CurrentCulture.NumberFormat.Clone();
             newInfo.NumberDecimalSeparator = ".";
-            var myResult = float.Parse(floatAsString, newInfo);
-            return myResult;
+            return float.Parse(floatAsString, newInfo);
         }
 
         protected static string ToInstrumentString(string s)
