@@ -3060,13 +3060,13 @@ namespace Brimerel.MIP.Reader.VarioskanFlash.Instrument
         /// </summary>
         protected static DateTime FromInstrumentDateTime(string dateString)
         {
-            var splitnDateTime = dateString.Split(' ');            
-            var dateParts = splitnDateTime[0].Split('.');
+            var dateTimeParts = dateString.Split(' ');            
+            var dateParts = dateTimeParts[0].Split('.');
             var day = Convert.ToInt32(dateParts[0]);
             var month = Convert.ToInt32(dateParts[1]);
             var year = Convert.ToInt32(dateParts[2]);
 
-            var timeParts = splitnDateTime[1].Split(':');
+            var timeParts = dateTimeParts[1].Split(':');
             var hour = Convert.ToInt32(timeParts[0]);
             var minute = Convert.ToInt32(timeParts[1]);
 
