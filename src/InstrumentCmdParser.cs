@@ -2880,8 +2880,8 @@ namespace Brimerel.MIP.Reader.VarioskanFlash.Instrument
                 throw new Exception("Wrong format");
 
             var typeString = cleanResponse.Substring(0, indexChar);
-            var t = StringToCommandType(typeString);
-            if ((t != CommandType.LuminoModuleCalibration) && (t != CommandType.LuminoModuleAlign))
+            var commandType = StringToCommandType(typeString);
+            if ((commandType != CommandType.LuminoModuleCalibration) && (commandType != CommandType.LuminoModuleAlign))
                 throw new Exception("Wrong command type");
 
             info = cleanResponse.Substring(indexChar + 1);        
