@@ -3162,11 +3162,11 @@ namespace Brimerel.MIP.Reader.VarioskanFlash.Instrument
             switch(position)
             {
                 case DispenserTipPosition.AbovePlate:
-                    return 1;
+                    return DEFAULT_TIP_POSITION_F1;
                 case DispenserTipPosition.BelowPlateRightOfCenter:
-                    return 2;
+                    return DEFAULT_TIP_POSITION_L1;
                 case DispenserTipPosition.BelowPlateLeftOfCenter:
-                    return 3;
+                    return DEFAULT_TIP_POSITION_L2;
                 default:
                     throw new ArgumentOutOfRangeException("Dispenser position value out of range");
             }
