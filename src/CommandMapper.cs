@@ -912,13 +912,13 @@ namespace Brimerel.MIP.Reader.VarioskanFlash.Instrument
         public override IResponse ParseResponse(string response)
         {
             CommandType commandType;
-            bool badAckSum, unknownCommandOrErrOverflow, selfTestFail, importantEventsPending, isWarning, isCompleted;
-            UInt32 idxCmd;
+            bool isInformationOnly, hasData, isExecuting, isExecuted, isError, isWarning;
+            UInt32 statusCode;
 
-            InstrumentCmdParser.ParseResponse(response, out commandType, out badAckSum, out unknownCommandOrErrOverflow, out selfTestFail, out importantEventsPending, out isWarning, out isCompleted, out idxCmd);
+            InstrumentCmdParser.ParseResponse(response, out commandType, out isInformationOnly, out hasData, out isExecuting, out isExecuted, out isError, out isWarning, out statusCode);
 
-            // The index is cast to int before it is passed on.
-            return base.CreateResponse(response, commandType, badAckSum, unknownCommandOrErrOverflow, selfTestFail, importantEventsPending, isWarning, isCompleted, (int)idxCmd);
+            // The status code is cast to int before it is passed on.
+            return base.CreateResponse(response, commandType, isInformationOnly, hasData, isExecuting, isExecuted, isError, isWarning, (int)statusCode);
         }
 
         /// <summary>
