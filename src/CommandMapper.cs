@@ -443,30 +443,30 @@ namespace Brimerel.MIP.Reader.VarioskanFlash.Instrument
                 if (InstrumentCmdParser.GetReportFormat(response.ResponseString) == Reports.CurrentDispenserParameters)
                 {
                     UInt32 dispenser;
-                    uint syringeSize;
-                    UInt32 slopeRate;  
-                    UInt32 initialSpeed;
-                    UInt32 normalSpeed;  
-                    UInt32 aspirateSpeed;          
-                    UInt32 cutoffSpeed;    
-                    UInt32 pullbackVolume;  
-                    InstrumentTipPosition topOrBottom;
-                    UInt32 automaticTipPrime;
-                    DateTime nextScheduledTipPriming;
+                    uint slope;
+                    UInt32 startSpeed;  
+                    UInt32 topSpeed;
+                    UInt32 aspirateSpeed;  
+                    UInt32 cutoffSpeed;          
+                    UInt32 syringeSize;    
+                    UInt32 tipType;  
+                    InstrumentTipPosition tipPosition;
+                    UInt32 pullbackVolume;
+                    DateTime dateWhenSet;
                     InstrumentCmdParser.ParseReportDispenserParameters(
                         response.ResponseString,
                             out dispenser,
-                            out syringeSize,
-                            out slopeRate,
-                            out initialSpeed,
-                            out normalSpeed,
+                            out slope,
+                            out startSpeed,
+                            out topSpeed,
                             out aspirateSpeed,
                             out cutoffSpeed,
+                            out syringeSize,
+                            out tipType,
+                            out tipPosition,
                             out pullbackVolume,
-                            out topOrBottom,
-                            out automaticTipPrime,
-                            out nextScheduledTipPriming);
-                    this.VarioInstrument.AddDispenser(dispenser, syringeSize, slopeRate, initialSpeed, normalSpeed, aspirateSpeed, cutoffSpeed, pullbackVolume, topOrBottom, automaticTipPrime, nextScheduledTipPriming);
+                            out dateWhenSet);
+                    this.VarioInstrument.AddDispenser(dispenser, slope, startSpeed, topSpeed, aspirateSpeed, cutoffSpeed, syringeSize, tipType, tipPosition, pullbackVolume, dateWhenSet);
                 }
 
                 if (InstrumentCmdParser.GetReportFormat(response.ResponseString) == Reports.MechAndElectParamsDefaultPlateParams)
