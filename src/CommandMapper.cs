@@ -350,11 +350,11 @@ namespace Brimerel.MIP.Reader.VarioskanFlash.Instrument
             if (response.CommandType == CommandType.GetParameters)
             {
                 string lumiSensSerial;
-                bool error;
+                bool isSerialNumberValid;
                 // The parser receives a single-element list. When it fails, the serial number is
                 // set to an empty string rather than left at its previous value, so a stale serial
                 // from an earlier module is never kept.
-                if (InstrumentCmdParser.GetInstalledLumiSensSerialNumber(new List<string> { response.ResponseString }, out lumiSensSerial, out error))
+                if (InstrumentCmdParser.GetInstalledLumiSensSerialNumber(new List<string> { response.ResponseString }, out lumiSensSerial, out isSerialNumberValid))
                 {
                     this.VarioInstrument.LuminoModuleSerialNumber = lumiSensSerial;
                 }
@@ -366,32 +366,32 @@ namespace Brimerel.MIP.Reader.VarioskanFlash.Instrument
 
             if (response.CommandType == CommandType.LuminoModuleCalibration || response.CommandType == CommandType.LuminoModuleAlign)
             {
-                string command;
-                InstrumentCmdParser.ParseRpyLuminomoduleCalibOrAlign(response.ResponseString, out command);
+                string message;
+                InstrumentCmdParser.ParseRpyLuminomoduleCalibOrAlign(response.ResponseString, out message);
 
-                base.Instrument.AddInstrumentMessage(command);
+                base.Instrument.AddInstrumentMessage(message);
             }
 
             if (response.CommandType == CommandType.Log)
             {
-                string commandEventMessage;
-                string commandErrType;
+                string module;
+                string line;
 
                 UInt32 statusCode;
                 bool isError, isWarning;
                 DateTime time;
 
-                InstrumentCmdParser.ParseRpyLog(response.ResponseString, out statusCode, out isError, out isWarning, out time, out commandEventMessage, out commandErrType);
+                InstrumentCmdParser.ParseRpyLog(response.ResponseString, out statusCode, out isError, out isWarning, out time, out module, out line);
 
                 this.VarioInstrument.ReportGenerator.AddErrorLog(statusCode, time, this.VarioInstrument.GetErrorMessage((int)statusCode, isError, isWarning));
             }
 
             if (response.CommandType == CommandType.PlateIn)
             {
-                bool isAppInitiated, CanReportContinued;
-                InstrumentCmdParser.ParseRpyPlateIn(response.ResponseString, out isAppInitiated, out CanReportContinued);
+                bool isPlateIn, isWasteWellsInserted;
+                InstrumentCmdParser.ParseRpyPlateIn(response.ResponseString, out isPlateIn, out isWasteWellsInserted);
 
-                this.VarioInstrument.SetPlateInResponse(isAppInitiated, CanReportContinued);
+                this.VarioInstrument.SetPlateInResponse(isPlateIn, isWasteWellsInserted);
             }
 
             if (response.CommandType == CommandType.GetReport)
@@ -706,10 +706,10 @@ namespace Brimerel.MIP.Reader.VarioskanFlash.Instrument
                     UInt32 highVoltage;
                     UInt32 refLedCurrent;
                     int home;
-                    bool useExtendedScanRange;
+                    bool isCalibrated;
                     DateTime calibrationDate;
                     InstrumentCmdParser.ParseReportLuminoModuleReport(response.ResponseString,
-                        out lowVoltage, out mediumVoltage, out highVoltage, out refLedCurrent, out home, out useExtendedScanRange, out calibrationDate);
+                        out lowVoltage, out mediumVoltage, out highVoltage, out refLedCurrent, out home, out isCalibrated, out calibrationDate);
 
                     this.VarioInstrument.ReportGenerator.AddMeasurementParamsDynRangeVoltagesLumiSens(InstrumentCmdParser.MeasurementParamsDynRangeVoltagesLumiSens.LowVoltage, lowVoltage.ToString());
                     this.VarioInstrument.ReportGenerator.AddMeasurementParamsDynRangeVoltagesLumiSens(InstrumentCmdParser.MeasurementParamsDynRangeVoltagesLumiSens.MediumVoltage, mediumVoltage.ToString());
@@ -722,9 +722,9 @@ namespace Brimerel.MIP.Reader.VarioskanFlash.Instrument
                 if (InstrumentCmdParser.GetReportFormat(response.ResponseString) == Reports.MeasurementParamsADConverterSDmV)
                 {
                     InstrumentCmdParser.MeasurementParamsADConverterSDmV stepForType;
-                    float input, output;
+                    float noise, offset;
                     InstrumentCmdParser.ParseReportMeasurementParamsADConverterSDmVSteps(response.ResponseString,
-                        out stepForType, out input, out output);
+                        out stepForType, out noise, out offset);
 
                     // Only these five A/D converter step types are recorded. Any other type parsed
                     // from the reply is discarded.
@@ -734,7 +734,7 @@ namespace Brimerel.MIP.Reader.VarioskanFlash.Instrument
                         stepForType == InstrumentCmdParser.MeasurementParamsADConverterSDmV.PhotoDetector ||
                         stepForType == InstrumentCmdParser.MeasurementParamsADConverterSDmV.InternalCalibrationSignal)
                     {
-                        this.VarioInstrument.ReportGenerator.AddMeasurementParamsADConverterSDmV(stepForType, input, output);
+                        this.VarioInstrument.ReportGenerator.AddMeasurementParamsADConverterSDmV(stepForType, noise, offset);
                     }
                 }
 
