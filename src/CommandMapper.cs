@@ -1783,11 +1783,11 @@ namespace Brimerel.MIP.Reader.VarioskanFlash.Instrument
                     // capped at that rate and the start speed at the cutoff, keeping start ≤
                     // cutoff ≤ rate. For example, with a rate of 800, a stored cutoff of 1000 and
                     // a start of 900, both become 800.
-                    uint slope = (uint)DispensingSpeedCalculator.ConvertSelectionToStepsPerSecond(speed, parameters.SyringeSize, parameters.TipType);
+                    uint topSpeed = DispensingSpeedCalculator.ConvertSelectionToStepsPerSecond(speed, parameters.SyringeSize, parameters.TipType);
                     uint cutOffSpeed = parameters.CutOffSpeed;
-                    if (cutOffSpeed > slope)
+                    if (cutOffSpeed > topSpeed)
                     {
-                        cutOffSpeed = slope;
+                        cutOffSpeed = topSpeed;
                     }
 
                     var startSpeed = parameters.StartSpeed;
@@ -1796,7 +1796,7 @@ namespace Brimerel.MIP.Reader.VarioskanFlash.Instrument
                         startSpeed = cutOffSpeed;
                     }
 
-                    InstrumentCmdParser.SetDispenserParameters(dispenser, parameters.Slope, (uint)startSpeed, (uint)slope, parameters.AspirateSpeed, cutOffSpeed, out type, out cmdString);
+                    InstrumentCmdParser.SetDispenserParameters(dispenser, parameters.Slope, startSpeed, topSpeed, parameters.AspirateSpeed, cutOffSpeed, out type, out cmdString);
                     var instrumentCommand = new InstrumentCommand(
                         new CommandInformation
                         {
@@ -1889,16 +1889,16 @@ namespace Brimerel.MIP.Reader.VarioskanFlash.Instrument
                         moveToTopPosition = true; //set flag to true so the move to top command is added only once for multiple dispensers
                     }
 
-                    uint slope, setup, cutoffTopPos, aspirateSpeed, cutOffSpeedBottomPos;
+                    uint slope, startSpeed, topSpeed, aspirateSpeed, cutoffSpeed;
 
                     // Set up dispenser parameters for the priming speed
-                    DispensingSpeedCalculator.GetSpeed(speed, parameters.SyringeSize, parameters.TipType, out slope, out setup, out cutoffTopPos, out aspirateSpeed, out cutOffSpeedBottomPos);
+                    DispensingSpeedCalculator.GetSpeed(speed, parameters.SyringeSize, parameters.TipType, out slope, out startSpeed, out topSpeed, out aspirateSpeed, out cutoffSpeed);
 
                     string cmdString;
                     CommandType paramscommandType;
                     // The parameters are queued before each dispenser's prime command, so every
                     // prime runs at the speed chosen for it.
-                    InstrumentCmdParser.SetDispenserParameters(dispenserAndVolume.Key, slope, setup, cutoffTopPos, aspirateSpeed, cutOffSpeedBottomPos, out paramscommandType, out cmdString);
+                    InstrumentCmdParser.SetDispenserParameters(dispenserAndVolume.Key, slope, startSpeed, topSpeed, aspirateSpeed, cutoffSpeed, out paramscommandType, out cmdString);
                     var paramsCommand = new InstrumentCommand(
                         new CommandInformation
                         {
@@ -1952,11 +1952,11 @@ namespace Brimerel.MIP.Reader.VarioskanFlash.Instrument
                     CommandType paramscommandType;
                     // The emptying rate is computed from the speed choice. The cutoff and start
                     // speed are then capped the same way as in SetDispenserSpeed.
-                    uint aspirateSpeed = DispensingSpeedCalculator.ConvertSelectionToStepsPerSecond(speed, parameters.SyringeSize, parameters.TipType);
+                    uint topSpeed = DispensingSpeedCalculator.ConvertSelectionToStepsPerSecond(speed, parameters.SyringeSize, parameters.TipType);
                     uint cutOffSpeed = parameters.CutOffSpeed;
-                    if (cutOffSpeed > aspirateSpeed)
+                    if (cutOffSpeed > topSpeed)
                     {
-                        cutOffSpeed = (uint)aspirateSpeed;
+                        cutOffSpeed = topSpeed;
                     }
 
                     var startSpeed = parameters.StartSpeed;
@@ -1965,7 +1965,7 @@ namespace Brimerel.MIP.Reader.VarioskanFlash.Instrument
                         startSpeed = cutOffSpeed;
                     }
 
-                    InstrumentCmdParser.SetDispenserParameters(dispenserAndVolume.Key, parameters.Slope, (uint)startSpeed, (uint)aspirateSpeed, parameters.AspirateSpeed, cutOffSpeed, out paramscommandType, out cmdString);
+                    InstrumentCmdParser.SetDispenserParameters(dispenserAndVolume.Key, parameters.Slope, startSpeed, topSpeed, parameters.AspirateSpeed, cutOffSpeed, out paramscommandType, out cmdString);
                     var paramsCommand = new InstrumentCommand(
                         new CommandInformation
                         {
