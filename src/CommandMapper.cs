@@ -19,9 +19,9 @@ namespace Brimerel.MIP.Reader.VarioskanFlash.Instrument
         /// <summary>
         /// Initializes a new instance of the <see cref="CommandMapper"/> class.
         /// </summary>
-        /// <param name="instument">An instance of  VarioskanFlash object</param>
-        public CommandMapper(IInstrument instument)
-           : base(instument)
+        /// <param name="instrument">An instance of  VarioskanFlash object</param>
+        public CommandMapper(IInstrument instrument)
+           : base(instrument)
         {
         }
 
@@ -68,14 +68,14 @@ namespace Brimerel.MIP.Reader.VarioskanFlash.Instrument
 
             //Update date and time to make the logs accurate
             string cmdStringTime;
-            CommandType cdmTypeTime;
+            CommandType cmdTypeTime;
             // The local time is read when the queue is built, not when the command is sent, so it
             // lags by however long the earlier commands take.
-            InstrumentCmdParser.ParseCmdSetDateTime(DateTime.Now, out cdmTypeTime, out cmdStringTime);
+            InstrumentCmdParser.ParseCmdSetDateTime(DateTime.Now, out cmdTypeTime, out cmdStringTime);
             InstrumentCommand instCmdTime = new InstrumentCommand(
                 new CommandInformation
                 {
-                    CommandType = cdmTypeTime
+                    CommandType = cmdTypeTime
                 },
                 new Action(() =>
                 {
@@ -180,19 +180,19 @@ namespace Brimerel.MIP.Reader.VarioskanFlash.Instrument
             if (this.VarioInstrument.IncubatorSetTemperature != Int32.MinValue)
             {
                 string cmdStringTemperature;
-                CommandType cdmTypeTemperature;
+                CommandType cmdTypeTemperature;
                 // Dividing an int by 10.0 already gives a double, so the Convert call does not
                 // change the value.
                 InstrumentCmdParser.ParseCmdSetTemperature(
                 Convert.ToDouble(
                 this.VarioInstrument.IncubatorSetTemperature / 10.0),
                 this.VarioInstrument.SetTemperatureInterval,
-                out cdmTypeTemperature,
+                out cmdTypeTemperature,
                 out cmdStringTemperature);
                 InstrumentCommand instTemperatureCmd = new InstrumentCommand(
                     new CommandInformation
                     {
-                        CommandType = cdmTypeTemperature
+                        CommandType = cmdTypeTemperature
                     },
                     new Action(() =>
                     {
@@ -934,17 +934,17 @@ namespace Brimerel.MIP.Reader.VarioskanFlash.Instrument
             if (this.VarioInstrument.GetInstrument().IncubatorSetTemperature != Int32.MinValue)
             {
                 string temperatureCmdString;
-                CommandType cdmTypeTemperature;
+                CommandType cmdTypeTemperature;
                 InstrumentCmdParser.ParseCmdSetTemperature(
                 Convert.ToDouble(
                 this.VarioInstrument.IncubatorSetTemperature / 10.0),
                 this.VarioInstrument.SetTemperatureInterval,
-                out cdmTypeTemperature,
+                out cmdTypeTemperature,
                 out temperatureCmdString);
                 InstrumentCommand instTemperatureCmd = new InstrumentCommand(
                     new CommandInformation
                     {
-                        CommandType = cdmTypeTemperature
+                        CommandType = cmdTypeTemperature
                     },
                     new Action(() =>
                     {
@@ -1164,12 +1164,12 @@ namespace Brimerel.MIP.Reader.VarioskanFlash.Instrument
                     {
                         case CommandType.SetTemperature:
                             string cmdStringTemperature;
-                            CommandType cdmTypeTemperature;
-                            InstrumentCmdParser.ParseCmdGetTemperature(out cdmTypeTemperature, out cmdStringTemperature);
+                            CommandType cmdTypeTemperature;
+                            InstrumentCmdParser.ParseCmdGetTemperature(out cmdTypeTemperature, out cmdStringTemperature);
                             InstrumentCommand cmdTemperature = new InstrumentCommand(
                                 new CommandInformation
                                 {
-                                    CommandType = cdmTypeTemperature
+                                    CommandType = cmdTypeTemperature
                                 },
                                 new Action(() =>
                                 {
@@ -1179,12 +1179,12 @@ namespace Brimerel.MIP.Reader.VarioskanFlash.Instrument
                             break;
                         case CommandType.RequestLog:
                             string cmdStringError;
-                            CommandType cdmTypeCmdStringError;
-                            InstrumentCmdParser.ParseCmdLog(out cdmTypeCmdStringError, out cmdStringError);
+                            CommandType cmdTypeError;
+                            InstrumentCmdParser.ParseCmdLog(out cmdTypeError, out cmdStringError);
                             InstrumentCommand cmdError = new InstrumentCommand(
                                 new CommandInformation
                                 {
-                                    CommandType = cdmTypeCmdStringError
+                                    CommandType = cmdTypeError
                                 },
                                 new Action(() =>
                                 {
@@ -1441,21 +1441,21 @@ namespace Brimerel.MIP.Reader.VarioskanFlash.Instrument
                 // Refreshes xmotor and ymotor values not updated by the alignment
                 // (The xmotor and ymotor values are used when updating the alignment)
                 // (The xmotor and ymotor values are used when aligning)
-                string cmdStringLuminoReport;
-                CommandType cmdTypeLuminoReport;
+                string cmdStringPlateMotors;
+                CommandType cmdTypePlateMotors;
                 // The plate motor report is requested after alignment so that the stored motor
                 // offsets match the new alignment.
-                InstrumentCmdParser.ParseCmdGetMechAndElectParamsPlateMotors(out cmdTypeLuminoReport, out cmdStringLuminoReport);
-                InstrumentCommand instCmdLuminoReport = new InstrumentCommand(
+                InstrumentCmdParser.ParseCmdGetMechAndElectParamsPlateMotors(out cmdTypePlateMotors, out cmdStringPlateMotors);
+                InstrumentCommand instCmdPlateMotors = new InstrumentCommand(
                     new CommandInformation
                     {
-                        CommandType = cmdTypeLuminoReport
+                        CommandType = cmdTypePlateMotors
                     },
                     new Action(() =>
                     {
-                        base.Instrument.SendCommand(cmdStringLuminoReport);
+                        base.Instrument.SendCommand(cmdStringPlateMotors);
                     }), 20000.0);
-                queue.Enqueue(instCmdLuminoReport);
+                queue.Enqueue(instCmdPlateMotors);
             }
 
             // When no lumino module is installed, the queue is empty and goes to the base method
@@ -2366,12 +2366,12 @@ namespace Brimerel.MIP.Reader.VarioskanFlash.Instrument
             if (req.AskTrayCode)
             {
                 string cmdStringTray;
-                CommandType trayTypeWithoutSensing;
-                InstrumentCmdParser.ParseCmdGetPlateTrayCode(out trayTypeWithoutSensing, out cmdStringTray);
+                CommandType typeTrayCode;
+                InstrumentCmdParser.ParseCmdGetPlateTrayCode(out typeTrayCode, out cmdStringTray);
                 InstrumentCommand askTrayCode = new InstrumentCommand(
                 new CommandInformation
                 {
-                    CommandType = trayTypeWithoutSensing
+                    CommandType = typeTrayCode
                 },
                 new Action(() =>
                 {
