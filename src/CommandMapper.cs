@@ -819,7 +819,7 @@ namespace Brimerel.MIP.Reader.VarioskanFlash.Instrument
                     // 0.0123 is stored as 123.
                     gain *= 10000f;
 
-                    // Points are appended, never replaced. The OpticalParameters case in
+                    // Points are appended, never replaced. The MeasurementGraphs case in
                     // BuildReportContent clears all report data before requesting this report.
                     this.VarioInstrument.ReportGenerator.PmtGainVsPmtDacCurveData.Add(new Tuple<uint, float>(dacValue, gain));
                 }
@@ -893,15 +893,13 @@ namespace Brimerel.MIP.Reader.VarioskanFlash.Instrument
         /// <returns>A corresponding instrument command</returns>
         public override IInstrumentCommand Map(ICommandInformation cmdInfo)
         {   
-            var instrumentCommand = new InstrumentCommand(
+            return new InstrumentCommand(
                 cmdInfo,
                 new Action(() =>
                 {
                     this.Instrument.SendCommand(cmdInfo.CommandString);
                 }),
                 20000);
-
-            return instrumentCommand;
         }
 
         /// <summary>
@@ -1019,8 +1017,7 @@ namespace Brimerel.MIP.Reader.VarioskanFlash.Instrument
             // The base processing runs first, so anything it sets on the response is in place
             // before the command-specific handling below.
             base.PreProcessResponse(response);
-            var type = response.CommandType;
-            switch (type)
+            switch (response.CommandType)
             {
                 case CommandType.SetTemperature:
                     UInt32 trayTemperature, leftCeilingTemperature, rightCeilingTemperature, internalTemperature;
@@ -1313,7 +1310,7 @@ namespace Brimerel.MIP.Reader.VarioskanFlash.Instrument
                     extraReps.Add(CommandType.SetTemperature);
                     reps.Add(Reports.MechAndElectParamsDefaultPlateParams);
                     break;
-                // The position of the default label does not affect matching; OpticalParameters is
+                // The position of the default label does not affect matching; MeasurementGraphs is
                 // still handled by its own case.
                 default:
                     // Others not applicable
