@@ -181,11 +181,8 @@ namespace Brimerel.MIP.Reader.VarioskanFlash.Instrument
             {
                 string cmdStringTemperature;
                 CommandType cmdTypeTemperature;
-                // Dividing an int by 10.0 already gives a double, so the Convert call does not
-                // change the value.
                 InstrumentCmdParser.ParseCmdSetTemperature(
-                Convert.ToDouble(
-                this.VarioInstrument.IncubatorSetTemperature / 10.0),
+                this.VarioInstrument.IncubatorSetTemperature / 10.0,
                 this.VarioInstrument.SetTemperatureInterval,
                 out cmdTypeTemperature,
                 out cmdStringTemperature);
@@ -934,8 +931,7 @@ namespace Brimerel.MIP.Reader.VarioskanFlash.Instrument
                 string temperatureCmdString;
                 CommandType cmdTypeTemperature;
                 InstrumentCmdParser.ParseCmdSetTemperature(
-                Convert.ToDouble(
-                this.VarioInstrument.IncubatorSetTemperature / 10.0),
+                this.VarioInstrument.IncubatorSetTemperature / 10.0,
                 this.VarioInstrument.SetTemperatureInterval,
                 out cmdTypeTemperature,
                 out temperatureCmdString);
@@ -2187,8 +2183,7 @@ namespace Brimerel.MIP.Reader.VarioskanFlash.Instrument
                     this.VarioInstrument.GetInstrument().IncubatorSetTemperature = this.VarioInstrument.IncubatorSetTemperature;
 
                     InstrumentCmdParser.ParseCmdSetTemperature(
-                        Convert.ToDouble(
-                        this.VarioInstrument.IncubatorSetTemperature / 10.0),
+                        this.VarioInstrument.IncubatorSetTemperature / 10.0,
                         this.VarioInstrument.SetTemperatureInterval,
                         out cmdType,
                         out cmdString);
