@@ -1067,10 +1067,9 @@ namespace Brimerel.MIP.Reader.VarioskanFlash.Instrument
                         };
                         this.VarioInstrument.ReportGenerator.AddTemperatureDataElements(InstrumentCmdParser.TemperatureElements.InstrumentInternalTemperature, intTemperatureData);
 
-                        Single value = InstrumentCmdParser.ParseTemperature(response.ResponseString);
                         // The incubator temperature is rounded to one decimal, so 37.04 becomes
                         // 37.0.
-                        response.IncubatorTemperature = Math.Round(value, 1);
+                        response.IncubatorTemperature = Math.Round(InstrumentCmdParser.ParseTemperature(response.ResponseString), 1);
 
                         // The log entry is updated only when logging is required and a log entry
                         // already exists on the response. The internal temperature range flags
