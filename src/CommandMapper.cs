@@ -1927,14 +1927,14 @@ namespace Brimerel.MIP.Reader.VarioskanFlash.Instrument
         /// <summary>
         /// Empties the specified dispensers.
         /// </summary>
-        /// <param name="dispenserParameters">The dispenser parameters.</param>
+        /// <param name="dispensersToEmpty">The dispensers and their volume for emptying.</param>
         /// <param name="speed">The speed.</param>
         /// <returns>A queue of commands</returns>
-        private Queue<IInstrumentCommand> Empty(IEnumerable<KeyValuePair<uint, uint>> dispenserParameters, DispensingSpeedSelection speed)
+        private Queue<IInstrumentCommand> Empty(IEnumerable<KeyValuePair<uint, uint>> dispensersToEmpty, DispensingSpeedSelection speed)
         {
             var queue = new Queue<IInstrumentCommand>();
 
-            foreach (var dispenserAndVolume in dispenserParameters)
+            foreach (var dispenserAndVolume in dispensersToEmpty)
             {
                 var parameters = base.Instrument.GetDispenserParameters().FirstOrDefault(d => d.Dispenser == dispenserAndVolume.Key);
                 if (parameters != null)
@@ -1995,15 +1995,15 @@ namespace Brimerel.MIP.Reader.VarioskanFlash.Instrument
         /// <summary>
         /// Empties the specified dispensers using the instrument-default empty flow rates.
         /// </summary>
-        /// <param name="dispenserParameters">The dispenser parameters.</param>
+        /// <param name="dispensersToEmpty">The dispensers and their volume for emptying.</param>
         /// <returns> A queue of commands</returns>
-        private Queue<IInstrumentCommand> Empty(IEnumerable<KeyValuePair<uint, uint>> dispenserParameters)
+        private Queue<IInstrumentCommand> Empty(IEnumerable<KeyValuePair<uint, uint>> dispensersToEmpty)
         {
             // This overload sends only the empty commands and leaves the dispenser parameters the
             // instrument already has unchanged.
             var queue = new Queue<IInstrumentCommand>();
 
-            foreach (var dispenserAndVolume in dispenserParameters)
+            foreach (var dispenserAndVolume in dispensersToEmpty)
             {
                 // Set up the empty command
                 base.Instrument.InstrumentAsyncProcedureStart(InstrumentAsyncProcedures.Empty);
@@ -2455,12 +2455,12 @@ namespace Brimerel.MIP.Reader.VarioskanFlash.Instrument
             if (req.AskTemperature)
             {
                 string cmdStringTemperature;
-                CommandType TempType;
-                InstrumentCmdParser.ParseCmdGetTemperature(out TempType, out cmdStringTemperature);
+                CommandType typeTemperature;
+                InstrumentCmdParser.ParseCmdGetTemperature(out typeTemperature, out cmdStringTemperature);
                 InstrumentCommand instCmdTemperature = new InstrumentCommand(
                     new CommandInformation
                     {
-                        CommandType = TempType
+                        CommandType = typeTemperature
                     },
                     new Action(() =>
                     {
