@@ -19,9 +19,9 @@ namespace Brimerel.MIP.Reader.VarioskanFlash.Instrument
         /// <summary>
         /// Initializes a new instance of the <see cref="CommandMapper"/> class.
         /// </summary>
-        /// <param name="instument">An instance of  VarioskanFlash object</param>
-        public CommandMapper(IInstrument instument)
-           : base(instument)
+        /// <param name="instrument">An instance of  VarioskanFlash object</param>
+        public CommandMapper(IInstrument instrument)
+           : base(instrument)
         {
         }
 
@@ -68,14 +68,14 @@ namespace Brimerel.MIP.Reader.VarioskanFlash.Instrument
 
             //Update date and time to make the logs accurate
             string cmdStringTime;
-            CommandType cdmTypeTime;
+            CommandType cmdTypeTime;
             // The local time is read when the queue is built, not when the command is sent, so it
             // lags by however long the earlier commands take.
-            InstrumentCmdParser.ParseCmdSetDateTime(DateTime.Now, out cdmTypeTime, out cmdStringTime);
+            InstrumentCmdParser.ParseCmdSetDateTime(DateTime.Now, out cmdTypeTime, out cmdStringTime);
             InstrumentCommand instCmdTime = new InstrumentCommand(
                 new CommandInformation
                 {
-                    CommandType = cdmTypeTime
+                    CommandType = cmdTypeTime
                 },
                 new Action(() =>
                 {
@@ -180,19 +180,16 @@ namespace Brimerel.MIP.Reader.VarioskanFlash.Instrument
             if (this.VarioInstrument.IncubatorSetTemperature != Int32.MinValue)
             {
                 string cmdStringTemperature;
-                CommandType cdmTypeTemperature;
-                // Dividing an int by 10.0 already gives a double, so the Convert call does not
-                // change the value.
+                CommandType cmdTypeTemperature;
                 InstrumentCmdParser.ParseCmdSetTemperature(
-                Convert.ToDouble(
-                this.VarioInstrument.IncubatorSetTemperature / 10.0),
+                this.VarioInstrument.IncubatorSetTemperature / 10.0,
                 this.VarioInstrument.SetTemperatureInterval,
-                out cdmTypeTemperature,
+                out cmdTypeTemperature,
                 out cmdStringTemperature);
                 InstrumentCommand instTemperatureCmd = new InstrumentCommand(
                     new CommandInformation
                     {
-                        CommandType = cdmTypeTemperature
+                        CommandType = cmdTypeTemperature
                     },
                     new Action(() =>
                     {
@@ -350,11 +347,11 @@ namespace Brimerel.MIP.Reader.VarioskanFlash.Instrument
             if (response.CommandType == CommandType.GetParameters)
             {
                 string lumiSensSerial;
-                bool error;
+                bool isSerialNumberValid;
                 // The parser receives a single-element list. When it fails, the serial number is
                 // set to an empty string rather than left at its previous value, so a stale serial
                 // from an earlier module is never kept.
-                if (InstrumentCmdParser.GetInstalledLumiSensSerialNumber(new List<string> { response.ResponseString }, out lumiSensSerial, out error))
+                if (InstrumentCmdParser.GetInstalledLumiSensSerialNumber(new List<string> { response.ResponseString }, out lumiSensSerial, out isSerialNumberValid))
                 {
                     this.VarioInstrument.LuminoModuleSerialNumber = lumiSensSerial;
                 }
@@ -366,32 +363,32 @@ namespace Brimerel.MIP.Reader.VarioskanFlash.Instrument
 
             if (response.CommandType == CommandType.LuminoModuleCalibration || response.CommandType == CommandType.LuminoModuleAlign)
             {
-                string command;
-                InstrumentCmdParser.ParseRpyLuminomoduleCalibOrAlign(response.ResponseString, out command);
+                string message;
+                InstrumentCmdParser.ParseRpyLuminomoduleCalibOrAlign(response.ResponseString, out message);
 
-                base.Instrument.AddInstrumentMessage(command);
+                base.Instrument.AddInstrumentMessage(message);
             }
 
             if (response.CommandType == CommandType.Log)
             {
-                string commandEventMessage;
-                string commandErrType;
+                string module;
+                string line;
 
                 UInt32 statusCode;
                 bool isError, isWarning;
                 DateTime time;
 
-                InstrumentCmdParser.ParseRpyLog(response.ResponseString, out statusCode, out isError, out isWarning, out time, out commandEventMessage, out commandErrType);
+                InstrumentCmdParser.ParseRpyLog(response.ResponseString, out statusCode, out isError, out isWarning, out time, out module, out line);
 
                 this.VarioInstrument.ReportGenerator.AddErrorLog(statusCode, time, this.VarioInstrument.GetErrorMessage((int)statusCode, isError, isWarning));
             }
 
             if (response.CommandType == CommandType.PlateIn)
             {
-                bool isAppInitiated, CanReportContinued;
-                InstrumentCmdParser.ParseRpyPlateIn(response.ResponseString, out isAppInitiated, out CanReportContinued);
+                bool isPlateIn, isWasteWellsInserted;
+                InstrumentCmdParser.ParseRpyPlateIn(response.ResponseString, out isPlateIn, out isWasteWellsInserted);
 
-                this.VarioInstrument.SetPlateInResponse(isAppInitiated, CanReportContinued);
+                this.VarioInstrument.SetPlateInResponse(isPlateIn, isWasteWellsInserted);
             }
 
             if (response.CommandType == CommandType.GetReport)
@@ -443,30 +440,30 @@ namespace Brimerel.MIP.Reader.VarioskanFlash.Instrument
                 if (InstrumentCmdParser.GetReportFormat(response.ResponseString) == Reports.CurrentDispenserParameters)
                 {
                     UInt32 dispenser;
-                    uint syringeSize;
-                    UInt32 slopeRate;  
-                    UInt32 initialSpeed;
-                    UInt32 normalSpeed;  
-                    UInt32 aspirateSpeed;          
-                    UInt32 cutoffSpeed;    
-                    UInt32 pullbackVolume;  
-                    InstrumentTipPosition topOrBottom;
-                    UInt32 automaticTipPrime;
-                    DateTime nextScheduledTipPriming;
+                    uint slope;
+                    UInt32 startSpeed;  
+                    UInt32 topSpeed;
+                    UInt32 aspirateSpeed;  
+                    UInt32 cutoffSpeed;          
+                    UInt32 syringeSize;    
+                    UInt32 tipType;  
+                    InstrumentTipPosition tipPosition;
+                    UInt32 pullbackVolume;
+                    DateTime dateWhenSet;
                     InstrumentCmdParser.ParseReportDispenserParameters(
                         response.ResponseString,
                             out dispenser,
-                            out syringeSize,
-                            out slopeRate,
-                            out initialSpeed,
-                            out normalSpeed,
+                            out slope,
+                            out startSpeed,
+                            out topSpeed,
                             out aspirateSpeed,
                             out cutoffSpeed,
+                            out syringeSize,
+                            out tipType,
+                            out tipPosition,
                             out pullbackVolume,
-                            out topOrBottom,
-                            out automaticTipPrime,
-                            out nextScheduledTipPriming);
-                    this.VarioInstrument.AddDispenser(dispenser, syringeSize, slopeRate, initialSpeed, normalSpeed, aspirateSpeed, cutoffSpeed, pullbackVolume, topOrBottom, automaticTipPrime, nextScheduledTipPriming);
+                            out dateWhenSet);
+                    this.VarioInstrument.AddDispenser(dispenser, slope, startSpeed, topSpeed, aspirateSpeed, cutoffSpeed, syringeSize, tipType, tipPosition, pullbackVolume, dateWhenSet);
                 }
 
                 if (InstrumentCmdParser.GetReportFormat(response.ResponseString) == Reports.MechAndElectParamsDefaultPlateParams)
@@ -706,10 +703,10 @@ namespace Brimerel.MIP.Reader.VarioskanFlash.Instrument
                     UInt32 highVoltage;
                     UInt32 refLedCurrent;
                     int home;
-                    bool useExtendedScanRange;
+                    bool isCalibrated;
                     DateTime calibrationDate;
                     InstrumentCmdParser.ParseReportLuminoModuleReport(response.ResponseString,
-                        out lowVoltage, out mediumVoltage, out highVoltage, out refLedCurrent, out home, out useExtendedScanRange, out calibrationDate);
+                        out lowVoltage, out mediumVoltage, out highVoltage, out refLedCurrent, out home, out isCalibrated, out calibrationDate);
 
                     this.VarioInstrument.ReportGenerator.AddMeasurementParamsDynRangeVoltagesLumiSens(InstrumentCmdParser.MeasurementParamsDynRangeVoltagesLumiSens.LowVoltage, lowVoltage.ToString());
                     this.VarioInstrument.ReportGenerator.AddMeasurementParamsDynRangeVoltagesLumiSens(InstrumentCmdParser.MeasurementParamsDynRangeVoltagesLumiSens.MediumVoltage, mediumVoltage.ToString());
@@ -722,9 +719,9 @@ namespace Brimerel.MIP.Reader.VarioskanFlash.Instrument
                 if (InstrumentCmdParser.GetReportFormat(response.ResponseString) == Reports.MeasurementParamsADConverterSDmV)
                 {
                     InstrumentCmdParser.MeasurementParamsADConverterSDmV stepForType;
-                    float input, output;
+                    float noise, offset;
                     InstrumentCmdParser.ParseReportMeasurementParamsADConverterSDmVSteps(response.ResponseString,
-                        out stepForType, out input, out output);
+                        out stepForType, out noise, out offset);
 
                     // Only these five A/D converter step types are recorded. Any other type parsed
                     // from the reply is discarded.
@@ -734,7 +731,7 @@ namespace Brimerel.MIP.Reader.VarioskanFlash.Instrument
                         stepForType == InstrumentCmdParser.MeasurementParamsADConverterSDmV.PhotoDetector ||
                         stepForType == InstrumentCmdParser.MeasurementParamsADConverterSDmV.InternalCalibrationSignal)
                     {
-                        this.VarioInstrument.ReportGenerator.AddMeasurementParamsADConverterSDmV(stepForType, input, output);
+                        this.VarioInstrument.ReportGenerator.AddMeasurementParamsADConverterSDmV(stepForType, noise, offset);
                     }
                 }
 
@@ -819,7 +816,7 @@ namespace Brimerel.MIP.Reader.VarioskanFlash.Instrument
                     // 0.0123 is stored as 123.
                     gain *= 10000f;
 
-                    // Points are appended, never replaced. The OpticalParameters case in
+                    // Points are appended, never replaced. The MeasurementGraphs case in
                     // BuildReportContent clears all report data before requesting this report.
                     this.VarioInstrument.ReportGenerator.PmtGainVsPmtDacCurveData.Add(new Tuple<uint, float>(dacValue, gain));
                 }
@@ -893,15 +890,13 @@ namespace Brimerel.MIP.Reader.VarioskanFlash.Instrument
         /// <returns>A corresponding instrument command</returns>
         public override IInstrumentCommand Map(ICommandInformation cmdInfo)
         {   
-            var instrumentCommand = new InstrumentCommand(
+            return new InstrumentCommand(
                 cmdInfo,
                 new Action(() =>
                 {
                     this.Instrument.SendCommand(cmdInfo.CommandString);
                 }),
                 20000);
-
-            return instrumentCommand;
         }
 
         /// <summary>
@@ -912,13 +907,13 @@ namespace Brimerel.MIP.Reader.VarioskanFlash.Instrument
         public override IResponse ParseResponse(string response)
         {
             CommandType commandType;
-            bool badAckSum, unknownCommandOrErrOverflow, selfTestFail, importantEventsPending, isWarning, isCompleted;
-            UInt32 idxCmd;
+            bool isInformationOnly, hasData, isExecuting, isExecuted, isError, isWarning;
+            UInt32 statusCode;
 
-            InstrumentCmdParser.ParseResponse(response, out commandType, out badAckSum, out unknownCommandOrErrOverflow, out selfTestFail, out importantEventsPending, out isWarning, out isCompleted, out idxCmd);
+            InstrumentCmdParser.ParseResponse(response, out commandType, out isInformationOnly, out hasData, out isExecuting, out isExecuted, out isError, out isWarning, out statusCode);
 
-            // The index is cast to int before it is passed on.
-            return base.CreateResponse(response, commandType, badAckSum, unknownCommandOrErrOverflow, selfTestFail, importantEventsPending, isWarning, isCompleted, (int)idxCmd);
+            // The status code is cast to int before it is passed on.
+            return base.CreateResponse(response, commandType, isInformationOnly, hasData, isExecuting, isExecuted, isError, isWarning, (int)statusCode);
         }
 
         /// <summary>
@@ -934,17 +929,16 @@ namespace Brimerel.MIP.Reader.VarioskanFlash.Instrument
             if (this.VarioInstrument.GetInstrument().IncubatorSetTemperature != Int32.MinValue)
             {
                 string temperatureCmdString;
-                CommandType cdmTypeTemperature;
+                CommandType cmdTypeTemperature;
                 InstrumentCmdParser.ParseCmdSetTemperature(
-                Convert.ToDouble(
-                this.VarioInstrument.IncubatorSetTemperature / 10.0),
+                this.VarioInstrument.IncubatorSetTemperature / 10.0,
                 this.VarioInstrument.SetTemperatureInterval,
-                out cdmTypeTemperature,
+                out cmdTypeTemperature,
                 out temperatureCmdString);
                 InstrumentCommand instTemperatureCmd = new InstrumentCommand(
                     new CommandInformation
                     {
-                        CommandType = cdmTypeTemperature
+                        CommandType = cmdTypeTemperature
                     },
                     new Action(() =>
                     {
@@ -1019,8 +1013,7 @@ namespace Brimerel.MIP.Reader.VarioskanFlash.Instrument
             // The base processing runs first, so anything it sets on the response is in place
             // before the command-specific handling below.
             base.PreProcessResponse(response);
-            var type = response.CommandType;
-            switch (type)
+            switch (response.CommandType)
             {
                 case CommandType.SetTemperature:
                     UInt32 trayTemperature, leftCeilingTemperature, rightCeilingTemperature, internalTemperature;
@@ -1074,10 +1067,9 @@ namespace Brimerel.MIP.Reader.VarioskanFlash.Instrument
                         };
                         this.VarioInstrument.ReportGenerator.AddTemperatureDataElements(InstrumentCmdParser.TemperatureElements.InstrumentInternalTemperature, intTemperatureData);
 
-                        Single value = InstrumentCmdParser.ParseTemperature(response.ResponseString);
                         // The incubator temperature is rounded to one decimal, so 37.04 becomes
                         // 37.0.
-                        response.IncubatorTemperature = Math.Round(value, 1);
+                        response.IncubatorTemperature = Math.Round(InstrumentCmdParser.ParseTemperature(response.ResponseString), 1);
 
                         // The log entry is updated only when logging is required and a log entry
                         // already exists on the response. The internal temperature range flags
@@ -1164,12 +1156,12 @@ namespace Brimerel.MIP.Reader.VarioskanFlash.Instrument
                     {
                         case CommandType.SetTemperature:
                             string cmdStringTemperature;
-                            CommandType cdmTypeTemperature;
-                            InstrumentCmdParser.ParseCmdGetTemperature(out cdmTypeTemperature, out cmdStringTemperature);
+                            CommandType cmdTypeTemperature;
+                            InstrumentCmdParser.ParseCmdGetTemperature(out cmdTypeTemperature, out cmdStringTemperature);
                             InstrumentCommand cmdTemperature = new InstrumentCommand(
                                 new CommandInformation
                                 {
-                                    CommandType = cdmTypeTemperature
+                                    CommandType = cmdTypeTemperature
                                 },
                                 new Action(() =>
                                 {
@@ -1179,12 +1171,12 @@ namespace Brimerel.MIP.Reader.VarioskanFlash.Instrument
                             break;
                         case CommandType.RequestLog:
                             string cmdStringError;
-                            CommandType cdmTypeCmdStringError;
-                            InstrumentCmdParser.ParseCmdLog(out cdmTypeCmdStringError, out cmdStringError);
+                            CommandType cmdTypeError;
+                            InstrumentCmdParser.ParseCmdLog(out cmdTypeError, out cmdStringError);
                             InstrumentCommand cmdError = new InstrumentCommand(
                                 new CommandInformation
                                 {
-                                    CommandType = cdmTypeCmdStringError
+                                    CommandType = cmdTypeError
                                 },
                                 new Action(() =>
                                 {
@@ -1313,7 +1305,7 @@ namespace Brimerel.MIP.Reader.VarioskanFlash.Instrument
                     extraReps.Add(CommandType.SetTemperature);
                     reps.Add(Reports.MechAndElectParamsDefaultPlateParams);
                     break;
-                // The position of the default label does not affect matching; OpticalParameters is
+                // The position of the default label does not affect matching; MeasurementGraphs is
                 // still handled by its own case.
                 default:
                     // Others not applicable
@@ -1441,21 +1433,21 @@ namespace Brimerel.MIP.Reader.VarioskanFlash.Instrument
                 // Refreshes xmotor and ymotor values not updated by the alignment
                 // (The xmotor and ymotor values are used when updating the alignment)
                 // (The xmotor and ymotor values are used when aligning)
-                string cmdStringLuminoReport;
-                CommandType cmdTypeLuminoReport;
+                string cmdStringPlateMotors;
+                CommandType cmdTypePlateMotors;
                 // The plate motor report is requested after alignment so that the stored motor
                 // offsets match the new alignment.
-                InstrumentCmdParser.ParseCmdGetMechAndElectParamsPlateMotors(out cmdTypeLuminoReport, out cmdStringLuminoReport);
-                InstrumentCommand instCmdLuminoReport = new InstrumentCommand(
+                InstrumentCmdParser.ParseCmdGetMechAndElectParamsPlateMotors(out cmdTypePlateMotors, out cmdStringPlateMotors);
+                InstrumentCommand instCmdPlateMotors = new InstrumentCommand(
                     new CommandInformation
                     {
-                        CommandType = cmdTypeLuminoReport
+                        CommandType = cmdTypePlateMotors
                     },
                     new Action(() =>
                     {
-                        base.Instrument.SendCommand(cmdStringLuminoReport);
+                        base.Instrument.SendCommand(cmdStringPlateMotors);
                     }), 20000.0);
-                queue.Enqueue(instCmdLuminoReport);
+                queue.Enqueue(instCmdPlateMotors);
             }
 
             // When no lumino module is installed, the queue is empty and goes to the base method
@@ -1783,11 +1775,11 @@ namespace Brimerel.MIP.Reader.VarioskanFlash.Instrument
                     // capped at that rate and the start speed at the cutoff, keeping start ≤
                     // cutoff ≤ rate. For example, with a rate of 800, a stored cutoff of 1000 and
                     // a start of 900, both become 800.
-                    uint slope = (uint)DispensingSpeedCalculator.ConvertSelectionToStepsPerSecond(speed, parameters.SyringeSize, parameters.TipType);
+                    uint topSpeed = DispensingSpeedCalculator.ConvertSelectionToStepsPerSecond(speed, parameters.SyringeSize, parameters.TipType);
                     uint cutOffSpeed = parameters.CutOffSpeed;
-                    if (cutOffSpeed > slope)
+                    if (cutOffSpeed > topSpeed)
                     {
-                        cutOffSpeed = slope;
+                        cutOffSpeed = topSpeed;
                     }
 
                     var startSpeed = parameters.StartSpeed;
@@ -1796,7 +1788,7 @@ namespace Brimerel.MIP.Reader.VarioskanFlash.Instrument
                         startSpeed = cutOffSpeed;
                     }
 
-                    InstrumentCmdParser.SetDispenserParameters(dispenser, parameters.Slope, (uint)startSpeed, (uint)slope, parameters.AspirateSpeed, cutOffSpeed, out type, out cmdString);
+                    InstrumentCmdParser.SetDispenserParameters(dispenser, parameters.Slope, startSpeed, topSpeed, parameters.AspirateSpeed, cutOffSpeed, out type, out cmdString);
                     var instrumentCommand = new InstrumentCommand(
                         new CommandInformation
                         {
@@ -1889,16 +1881,16 @@ namespace Brimerel.MIP.Reader.VarioskanFlash.Instrument
                         moveToTopPosition = true; //set flag to true so the move to top command is added only once for multiple dispensers
                     }
 
-                    uint slope, setup, cutoffTopPos, aspirateSpeed, cutOffSpeedBottomPos;
+                    uint slope, startSpeed, topSpeed, aspirateSpeed, cutoffSpeed;
 
                     // Set up dispenser parameters for the priming speed
-                    DispensingSpeedCalculator.GetSpeed(speed, parameters.SyringeSize, parameters.TipType, out slope, out setup, out cutoffTopPos, out aspirateSpeed, out cutOffSpeedBottomPos);
+                    DispensingSpeedCalculator.GetSpeed(speed, parameters.SyringeSize, parameters.TipType, out slope, out startSpeed, out topSpeed, out aspirateSpeed, out cutoffSpeed);
 
                     string cmdString;
                     CommandType paramscommandType;
                     // The parameters are queued before each dispenser's prime command, so every
                     // prime runs at the speed chosen for it.
-                    InstrumentCmdParser.SetDispenserParameters(dispenserAndVolume.Key, slope, setup, cutoffTopPos, aspirateSpeed, cutOffSpeedBottomPos, out paramscommandType, out cmdString);
+                    InstrumentCmdParser.SetDispenserParameters(dispenserAndVolume.Key, slope, startSpeed, topSpeed, aspirateSpeed, cutoffSpeed, out paramscommandType, out cmdString);
                     var paramsCommand = new InstrumentCommand(
                         new CommandInformation
                         {
@@ -1935,14 +1927,14 @@ namespace Brimerel.MIP.Reader.VarioskanFlash.Instrument
         /// <summary>
         /// Empties the specified dispensers.
         /// </summary>
-        /// <param name="dispenserParameters">The dispenser parameters.</param>
+        /// <param name="dispensersToEmpty">The dispensers and their volume for emptying.</param>
         /// <param name="speed">The speed.</param>
         /// <returns>A queue of commands</returns>
-        private Queue<IInstrumentCommand> Empty(IEnumerable<KeyValuePair<uint, uint>> dispenserParameters, DispensingSpeedSelection speed)
+        private Queue<IInstrumentCommand> Empty(IEnumerable<KeyValuePair<uint, uint>> dispensersToEmpty, DispensingSpeedSelection speed)
         {
             var queue = new Queue<IInstrumentCommand>();
 
-            foreach (var dispenserAndVolume in dispenserParameters)
+            foreach (var dispenserAndVolume in dispensersToEmpty)
             {
                 var parameters = base.Instrument.GetDispenserParameters().FirstOrDefault(d => d.Dispenser == dispenserAndVolume.Key);
                 if (parameters != null)
@@ -1952,11 +1944,11 @@ namespace Brimerel.MIP.Reader.VarioskanFlash.Instrument
                     CommandType paramscommandType;
                     // The emptying rate is computed from the speed choice. The cutoff and start
                     // speed are then capped the same way as in SetDispenserSpeed.
-                    uint aspirateSpeed = DispensingSpeedCalculator.ConvertSelectionToStepsPerSecond(speed, parameters.SyringeSize, parameters.TipType);
+                    uint topSpeed = DispensingSpeedCalculator.ConvertSelectionToStepsPerSecond(speed, parameters.SyringeSize, parameters.TipType);
                     uint cutOffSpeed = parameters.CutOffSpeed;
-                    if (cutOffSpeed > aspirateSpeed)
+                    if (cutOffSpeed > topSpeed)
                     {
-                        cutOffSpeed = (uint)aspirateSpeed;
+                        cutOffSpeed = topSpeed;
                     }
 
                     var startSpeed = parameters.StartSpeed;
@@ -1965,7 +1957,7 @@ namespace Brimerel.MIP.Reader.VarioskanFlash.Instrument
                         startSpeed = cutOffSpeed;
                     }
 
-                    InstrumentCmdParser.SetDispenserParameters(dispenserAndVolume.Key, parameters.Slope, (uint)startSpeed, (uint)aspirateSpeed, parameters.AspirateSpeed, cutOffSpeed, out paramscommandType, out cmdString);
+                    InstrumentCmdParser.SetDispenserParameters(dispenserAndVolume.Key, parameters.Slope, startSpeed, topSpeed, parameters.AspirateSpeed, cutOffSpeed, out paramscommandType, out cmdString);
                     var paramsCommand = new InstrumentCommand(
                         new CommandInformation
                         {
@@ -2003,15 +1995,15 @@ namespace Brimerel.MIP.Reader.VarioskanFlash.Instrument
         /// <summary>
         /// Empties the specified dispensers using the instrument-default empty flow rates.
         /// </summary>
-        /// <param name="dispenserParameters">The dispenser parameters.</param>
+        /// <param name="dispensersToEmpty">The dispensers and their volume for emptying.</param>
         /// <returns> A queue of commands</returns>
-        private Queue<IInstrumentCommand> Empty(IEnumerable<KeyValuePair<uint, uint>> dispenserParameters)
+        private Queue<IInstrumentCommand> Empty(IEnumerable<KeyValuePair<uint, uint>> dispensersToEmpty)
         {
             // This overload sends only the empty commands and leaves the dispenser parameters the
             // instrument already has unchanged.
             var queue = new Queue<IInstrumentCommand>();
 
-            foreach (var dispenserAndVolume in dispenserParameters)
+            foreach (var dispenserAndVolume in dispensersToEmpty)
             {
                 // Set up the empty command
                 base.Instrument.InstrumentAsyncProcedureStart(InstrumentAsyncProcedures.Empty);
@@ -2190,8 +2182,7 @@ namespace Brimerel.MIP.Reader.VarioskanFlash.Instrument
                     this.VarioInstrument.GetInstrument().IncubatorSetTemperature = this.VarioInstrument.IncubatorSetTemperature;
 
                     InstrumentCmdParser.ParseCmdSetTemperature(
-                        Convert.ToDouble(
-                        this.VarioInstrument.IncubatorSetTemperature / 10.0),
+                        this.VarioInstrument.IncubatorSetTemperature / 10.0,
                         this.VarioInstrument.SetTemperatureInterval,
                         out cmdType,
                         out cmdString);
@@ -2366,12 +2357,12 @@ namespace Brimerel.MIP.Reader.VarioskanFlash.Instrument
             if (req.AskTrayCode)
             {
                 string cmdStringTray;
-                CommandType trayTypeWithoutSensing;
-                InstrumentCmdParser.ParseCmdGetPlateTrayCode(out trayTypeWithoutSensing, out cmdStringTray);
+                CommandType typeTrayCode;
+                InstrumentCmdParser.ParseCmdGetPlateTrayCode(out typeTrayCode, out cmdStringTray);
                 InstrumentCommand askTrayCode = new InstrumentCommand(
                 new CommandInformation
                 {
-                    CommandType = trayTypeWithoutSensing
+                    CommandType = typeTrayCode
                 },
                 new Action(() =>
                 {
@@ -2464,12 +2455,12 @@ namespace Brimerel.MIP.Reader.VarioskanFlash.Instrument
             if (req.AskTemperature)
             {
                 string cmdStringTemperature;
-                CommandType TempType;
-                InstrumentCmdParser.ParseCmdGetTemperature(out TempType, out cmdStringTemperature);
+                CommandType typeTemperature;
+                InstrumentCmdParser.ParseCmdGetTemperature(out typeTemperature, out cmdStringTemperature);
                 InstrumentCommand instCmdTemperature = new InstrumentCommand(
                     new CommandInformation
                     {
-                        CommandType = TempType
+                        CommandType = typeTemperature
                     },
                     new Action(() =>
                     {
