@@ -183,9 +183,7 @@ namespace Brimerel.MIP.Reader.VarioskanFlash.Instrument
 
         public override Brimerel.MIP.Platform.Domain.Instrument GetInstrument()
         {
-            Brimerel.MIP.Platform.Domain.Instrument instrument = null;
-
-            instrument = new Platform.Domain.Instrument
+            Brimerel.MIP.Platform.Domain.Instrument instrument = new Platform.Domain.Instrument
                 {
                   Id = Guid.NewGuid(),
                   InstrumentType = Type,
@@ -420,9 +418,8 @@ namespace Brimerel.MIP.Reader.VarioskanFlash.Instrument
             uint pullBackVolume,
             DateTime whenSet)
         {
-            var d = new DispenserParameters(
-                dispenser, slope, startSpeed, topSpeed, aspirateSpeed, cutOffSpeed, syringeSize, tipType, tipPosition, pullBackVolume, whenSet);
-            DispenserParameters.Add(d);
+            DispenserParameters.Add(new DispenserParameters(
+                dispenser, slope, startSpeed, topSpeed, aspirateSpeed, cutOffSpeed, syringeSize, tipType, tipPosition, pullBackVolume, whenSet));
         }
 
         public void ClearDispensers()
