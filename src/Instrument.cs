@@ -510,7 +510,7 @@ namespace Brimerel.MIP.Reader.VarioskanFlash.Instrument
                 // description.
                 foreach (var check in StartupChecks)
                 {
-                    var s = new StartupCheckItem(check.Key, check.Value.Status);
+                    var checkItem = new StartupCheckItem(check.Key, check.Value.Status);
 
                     // The resource key is "REP_StartUpStatus_" followed by the check key, for
                     // example "REP_StartUpStatus_3" for key 3.
@@ -519,8 +519,8 @@ namespace Brimerel.MIP.Reader.VarioskanFlash.Instrument
 
                     if (check.Key != 0)
                     {
-                        s.Description = description;
-                        notPassedChecks.Add(s);
+                        checkItem.Description = description;
+                        notPassedChecks.Add(checkItem);
                     }
                 }
             }
