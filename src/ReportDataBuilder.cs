@@ -629,10 +629,10 @@ namespace Brimerel.MIP.Reader.VarioskanFlash.Instrument
                                          };
             // Points are plotted in the order they were added. No sorting is done, and repeated x
             // values are kept.
-            foreach (Tuple<int, float> tupel in elem.Value)
+            foreach (Tuple<int, float> tuple in elem.Value)
             {
-              gratingCurve.XValues.Add(tupel.Item1);
-              gratingCurve.YValues.Add(tupel.Item2);
+              gratingCurve.XValues.Add(tuple.Item1);
+              gratingCurve.YValues.Add(tuple.Item2);
             }
             section.GraphDatas.Add(resManager.GetString(elem.Key.ToString()), gratingCurve);
           }
