@@ -722,9 +722,9 @@ namespace Brimerel.MIP.Reader.VarioskanFlash.Instrument
       _startupChecks.Clear();
     }
 
-    public void AddActualMotorPosSteps(InstrumentCmdParser.ActualMotorPosSteps method, string value)
+    public void AddActualMotorPosSteps(InstrumentCmdParser.ActualMotorPosSteps motor, string value)
     {
-      _actualMotorPosSteps[method] = value;
+      _actualMotorPosSteps[motor] = value;
     }
 
     public void ClearActualMotorPosSteps()
@@ -745,9 +745,9 @@ namespace Brimerel.MIP.Reader.VarioskanFlash.Instrument
       _errorLogs.Clear();
     }
 
-    public void AddMeasurementParamsADConverter(InstrumentCmdParser.MeasurementParamsADConverter method, string value)
+    public void AddMeasurementParamsADConverter(InstrumentCmdParser.MeasurementParamsADConverter parameter, string value)
     {
-      _measurementParamsADConverter[method] = value;
+      _measurementParamsADConverter[parameter] = value;
     }
   
     public void ClearMeasurementParamsADConverter()
@@ -758,9 +758,9 @@ namespace Brimerel.MIP.Reader.VarioskanFlash.Instrument
     /// <summary>
     /// Noise is kept first and offset second. BuildData prints them in that order.
     /// </summary>
-    public void AddMeasurementParamsADConverterSDmV(InstrumentCmdParser.MeasurementParamsADConverterSDmV method, float noise, float offset)
+    public void AddMeasurementParamsADConverterSDmV(InstrumentCmdParser.MeasurementParamsADConverterSDmV parameter, float noise, float offset)
     {
-      _measurementParamsADConverterSDmV[method] = new Tuple<float, float>(noise, offset);
+      _measurementParamsADConverterSDmV[parameter] = new Tuple<float, float>(noise, offset);
     }
 
     public void ClearMeasurementParamsADConverterSDmV()
@@ -768,9 +768,9 @@ namespace Brimerel.MIP.Reader.VarioskanFlash.Instrument
       _measurementParamsADConverterSDmV.Clear();
     }
 
-    public void AddMeasurementParamsFactoryCalibrationData(InstrumentCmdParser.MeasurementParamsFactoryCalibrationData method, string value)
+    public void AddMeasurementParamsFactoryCalibrationData(InstrumentCmdParser.MeasurementParamsFactoryCalibrationData parameter, string value)
     {
-      _measurementParamsFactoryCalibrationData[method] = value;
+      _measurementParamsFactoryCalibrationData[parameter] = value;
     }
 
     public void ClearMeasurementParamsFactoryCalibrationData()
@@ -778,9 +778,9 @@ namespace Brimerel.MIP.Reader.VarioskanFlash.Instrument
       _measurementParamsFactoryCalibrationData.Clear();
     }
 
-    public void AddMeasurementParamsBandwidthSelection(InstrumentCmdParser.MeasurementParamsBandwidthSelection method, int value)
+    public void AddMeasurementParamsBandwidthSelection(InstrumentCmdParser.MeasurementParamsBandwidthSelection selection, int value)
     {
-      _measurementParamsBandwidthSelection[method] = value;
+      _measurementParamsBandwidthSelection[selection] = value;
     }
 
     public void ClearMeasurementParamsBandwidthSelection()
@@ -788,9 +788,9 @@ namespace Brimerel.MIP.Reader.VarioskanFlash.Instrument
       _measurementParamsBandwidthSelection.Clear();
     }
 
-    public void AddMeasurementParamsDynRangeVoltagesEmission(InstrumentCmdParser.MeasurementParamsDynRangeVoltagesEmission method, uint value)
+    public void AddMeasurementParamsDynRangeVoltagesEmission(InstrumentCmdParser.MeasurementParamsDynRangeVoltagesEmission gainRange, uint value)
     {
-      _measurementParamsDynRangeVoltagesEmission[method] = value;
+      _measurementParamsDynRangeVoltagesEmission[gainRange] = value;
     }
 
     public void ClearMeasurementParamsDynRangeVoltagesEmission()
@@ -798,9 +798,9 @@ namespace Brimerel.MIP.Reader.VarioskanFlash.Instrument
       _measurementParamsDynRangeVoltagesEmission.Clear();
     }
 
-    public void AddMeasurementParamsDynRangeVoltagesLumiSens(InstrumentCmdParser.MeasurementParamsDynRangeVoltagesLumiSens method, string value)
+    public void AddMeasurementParamsDynRangeVoltagesLumiSens(InstrumentCmdParser.MeasurementParamsDynRangeVoltagesLumiSens parameter, string value)
     {
-      _measurementParamsDynRangeVoltagesLumiSens[method] = value;
+      _measurementParamsDynRangeVoltagesLumiSens[parameter] = value;
     }
 
     public void ClearMeasurementParamsDynRangeVoltagesLumiSens()
@@ -808,9 +808,9 @@ namespace Brimerel.MIP.Reader.VarioskanFlash.Instrument
       _measurementParamsDynRangeVoltagesLumiSens.Clear();
     }
 
-    public void AddMechAndElectParamsPlateMotors(InstrumentCmdParser.PlateMotors method, string value)
+    public void AddMechAndElectParamsPlateMotors(InstrumentCmdParser.PlateMotors parameter, string value)
     {
-      _mechAndElectParamsPlateMotors[method] = value;
+      _mechAndElectParamsPlateMotors[parameter] = value;
     }
 
     public void ClearMechAndElectParamsPlateMotors()
@@ -818,19 +818,19 @@ namespace Brimerel.MIP.Reader.VarioskanFlash.Instrument
       _mechAndElectParamsPlateMotors.Clear();
     }
 
-    public void AddMechAndElectParamsGratingControlsOffset(InstrumentCmdParser.GratingControls method, int value)
+    public void AddMechAndElectParamsGratingControlsOffset(InstrumentCmdParser.GratingControls grating, int value)
     {
-      _mechAndElectParamsGratingControlsOffset[method] = value;
+      _mechAndElectParamsGratingControlsOffset[grating] = value;
     }
 
-    public void AddMechAndElectParamsGratingControlsHomeReference(InstrumentCmdParser.GratingControls method, int value)
+    public void AddMechAndElectParamsGratingControlsHomeReference(InstrumentCmdParser.GratingControls grating, int value)
     {
-      _mechAndElectParamsGratingControlsHomeReference[method] = value;
+      _mechAndElectParamsGratingControlsHomeReference[grating] = value;
     }
 
-    public void AddMechAndElectParamsGratingControlsConst(InstrumentCmdParser.GratingControls method, float value)
+    public void AddMechAndElectParamsGratingControlsConst(InstrumentCmdParser.GratingControls grating, float value)
     {
-      _mechAndElectParamsGratingControlsConst[method] = value;
+      _mechAndElectParamsGratingControlsConst[grating] = value;
     }
 
     /// <summary>
@@ -844,9 +844,9 @@ namespace Brimerel.MIP.Reader.VarioskanFlash.Instrument
       _mechAndElectParamsGratingControlsConst.Clear();
     }
 
-    public void AddMechAndElectTemperatureADOffsetsLimits(InstrumentCmdParser.TemperatureADOffsetsLimits method, int value)
+    public void AddMechAndElectTemperatureADOffsetsLimits(InstrumentCmdParser.TemperatureADOffsetsLimits parameter, int value)
     {
-      _mechAndElectParamsTemperatureADOffsetsLimits[method] = value;
+      _mechAndElectParamsTemperatureADOffsetsLimits[parameter] = value;
     }
 
     public void ClearMechAndElectTemperatureADOffsetsLimits()
@@ -854,9 +854,9 @@ namespace Brimerel.MIP.Reader.VarioskanFlash.Instrument
       _mechAndElectParamsTemperatureADOffsetsLimits.Clear();
     }
 
-    public void AddMechAndElectHeatingElements(InstrumentCmdParser.TemperatureElements method, HeatingElementParameter value)
+    public void AddMechAndElectHeatingElements(InstrumentCmdParser.TemperatureElements element, HeatingElementParameter value)
     {
-      _mechAndElectParamsHeatingElements[method] = value;
+      _mechAndElectParamsHeatingElements[element] = value;
     }
 
     public void ClearMechAndElectHeatingElements()
@@ -864,9 +864,9 @@ namespace Brimerel.MIP.Reader.VarioskanFlash.Instrument
       _mechAndElectParamsHeatingElements.Clear();
     }
 
-    public void AddTemperatureDataElements(InstrumentCmdParser.TemperatureElements method, TemperatureRawData value)
+    public void AddTemperatureDataElements(InstrumentCmdParser.TemperatureElements element, TemperatureRawData value)
     {
-      _temperatureDataElements[method] = value;
+      _temperatureDataElements[element] = value;
     }
 
     public void ClearTemperatureDataElements()
@@ -874,9 +874,9 @@ namespace Brimerel.MIP.Reader.VarioskanFlash.Instrument
       _temperatureDataElements.Clear();
     }
 
-    public void AddMechAndElectParamsDefaultPlateParams(InstrumentCmdParser.DefaultPlateParams method, string value)
+    public void AddMechAndElectParamsDefaultPlateParams(InstrumentCmdParser.DefaultPlateParams parameter, string value)
     {
-      _mechAndElectParamsDefaultPlateParams[method] = value;
+      _mechAndElectParamsDefaultPlateParams[parameter] = value;
     }
 
     public void ClearMechAndElectParamsDefaultPlateParams()
