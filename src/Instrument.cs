@@ -183,9 +183,7 @@ namespace Brimerel.MIP.Reader.VarioskanFlash.Instrument
 
         public override Brimerel.MIP.Platform.Domain.Instrument GetInstrument()
         {
-            Brimerel.MIP.Platform.Domain.Instrument instrument = null;
-
-            instrument = new Platform.Domain.Instrument
+            Brimerel.MIP.Platform.Domain.Instrument instrument = new Platform.Domain.Instrument
                 {
                   Id = Guid.NewGuid(),
                   InstrumentType = Type,
@@ -420,9 +418,8 @@ namespace Brimerel.MIP.Reader.VarioskanFlash.Instrument
             uint pullBackVolume,
             DateTime whenSet)
         {
-            var d = new DispenserParameters(
-                dispenser, slope, startSpeed, topSpeed, aspirateSpeed, cutOffSpeed, syringeSize, tipType, tipPosition, pullBackVolume, whenSet);
-            DispenserParameters.Add(d);
+            DispenserParameters.Add(new DispenserParameters(
+                dispenser, slope, startSpeed, topSpeed, aspirateSpeed, cutOffSpeed, syringeSize, tipType, tipPosition, pullBackVolume, whenSet));
         }
 
         public void ClearDispensers()
@@ -513,7 +510,7 @@ namespace Brimerel.MIP.Reader.VarioskanFlash.Instrument
                 // description.
                 foreach (var check in StartupChecks)
                 {
-                    var s = new StartupCheckItem(check.Key, check.Value.Status);
+                    var checkItem = new StartupCheckItem(check.Key, check.Value.Status);
 
                     // The resource key is "REP_StartUpStatus_" followed by the check key, for
                     // example "REP_StartUpStatus_3" for key 3.
@@ -522,8 +519,8 @@ namespace Brimerel.MIP.Reader.VarioskanFlash.Instrument
 
                     if (check.Key != 0)
                     {
-                        s.Description = description;
-                        notPassedChecks.Add(s);
+                        checkItem.Description = description;
+                        notPassedChecks.Add(checkItem);
                     }
                 }
             }
