@@ -330,20 +330,20 @@ namespace Brimerel.MIP.Reader.VarioskanFlash.Instrument
                 if (InstrumentCmdParser.GetMeasureResponseFormat(response.ResponseString) == InstrumentCmdParser.MEAFormats.DispensingEnd)
                 {
                     uint timeStamp;
-                    uint measurementMode;
+                    uint dispenser;
                     uint measurementPointX;
                     uint measurementPointY;
-                    bool isBackwardDispense;
+                    bool isDispensingEnd;
 
                     // The parser gives Y before X, so the out arguments are in that order on
                     // purpose.
                     InstrumentCmdParser.ParseRpyDispenseMeasureDispensing(
                         response.ResponseString,
-                        out measurementMode,
+                        out dispenser,
                         out timeStamp,
                         out measurementPointY,
                         out measurementPointX,
-                        out isBackwardDispense);
+                        out isDispensingEnd);
 
                     // Get Measure data
                     IMeasurementData measureData = new MeasurementData
@@ -683,23 +683,23 @@ namespace Brimerel.MIP.Reader.VarioskanFlash.Instrument
             // Compared as uint against the step's int dispenser number, so the lookup needs a
             // non-negative dispenser.
             var dispenserParams = this.MeasurementParameters.Dispensers.FirstOrDefault(d => d.Dispenser == dispenser);
-            uint syringeCycles;
-            uint upAcceleration;
-            uint upVelocity;
-            uint downAcceleration;
-            uint downVelocity;
+            uint slope;
+            uint startSpeed;
+            uint topSpeed;
+            uint aspirateSpeed;
+            uint cutoffSpeed;
 
             DispensingSpeedCalculator.GetSpeed(
                 dispenseStep.SelectedSpeed,
                 dispenserParams.SyringeSize,
                 dispenserParams.TipType,
-                out syringeCycles,
-                out upAcceleration,
-                out upVelocity,
-                out downAcceleration,
-                out downVelocity);
+                out slope,
+                out startSpeed,
+                out topSpeed,
+                out aspirateSpeed,
+                out cutoffSpeed);
 
-            InstrumentCmdParser.SetDispenserParameters(dispenser, syringeCycles, upAcceleration, upVelocity, downAcceleration, downVelocity, out commandType, out commandString);
+            InstrumentCmdParser.SetDispenserParameters(dispenser, slope, startSpeed, topSpeed, aspirateSpeed, cutoffSpeed, out commandType, out commandString);
 
             return new CommandInformation
             {
