@@ -172,13 +172,13 @@ namespace Brimerel.MIP.Reader.VarioskanFlash.Instrument {
                     bool saturation;
                     double measurementValue;
                     uint time;
-                    uint wellIndex;
+                    uint kineticIteration;
                     uint measurementPointX, measurementPointY;
                     uint excitationWL, emissionWL;
 
                     // The parser returns Y before X; the argument order matches that.
                     InstrumentCmdParser.ParseRpyMeasureWithEmissionWL(response.ResponseString,
-                        out saturation, out measurementValue, out time, out measurementPointY, out measurementPointX, out wellIndex, out excitationWL, out emissionWL);
+                        out saturation, out measurementValue, out time, out measurementPointY, out measurementPointX, out kineticIteration, out excitationWL, out emissionWL);
 
                     var measurementData = new MeasurementData();
                     measurementData.Saturation = saturation;
@@ -198,9 +198,9 @@ namespace Brimerel.MIP.Reader.VarioskanFlash.Instrument {
                     measurementData.WellPointX = wellPointX;
                     measurementData.WellPointY = wellPointY;
 
-                    // The instrument's well index sets the current iteration before it is read
+                    // The instrument's kinetic index sets the current iteration before it is read
                     // back into the result.
-                    CurrentInstrumentIteration = (int)wellIndex;
+                    CurrentInstrumentIteration = (int)kineticIteration;
                     measurementData.Iteration = GetCurrentIteration();
 
                     response.MeasurementData = measurementData;

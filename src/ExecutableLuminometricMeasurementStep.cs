@@ -255,12 +255,12 @@ namespace Brimerel.MIP.Reader.VarioskanFlash.Instrument {
                     bool saturation;
                     double measurementValue;
                     uint time;
-                    uint wellIndex;
+                    uint kineticIteration;
                     uint measurementPointX, measurementPointY;
                     uint emissionWL;
 
                     InstrumentCmdParser.ParseRpyMeasureWithNoOptionalParameters(response.ResponseString, 
-                        out saturation, out measurementValue, out time, out measurementPointY, out measurementPointX, out wellIndex, out emissionWL);
+                        out saturation, out measurementValue, out time, out measurementPointY, out measurementPointX, out kineticIteration, out emissionWL);
 
                     var measurementData = new MeasurementData();
                     measurementData.Saturation = saturation;
@@ -305,7 +305,7 @@ namespace Brimerel.MIP.Reader.VarioskanFlash.Instrument {
                     measurementData.WellPointX = wellPointX;
                     measurementData.WellPointY = wellPointY;
 
-                    CurrentInstrumentIteration = (int)wellIndex;
+                    CurrentInstrumentIteration = (int)kineticIteration;
                     measurementData.Iteration = GetCurrentIteration();
 
                     response.MeasurementData = measurementData;

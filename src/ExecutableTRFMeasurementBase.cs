@@ -124,21 +124,21 @@ namespace Brimerel.MIP.Reader.VarioskanFlash.Instrument
                             bool saturation;
                             double measurementValue;
                             uint relativeMeasurementTime;
-                            uint iteration;
-                            uint wellX;
-                            uint wellY;
+                            uint kineticIteration;
+                            uint measurementPointX;
+                            uint measurementPointY;
                             uint emissionWl;
                             uint excitationWl;
-                            // Well Y comes before well X in the parser's argument order. Swapping
+                            // Point Y comes before point X in the parser's argument order. Swapping
                             // these outputs would transpose rows and columns.
                             InstrumentCmdParser.ParseRpyMeasureWithEmissionWL(
                                                                               response.ResponseString,
                                                                               out saturation,
                                                                               out measurementValue,
                                                                               out relativeMeasurementTime,
-                                                                              out wellY,
-                                                                              out wellX,
-                                                                              out iteration,
+                                                                              out measurementPointY,
+                                                                              out measurementPointX,
+                                                                              out kineticIteration,
                                                                               out excitationWl,
                                                                               out emissionWl);
 
@@ -156,14 +156,14 @@ namespace Brimerel.MIP.Reader.VarioskanFlash.Instrument
                             int pointY;
                             // The raw X and Y from the reply are split into a well position and a
                             // point inside the well.
-                            GetWellAndWellPoint(wellX, wellY, out column, out row, out pointX, out pointY);
+                            GetWellAndWellPoint(measurementPointX, measurementPointY, out column, out row, out pointX, out pointY);
                             em.WellX = (int)column;
                             em.WellY = (int)row;
                             em.WellPointX = pointX;
                             em.WellPointY = pointY;
                             // The instrument's iteration is stored first, so that
                             // GetCurrentIteration can base the reported iteration on it.
-                            CurrentInstrumentIteration = (int)iteration;
+                            CurrentInstrumentIteration = (int)kineticIteration;
                             em.Iteration = GetCurrentIteration();
                             response.MeasurementData = em;
                             return true;
