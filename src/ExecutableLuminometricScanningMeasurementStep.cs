@@ -173,20 +173,20 @@ namespace Brimerel.MIP.Reader.VarioskanFlash.Instrument
                 if (responseFormat == InstrumentCmdParser.MEAFormats.NoOptionalParametersPresent)
                 {
                     InstrumentCmdParser.ParseRpyMeasureWithNoOptionalParameters(response.ResponseString,
-                        out var isLUMSat, out var lum, out var dur, out uint mea, out uint wel, out uint itm, out uint msr);
-                    // For luminescence the msr field is stored as the emission wavelength, unlike
+                        out var isLUMSat, out var lum, out var relativeMeasurementTime, out uint measurementPointY, out uint measurementPointX, out uint kineticIteration, out uint wavelength);
+                    // For luminescence the wavelength is stored as the emission wavelength, unlike
                     // the photometric steps, which store it as excitation.
                     IMeasurementData currentMeasurementData = new MeasurementData
                     {
                         Saturation = isLUMSat,
-                        EmissionWavelength = (int)msr,
+                        EmissionWavelength = (int)wavelength,
                         MeasurementValue = lum,
-                        RelativeMeasurementTime = (int)dur,
+                        RelativeMeasurementTime = (int)relativeMeasurementTime,
                         PlateId = MeasurementParameters.CurrentPlateId,
                         StepID = DomainStep.Id
                     };
 
-                    GetWellAndWellPoint(wel, mea, out var wellX, out var wellY, out var wellPointX, out var wellPointY);
+                    GetWellAndWellPoint(measurementPointX, measurementPointY, out var wellX, out var wellY, out var wellPointX, out var wellPointY);
                     currentMeasurementData.WellX = (int)wellX;
                     currentMeasurementData.WellY = (int)wellY;
                     currentMeasurementData.WellPointX = wellPointX;
@@ -194,7 +194,7 @@ namespace Brimerel.MIP.Reader.VarioskanFlash.Instrument
 
                     // The iteration from the reply must be stored before GetCurrentIteration,
                     // which reads it when the instrument runs the kinetic loop.
-                    CurrentInstrumentIteration = (int)itm;
+                    CurrentInstrumentIteration = (int)kineticIteration;
                     currentMeasurementData.Iteration = GetCurrentIteration();
 
                     response.MeasurementData = currentMeasurementData;

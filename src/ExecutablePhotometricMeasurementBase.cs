@@ -99,26 +99,26 @@ namespace Brimerel.MIP.Reader.VarioskanFlash.Instrument
         /// <returns>true if success. otherwise false.</returns>
         protected override bool HandleReplyData(IResponse response)
         {
-            // Photometric replies are recognised by the luminescence response format; msr is
-            // stored as the excitation wavelength here.
+            // Photometric replies are recognised by the format without optional parameters; the
+            // reply's wavelength is stored as the excitation wavelength here.
             if (response.CommandType == CommandType.Measure || response.CommandType == CommandType.DispenseMeasure)
             {
                 var responseFormat = InstrumentCmdParser.GetMeasureResponseFormat(response.ResponseString);
                 if (responseFormat == InstrumentCmdParser.MEAFormats.NoOptionalParametersPresent)
                 {
                     InstrumentCmdParser.ParseRpyMeasureWithNoOptionalParameters(response.ResponseString,
-                                            out var isABSSat, out var abs, out var dur, out uint mea, out uint wel, out uint itm, out uint msr);
+                                            out var isABSSat, out var abs, out var relativeMeasurementTime, out uint measurementPointY, out uint measurementPointX, out uint kineticIteration, out uint wavelength);
                     IMeasurementData currentMeasurementData = new MeasurementData
                     {
                         Saturation = isABSSat,
-                        ExcitationWavelength = (int)msr,
+                        ExcitationWavelength = (int)wavelength,
                         MeasurementValue = abs,
-                        RelativeMeasurementTime = (int)dur,
+                        RelativeMeasurementTime = (int)relativeMeasurementTime,
                         PlateId = MeasurementParameters.CurrentPlateId,
                         StepID = DomainStep.Id
                     };
 
-                    GetWellAndWellPoint(wel, mea, out var wellX, out var wellY, out var wellPointX, out var wellPointY);
+                    GetWellAndWellPoint(measurementPointX, measurementPointY, out var wellX, out var wellY, out var wellPointX, out var wellPointY);
                     currentMeasurementData.WellX = (int)wellX;
                     currentMeasurementData.WellY = (int)wellY;
                     currentMeasurementData.WellPointX = wellPointX;
@@ -126,7 +126,7 @@ namespace Brimerel.MIP.Reader.VarioskanFlash.Instrument
 
                     // Stored before GetCurrentIteration, which depends on it when the instrument
                     // runs the kinetic loop.
-                    CurrentInstrumentIteration = (int)itm;
+                    CurrentInstrumentIteration = (int)kineticIteration;
 
                     currentMeasurementData.Iteration = GetCurrentIteration();
 
