@@ -163,8 +163,8 @@ namespace Brimerel.MIP.Reader.VarioskanFlash.Instrument
         /// <returns>true if success. otherwise false.</returns>
         protected override bool HandleReplyData(IResponse response)
         {
-            // A premature stop can still carry a final measurement, so it is parsed the same way
-            // as a normal measure reply.
+            // A dispense measure reply carries measurements in the same formats, so it is parsed
+            // the same way as a normal measure reply.
             if (response.CommandType == CommandType.Measure || response.CommandType == CommandType.DispenseMeasure)
             {
                 var responseFormat = InstrumentCmdParser.GetMeasureResponseFormat(response.ResponseString);
