@@ -234,14 +234,14 @@ namespace Brimerel.MIP.Reader.VarioskanFlash.Instrument
         {
             // Stays null when the host runs the well loop, so listeners receive no well loop
             // count.
-            int? wlc = null;
+            int? wellLoopCount = null;
 
             if (IsWellLoopHandledInInstrument) // Well Loop is handled by the instrument
             {
-                // _wlc - WellLoopCount must be determined before well loop notification is fired
+                // wellLoopCount must be determined before well loop notification is fired
                 // set out of the well loop also fires before the last measurement so
-                // _wlc will be suitable
-                wlc = CalculateWellLoopCount();
+                // wellLoopCount will be suitable
+                wellLoopCount = CalculateWellLoopCount();
 
                 if (IsKineticLoopHandledInInstrument)
                 {
@@ -257,8 +257,8 @@ namespace Brimerel.MIP.Reader.VarioskanFlash.Instrument
                         // With this return value and the 2 functions in client, it will clear out the unwanted indicator state and make correct indicator status:
                         // Platform.Presentation.ExecutionProgressBarItem.CurrentLoopIterationChanged(false)
                         // Platform.Presentation.CurrentStepIterationViewModel.HandleNotification(true)
-                        Notify(false, true, wlc);
-                        Notify(true, false, wlc);
+                        Notify(false, true, wellLoopCount);
+                        Notify(true, false, wellLoopCount);
                     }
                     else if (_currentIteration.Value != iteration) // Kinetic Loop iteration changed
                     {
@@ -268,9 +268,9 @@ namespace Brimerel.MIP.Reader.VarioskanFlash.Instrument
                         if (iteration == 0)
                         {
                             ++_currentWellLoopIteration;
-                            Notify(false, true, wlc);
+                            Notify(false, true, wellLoopCount);
                         }
-                        Notify(true, false, wlc);
+                        Notify(true, false, wellLoopCount);
                     }
                 }
                 else // Only well loop
@@ -282,7 +282,7 @@ namespace Brimerel.MIP.Reader.VarioskanFlash.Instrument
                         _currentPlateId = plateId;
                         _wellX = wellX;
                         _wellY = wellY;
-                        Notify(false, true, wlc);
+                        Notify(false, true, wellLoopCount);
                         return;
                     }
                     else if (IsWellChanged(plateId, wellX, wellY))
@@ -301,7 +301,7 @@ namespace Brimerel.MIP.Reader.VarioskanFlash.Instrument
                     {
                         _currentWellIndexInGroup = 0;
                         ++_currentWellLoopIteration;
-                        Notify(false, true, wlc);
+                        Notify(false, true, wellLoopCount);
                     }
                 }
             }
@@ -312,7 +312,7 @@ namespace Brimerel.MIP.Reader.VarioskanFlash.Instrument
                 if (!_currentIteration.HasValue || _currentIteration.Value != iteration)
                 {
                     _currentIteration = iteration;
-                    Notify(true, false, wlc);
+                    Notify(true, false, wellLoopCount);
                 }
             }
         }
@@ -320,7 +320,7 @@ namespace Brimerel.MIP.Reader.VarioskanFlash.Instrument
         /// <summary>
         /// Notifies the about the changed iteration.
         /// </summary>
-        private void Notify(bool isKineticIterationChanged, bool isWellLoopIterationChanged, int? wlc)
+        private void Notify(bool isKineticIterationChanged, bool isWellLoopIterationChanged, int? wellLoopCount)
         {
             var ea = new StepIterationChangedEventArgs
             {
@@ -332,7 +332,7 @@ namespace Brimerel.MIP.Reader.VarioskanFlash.Instrument
                 Iteration = isKineticIterationChanged ? _currentIteration.Value : 0,
                 IsKineticLoopTimeLimited = false,
                 KineticLoopCount = (int)MeasurementParameters.KineticLoopCount,
-                WellLoopCount = wlc
+                WellLoopCount = wellLoopCount
             };
 
             GetLoopIds(out var kineticLoopStepId, out var wellLoopStepId);
