@@ -142,14 +142,14 @@ namespace Brimerel.MIP.Reader.VarioskanFlash.Instrument
                                                                               out excitationWl,
                                                                               out emissionWl);
 
-                            IMeasurementData em = new MeasurementData();
-                            em.Saturation = saturation;
-                            em.ExcitationWavelength = (int)excitationWl;
-                            em.EmissionWavelength = (int)emissionWl;
-                            em.MeasurementValue = measurementValue;
-                            em.RelativeMeasurementTime = (int)relativeMeasurementTime;
-                            em.PlateId = MeasurementParameters.CurrentPlateId;
-                            em.StepID = DomainStep.Id;
+                            IMeasurementData measurementData = new MeasurementData();
+                            measurementData.Saturation = saturation;
+                            measurementData.ExcitationWavelength = (int)excitationWl;
+                            measurementData.EmissionWavelength = (int)emissionWl;
+                            measurementData.MeasurementValue = measurementValue;
+                            measurementData.RelativeMeasurementTime = (int)relativeMeasurementTime;
+                            measurementData.PlateId = MeasurementParameters.CurrentPlateId;
+                            measurementData.StepID = DomainStep.Id;
                             uint column;
                             uint row;
                             int pointX;
@@ -157,15 +157,15 @@ namespace Brimerel.MIP.Reader.VarioskanFlash.Instrument
                             // The raw X and Y from the reply are split into a well position and a
                             // point inside the well.
                             GetWellAndWellPoint(measurementPointX, measurementPointY, out column, out row, out pointX, out pointY);
-                            em.WellX = (int)column;
-                            em.WellY = (int)row;
-                            em.WellPointX = pointX;
-                            em.WellPointY = pointY;
+                            measurementData.WellX = (int)column;
+                            measurementData.WellY = (int)row;
+                            measurementData.WellPointX = pointX;
+                            measurementData.WellPointY = pointY;
                             // The instrument's iteration is stored first, so that
                             // GetCurrentIteration can base the reported iteration on it.
                             CurrentInstrumentIteration = (int)kineticIteration;
-                            em.Iteration = GetCurrentIteration();
-                            response.MeasurementData = em;
+                            measurementData.Iteration = GetCurrentIteration();
+                            response.MeasurementData = measurementData;
                             return true;
                         }
                 }
