@@ -302,8 +302,7 @@ namespace Brimerel.MIP.Reader.VarioskanFlash.Instrument {
 
                 InstrumentCmdParser.SetExpandedDynamicRange(true, out cmdType, out cmdOut);
 
-                var cmd = new CommandInformation() { CommandType = cmdType, CommandString = cmdOut };
-                cmdList.Add(cmd);
+                cmdList.Add(new CommandInformation() { CommandType = cmdType, CommandString = cmdOut });
             }
             else
             {
@@ -313,8 +312,7 @@ namespace Brimerel.MIP.Reader.VarioskanFlash.Instrument {
 
                     InstrumentCmdParser.SetExpandedDynamicRange(false, out cmdType, out cmdOut);
 
-                    var cmd = new CommandInformation() { CommandType = cmdType, CommandString = cmdOut };
-                    cmdList.Add(cmd);
+                    cmdList.Add(new CommandInformation() { CommandType = cmdType, CommandString = cmdOut });
                 }
                 {
                     CommandType cmdType;
@@ -322,8 +320,7 @@ namespace Brimerel.MIP.Reader.VarioskanFlash.Instrument {
 
                     InstrumentCmdParser.ParseCmdPSetPmtVoltage(step.DynamicRange, out cmdType, out cmdOut);
 
-                    var cmd = new CommandInformation() { CommandType = cmdType, CommandString = cmdOut };
-                    cmdList.Add(cmd);
+                    cmdList.Add(new CommandInformation() { CommandType = cmdType, CommandString = cmdOut });
                 }
             }
 

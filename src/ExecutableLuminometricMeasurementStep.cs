@@ -176,8 +176,7 @@ namespace Brimerel.MIP.Reader.VarioskanFlash.Instrument {
 
                     InstrumentCmdParser.SetExpandedDynamicRange(true, out cmdType, out cmdOut);
 
-                    var cmd = new CommandInformation() { CommandType = cmdType, CommandString = cmdOut };
-                    cmdList.Add(cmd);
+                    cmdList.Add(new CommandInformation() { CommandType = cmdType, CommandString = cmdOut });
                 }
                 else
                 {
@@ -187,8 +186,7 @@ namespace Brimerel.MIP.Reader.VarioskanFlash.Instrument {
 
                         InstrumentCmdParser.SetExpandedDynamicRange(false, out cmdType, out cmdOut);
 
-                        var cmd = new CommandInformation() { CommandType = cmdType, CommandString = cmdOut };
-                        cmdList.Add(cmd);
+                        cmdList.Add(new CommandInformation() { CommandType = cmdType, CommandString = cmdOut });
                     }
                     {
                         CommandType cmdType;
@@ -196,8 +194,7 @@ namespace Brimerel.MIP.Reader.VarioskanFlash.Instrument {
 
                         InstrumentCmdParser.ParseCmdPSetPmtVoltage(step.LuminoModuleDynamicRange, out cmdType, out cmdOut);
 
-                        var cmd = new CommandInformation() { CommandType = cmdType, CommandString = cmdOut };
-                        cmdList.Add(cmd);
+                        cmdList.Add(new CommandInformation() { CommandType = cmdType, CommandString = cmdOut });
                     }
                 }
             }
@@ -210,8 +207,7 @@ namespace Brimerel.MIP.Reader.VarioskanFlash.Instrument {
 
                     InstrumentCmdParser.SetExpandedDynamicRange(true, out cmdType, out cmdOut);
 
-                    var cmd = new CommandInformation() { CommandType = cmdType, CommandString = cmdOut };
-                    cmdList.Add(cmd);
+                    cmdList.Add(new CommandInformation() { CommandType = cmdType, CommandString = cmdOut });
                 }
                 else
                 {
@@ -221,8 +217,7 @@ namespace Brimerel.MIP.Reader.VarioskanFlash.Instrument {
 
                         InstrumentCmdParser.SetExpandedDynamicRange(false, out cmdType, out cmdOut);
 
-                        var cmd = new CommandInformation() { CommandType = cmdType, CommandString = cmdOut };
-                        cmdList.Add(cmd);
+                        cmdList.Add(new CommandInformation() { CommandType = cmdType, CommandString = cmdOut });
                     }
                     {
                         CommandType cmdType;
@@ -230,8 +225,7 @@ namespace Brimerel.MIP.Reader.VarioskanFlash.Instrument {
 
                         InstrumentCmdParser.ParseCmdPSetPmtVoltage(step.DynamicRange, out cmdType, out cmdOut);
 
-                        var cmd = new CommandInformation() { CommandType = cmdType, CommandString = cmdOut };
-                        cmdList.Add(cmd);
+                        cmdList.Add(new CommandInformation() { CommandType = cmdType, CommandString = cmdOut });
                     }
                 }
             }

@@ -132,25 +132,21 @@ namespace Brimerel.MIP.Reader.VarioskanFlash.Instrument
             // both on and off, so a previous step's setting cannot carry over.
             var retVal = new List<ICommandInformation>();
             var step = (LuminometricSpectrumMeasurementStep)DomainStep;
-            CommandInformation cmdInfo;
             if (step.DynamicRange == DynamicRangeType.Extended)
             {
                 InstrumentCmdParser.SetExpandedDynamicRange(true, out var cmdType, out var cmdStr);
-                cmdInfo = new CommandInformation { CommandType = cmdType, CommandString = cmdStr };
-                retVal.Add(cmdInfo);
+                retVal.Add(new CommandInformation { CommandType = cmdType, CommandString = cmdStr });
             }
             else
             {
                 // Outside dynamic mode the expanded range is switched off first, then the PMT
                 // voltage is set from the chosen high or low range.
                 InstrumentCmdParser.SetExpandedDynamicRange(false, out var cmdType, out var cmdStr);
-                cmdInfo = new CommandInformation { CommandType = cmdType, CommandString = cmdStr };
-                retVal.Add(cmdInfo);
+                retVal.Add(new CommandInformation { CommandType = cmdType, CommandString = cmdStr });
 
                 // Create high/low dynamic range selection command
                 InstrumentCmdParser.ParseCmdPSetPmtVoltage(step.DynamicRange, out cmdType, out cmdStr);
-                cmdInfo = new CommandInformation { CommandType = cmdType, CommandString = cmdStr };
-                retVal.Add(cmdInfo);
+                retVal.Add(new CommandInformation { CommandType = cmdType, CommandString = cmdStr });
             }
 
             return retVal;
