@@ -36,7 +36,7 @@ namespace Brimerel.MIP.Reader.VarioskanFlash.Instrument
         /// <summary>
         /// Gets a value indicating whether a measurement contains dispense step.
         /// </summary>
-        protected bool IsDispenseStep => this.DispenseSteps != null && this.DispenseSteps.Any() ? true : false;
+        protected bool IsDispenseStep => this.DispenseSteps != null && this.DispenseSteps.Any();
 
         /// <summary>
         /// Gets the dispense steps of the experiment.
