@@ -176,8 +176,7 @@ namespace Brimerel.MIP.Reader.VarioskanFlash.Instrument {
 
                     InstrumentCmdParser.SetExpandedDynamicRange(true, out cmdType, out cmdOut);
 
-                    var cmd = new CommandInformation() { CommandType = cmdType, CommandString = cmdOut };
-                    cmdList.Add(cmd);
+                    cmdList.Add(new CommandInformation() { CommandType = cmdType, CommandString = cmdOut });
                 }
                 else
                 {
@@ -187,8 +186,7 @@ namespace Brimerel.MIP.Reader.VarioskanFlash.Instrument {
 
                         InstrumentCmdParser.SetExpandedDynamicRange(false, out cmdType, out cmdOut);
 
-                        var cmd = new CommandInformation() { CommandType = cmdType, CommandString = cmdOut };
-                        cmdList.Add(cmd);
+                        cmdList.Add(new CommandInformation() { CommandType = cmdType, CommandString = cmdOut });
                     }
                     {
                         CommandType cmdType;
@@ -196,8 +194,7 @@ namespace Brimerel.MIP.Reader.VarioskanFlash.Instrument {
 
                         InstrumentCmdParser.ParseCmdPSetPmtVoltage(step.LuminoModuleDynamicRange, out cmdType, out cmdOut);
 
-                        var cmd = new CommandInformation() { CommandType = cmdType, CommandString = cmdOut };
-                        cmdList.Add(cmd);
+                        cmdList.Add(new CommandInformation() { CommandType = cmdType, CommandString = cmdOut });
                     }
                 }
             }
@@ -210,8 +207,7 @@ namespace Brimerel.MIP.Reader.VarioskanFlash.Instrument {
 
                     InstrumentCmdParser.SetExpandedDynamicRange(true, out cmdType, out cmdOut);
 
-                    var cmd = new CommandInformation() { CommandType = cmdType, CommandString = cmdOut };
-                    cmdList.Add(cmd);
+                    cmdList.Add(new CommandInformation() { CommandType = cmdType, CommandString = cmdOut });
                 }
                 else
                 {
@@ -221,8 +217,7 @@ namespace Brimerel.MIP.Reader.VarioskanFlash.Instrument {
 
                         InstrumentCmdParser.SetExpandedDynamicRange(false, out cmdType, out cmdOut);
 
-                        var cmd = new CommandInformation() { CommandType = cmdType, CommandString = cmdOut };
-                        cmdList.Add(cmd);
+                        cmdList.Add(new CommandInformation() { CommandType = cmdType, CommandString = cmdOut });
                     }
                     {
                         CommandType cmdType;
@@ -230,8 +225,7 @@ namespace Brimerel.MIP.Reader.VarioskanFlash.Instrument {
 
                         InstrumentCmdParser.ParseCmdPSetPmtVoltage(step.DynamicRange, out cmdType, out cmdOut);
 
-                        var cmd = new CommandInformation() { CommandType = cmdType, CommandString = cmdOut };
-                        cmdList.Add(cmd);
+                        cmdList.Add(new CommandInformation() { CommandType = cmdType, CommandString = cmdOut });
                     }
                 }
             }
@@ -255,12 +249,12 @@ namespace Brimerel.MIP.Reader.VarioskanFlash.Instrument {
                     bool saturation;
                     double measurementValue;
                     uint time;
-                    uint wellIndex;
+                    uint kineticIteration;
                     uint measurementPointX, measurementPointY;
                     uint emissionWL;
 
                     InstrumentCmdParser.ParseRpyMeasureWithNoOptionalParameters(response.ResponseString, 
-                        out saturation, out measurementValue, out time, out measurementPointY, out measurementPointX, out wellIndex, out emissionWL);
+                        out saturation, out measurementValue, out time, out measurementPointY, out measurementPointX, out kineticIteration, out emissionWL);
 
                     var measurementData = new MeasurementData();
                     measurementData.Saturation = saturation;
@@ -305,7 +299,7 @@ namespace Brimerel.MIP.Reader.VarioskanFlash.Instrument {
                     measurementData.WellPointX = wellPointX;
                     measurementData.WellPointY = wellPointY;
 
-                    CurrentInstrumentIteration = (int)wellIndex;
+                    CurrentInstrumentIteration = (int)kineticIteration;
                     measurementData.Iteration = GetCurrentIteration();
 
                     response.MeasurementData = measurementData;

@@ -132,25 +132,21 @@ namespace Brimerel.MIP.Reader.VarioskanFlash.Instrument
             // both on and off, so a previous step's setting cannot carry over.
             var retVal = new List<ICommandInformation>();
             var step = (LuminometricSpectrumMeasurementStep)DomainStep;
-            CommandInformation cmdInfo;
             if (step.DynamicRange == DynamicRangeType.Extended)
             {
                 InstrumentCmdParser.SetExpandedDynamicRange(true, out var cmdType, out var cmdStr);
-                cmdInfo = new CommandInformation { CommandType = cmdType, CommandString = cmdStr };
-                retVal.Add(cmdInfo);
+                retVal.Add(new CommandInformation { CommandType = cmdType, CommandString = cmdStr });
             }
             else
             {
                 // Outside dynamic mode the expanded range is switched off first, then the PMT
                 // voltage is set from the chosen high or low range.
                 InstrumentCmdParser.SetExpandedDynamicRange(false, out var cmdType, out var cmdStr);
-                cmdInfo = new CommandInformation { CommandType = cmdType, CommandString = cmdStr };
-                retVal.Add(cmdInfo);
+                retVal.Add(new CommandInformation { CommandType = cmdType, CommandString = cmdStr });
 
                 // Create high/low dynamic range selection command
                 InstrumentCmdParser.ParseCmdPSetPmtVoltage(step.DynamicRange, out cmdType, out cmdStr);
-                cmdInfo = new CommandInformation { CommandType = cmdType, CommandString = cmdStr };
-                retVal.Add(cmdInfo);
+                retVal.Add(new CommandInformation { CommandType = cmdType, CommandString = cmdStr });
             }
 
             return retVal;
@@ -163,8 +159,8 @@ namespace Brimerel.MIP.Reader.VarioskanFlash.Instrument
         /// <returns>true if success. otherwise false.</returns>
         protected override bool HandleReplyData(IResponse response)
         {
-            // A premature stop can still carry a final measurement, so it is parsed the same way
-            // as a normal measure reply.
+            // A dispense measure reply carries measurements in the same formats, so it is parsed
+            // the same way as a normal measure reply.
             if (response.CommandType == CommandType.Measure || response.CommandType == CommandType.DispenseMeasure)
             {
                 var responseFormat = InstrumentCmdParser.GetMeasureResponseFormat(response.ResponseString);
@@ -173,20 +169,20 @@ namespace Brimerel.MIP.Reader.VarioskanFlash.Instrument
                 if (responseFormat == InstrumentCmdParser.MEAFormats.NoOptionalParametersPresent)
                 {
                     InstrumentCmdParser.ParseRpyMeasureWithNoOptionalParameters(response.ResponseString,
-                        out var isLUMSat, out var lum, out var dur, out uint mea, out uint wel, out uint itm, out uint msr);
-                    // For luminescence the msr field is stored as the emission wavelength, unlike
+                        out var isLUMSat, out var lum, out var relativeMeasurementTime, out uint measurementPointY, out uint measurementPointX, out uint kineticIteration, out uint wavelength);
+                    // For luminescence the wavelength is stored as the emission wavelength, unlike
                     // the photometric steps, which store it as excitation.
                     IMeasurementData currentMeasurementData = new MeasurementData
                     {
                         Saturation = isLUMSat,
-                        EmissionWavelength = (int)msr,
+                        EmissionWavelength = (int)wavelength,
                         MeasurementValue = lum,
-                        RelativeMeasurementTime = (int)dur,
+                        RelativeMeasurementTime = (int)relativeMeasurementTime,
                         PlateId = MeasurementParameters.CurrentPlateId,
                         StepID = DomainStep.Id
                     };
 
-                    GetWellAndWellPoint(wel, mea, out var wellX, out var wellY, out var wellPointX, out var wellPointY);
+                    GetWellAndWellPoint(measurementPointX, measurementPointY, out var wellX, out var wellY, out var wellPointX, out var wellPointY);
                     currentMeasurementData.WellX = (int)wellX;
                     currentMeasurementData.WellY = (int)wellY;
                     currentMeasurementData.WellPointX = wellPointX;
@@ -194,7 +190,7 @@ namespace Brimerel.MIP.Reader.VarioskanFlash.Instrument
 
                     // The iteration from the reply must be stored before GetCurrentIteration,
                     // which reads it when the instrument runs the kinetic loop.
-                    CurrentInstrumentIteration = (int)itm;
+                    CurrentInstrumentIteration = (int)kineticIteration;
                     currentMeasurementData.Iteration = GetCurrentIteration();
 
                     response.MeasurementData = currentMeasurementData;

@@ -124,48 +124,48 @@ namespace Brimerel.MIP.Reader.VarioskanFlash.Instrument
                             bool saturation;
                             double measurementValue;
                             uint relativeMeasurementTime;
-                            uint iteration;
-                            uint wellX;
-                            uint wellY;
+                            uint kineticIteration;
+                            uint measurementPointX;
+                            uint measurementPointY;
                             uint emissionWl;
                             uint excitationWl;
-                            // Well Y comes before well X in the parser's argument order. Swapping
+                            // Point Y comes before point X in the parser's argument order. Swapping
                             // these outputs would transpose rows and columns.
                             InstrumentCmdParser.ParseRpyMeasureWithEmissionWL(
                                                                               response.ResponseString,
                                                                               out saturation,
                                                                               out measurementValue,
                                                                               out relativeMeasurementTime,
-                                                                              out wellY,
-                                                                              out wellX,
-                                                                              out iteration,
+                                                                              out measurementPointY,
+                                                                              out measurementPointX,
+                                                                              out kineticIteration,
                                                                               out excitationWl,
                                                                               out emissionWl);
 
-                            IMeasurementData em = new MeasurementData();
-                            em.Saturation = saturation;
-                            em.ExcitationWavelength = (int)excitationWl;
-                            em.EmissionWavelength = (int)emissionWl;
-                            em.MeasurementValue = measurementValue;
-                            em.RelativeMeasurementTime = (int)relativeMeasurementTime;
-                            em.PlateId = MeasurementParameters.CurrentPlateId;
-                            em.StepID = DomainStep.Id;
+                            IMeasurementData measurementData = new MeasurementData();
+                            measurementData.Saturation = saturation;
+                            measurementData.ExcitationWavelength = (int)excitationWl;
+                            measurementData.EmissionWavelength = (int)emissionWl;
+                            measurementData.MeasurementValue = measurementValue;
+                            measurementData.RelativeMeasurementTime = (int)relativeMeasurementTime;
+                            measurementData.PlateId = MeasurementParameters.CurrentPlateId;
+                            measurementData.StepID = DomainStep.Id;
                             uint column;
                             uint row;
                             int pointX;
                             int pointY;
                             // The raw X and Y from the reply are split into a well position and a
                             // point inside the well.
-                            GetWellAndWellPoint(wellX, wellY, out column, out row, out pointX, out pointY);
-                            em.WellX = (int)column;
-                            em.WellY = (int)row;
-                            em.WellPointX = pointX;
-                            em.WellPointY = pointY;
+                            GetWellAndWellPoint(measurementPointX, measurementPointY, out column, out row, out pointX, out pointY);
+                            measurementData.WellX = (int)column;
+                            measurementData.WellY = (int)row;
+                            measurementData.WellPointX = pointX;
+                            measurementData.WellPointY = pointY;
                             // The instrument's iteration is stored first, so that
                             // GetCurrentIteration can base the reported iteration on it.
-                            CurrentInstrumentIteration = (int)iteration;
-                            em.Iteration = GetCurrentIteration();
-                            response.MeasurementData = em;
+                            CurrentInstrumentIteration = (int)kineticIteration;
+                            measurementData.Iteration = GetCurrentIteration();
+                            response.MeasurementData = measurementData;
                             return true;
                         }
                 }
