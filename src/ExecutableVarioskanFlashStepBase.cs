@@ -44,63 +44,63 @@ namespace Brimerel.MIP.Reader.VarioskanFlash.Instrument
 
         public override ICommandInformation CreateErrorAcknowledgeCmd()
         {
-            CommandType commandtype;
-            string parametersString;
-            InstrumentCmdParser.ParseCmdErrorAcknowledge(out commandtype, out parametersString);
+            CommandType commandType;
+            string commandString;
+            InstrumentCmdParser.ParseCmdErrorAcknowledge(out commandType, out commandString);
             return new CommandInformation
             {
-                CommandType = commandtype,
-                CommandString = parametersString
+                CommandType = commandType,
+                CommandString = commandString
             };
         }
 
         public override ICommandInformation CreateGetTemperatureCmd()
         {
-            CommandType commandtype;
-            string parametersString;
-            InstrumentCmdParser.ParseCmdGetTemperature(out commandtype, out parametersString);
+            CommandType commandType;
+            string commandString;
+            InstrumentCmdParser.ParseCmdGetTemperature(out commandType, out commandString);
             return new CommandInformation
             {
-                CommandType = commandtype,
-                CommandString = parametersString
+                CommandType = commandType,
+                CommandString = commandString
             };
         }
 
         public ICommandInformation CreateCheckErrorsCmd()
         {
-            CommandType commandtype;
-            string parametersString;
-            InstrumentCmdParser.ParseCmdGetCheckErrors(out commandtype, out parametersString);
+            CommandType commandType;
+            string commandString;
+            InstrumentCmdParser.ParseCmdGetCheckErrors(out commandType, out commandString);
             return new CommandInformation
             {
-                CommandType = commandtype,
-                CommandString = parametersString
+                CommandType = commandType,
+                CommandString = commandString
             };
         }
 
         protected static ICommandInformation CreateSelectMeasurementMethodCmd(MeasureMethod method)
         {
-            CommandType commandtype;
-            string parametersString;
+            CommandType commandType;
+            string commandString;
             InstrumentCmdParser.SetMeasurementMethod(method,
-                                                     out commandtype,
-                                                     out parametersString);
+                                                     out commandType,
+                                                     out commandString);
             return new CommandInformation
                    {
-                       CommandType = commandtype,
-                       CommandString = parametersString
+                       CommandType = commandType,
+                       CommandString = commandString
                    };
         }
 
         protected static ICommandInformation CreateCalibrateCmd()
         {
-            CommandType commandtype;
-            string parametersString;
-            InstrumentCmdParser.ParseCmdCalibrate(out commandtype, out parametersString);
+            CommandType commandType;
+            string commandString;
+            InstrumentCmdParser.ParseCmdCalibrate(out commandType, out commandString);
             return new CommandInformation
                    {
-                       CommandType = commandtype,
-                       CommandString = parametersString
+                       CommandType = commandType,
+                       CommandString = commandString
                    };
         }
         
@@ -110,44 +110,44 @@ namespace Brimerel.MIP.Reader.VarioskanFlash.Instrument
         /// </summary>
         protected static ICommandInformation CreateAutoCalibrateCmd(bool calibrate, IEnumerable<MeasureMethod> measurementMethods = null)
         {
-            CommandType commandtype;
-            string parametersString;
-            InstrumentCmdParser.SetAutomaticCalibration(calibrate, out commandtype, out parametersString, measurementMethods);
+            CommandType commandType;
+            string commandString;
+            InstrumentCmdParser.SetAutomaticCalibration(calibrate, out commandType, out commandString, measurementMethods);
             return new CommandInformation
             {
-                CommandType = commandtype,
-                CommandString = parametersString
+                CommandType = commandType,
+                CommandString = commandString
             };
         }
 
         protected static ICommandInformation CreateSettleDelayCmd(bool useSettleDelay, TimeSpan settleDelay = default(TimeSpan))
         {
-            CommandType commandtype;
-            string parametersString;
+            CommandType commandType;
+            string commandString;
             if (useSettleDelay)
             {
-                InstrumentCmdParser.ParseCmdSetSettleDelay(settleDelay, out commandtype, out parametersString);
+                InstrumentCmdParser.ParseCmdSetSettleDelay(settleDelay, out commandType, out commandString);
             }
             else
             {
-                InstrumentCmdParser.ParseCmdDoNotUseSettleDelay(out commandtype, out parametersString);
+                InstrumentCmdParser.ParseCmdDoNotUseSettleDelay(out commandType, out commandString);
             }
             return new CommandInformation
             {
-                CommandType = commandtype,
-                CommandString = parametersString
+                CommandType = commandType,
+                CommandString = commandString
             };
         }
 
         protected static ICommandInformation CreatePlateMovementCmd(uint acceleration, TimeSpan settleDelay = default(TimeSpan))
         {
-            CommandType commandtype;
-            string parametersString;
-            InstrumentCmdParser.SetPlateMoveParameters(acceleration, settleDelay, out commandtype, out parametersString);
+            CommandType commandType;
+            string commandString;
+            InstrumentCmdParser.SetPlateMoveParameters(acceleration, settleDelay, out commandType, out commandString);
             return new CommandInformation
             {
-                CommandType = commandtype,
-                CommandString = parametersString
+                CommandType = commandType,
+                CommandString = commandString
             };
         }
 
@@ -237,25 +237,25 @@ namespace Brimerel.MIP.Reader.VarioskanFlash.Instrument
 
         protected static ICommandInformation CreateStartTimerCmd(uint timer, uint centiseconds)
         {
-            CommandType commandtype;
-            string parametersString;
-            InstrumentCmdParser.ParseCmdStartTimer(timer, centiseconds, out commandtype, out parametersString);
+            CommandType commandType;
+            string commandString;
+            InstrumentCmdParser.ParseCmdStartTimer(timer, centiseconds, out commandType, out commandString);
             return new CommandInformation
             {
-                CommandType = commandtype,
-                CommandString = parametersString
+                CommandType = commandType,
+                CommandString = commandString
             };
         }
 
         protected static ICommandInformation CreateWaitTimerCmd(uint timer)
         {
-            CommandType commandtype;
-            string parametersString;
-            InstrumentCmdParser.ParseCmdWaitTimer(timer, out commandtype, out parametersString);
+            CommandType commandType;
+            string commandString;
+            InstrumentCmdParser.ParseCmdWaitTimer(timer, out commandType, out commandString);
             return new CommandInformation
             {
-                CommandType = commandtype,
-                CommandString = parametersString
+                CommandType = commandType,
+                CommandString = commandString
             };
         }
 
@@ -347,19 +347,19 @@ namespace Brimerel.MIP.Reader.VarioskanFlash.Instrument
 
         protected ICommandInformation CreateSelectPhotometricMultiWLWavelengthsCmd(IEnumerable<uint> wavelengths)
         {
-            CommandType commandtype;
-            string parametersString;
+            CommandType commandType;
+            string commandString;
             if (!InstrumentCmdParser.ParseCmdSelectPhotometricWavelengths(wavelengths,
                                                                           SingleCmdMaxLength,
-                                                                          out commandtype,
-                                                                          out parametersString))
+                                                                          out commandType,
+                                                                          out commandString))
             {
                 throw new ArgumentOutOfRangeException("Too much wavelengths");
             }
             return new CommandInformation
             {
-                CommandType = commandtype,
-                CommandString = parametersString
+                CommandType = commandType,
+                CommandString = commandString
             };
         }
 
