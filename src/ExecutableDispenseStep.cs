@@ -224,10 +224,10 @@ namespace Brimerel.MIP.Reader.VarioskanFlash.Instrument
         {
             if (response.CommandType == CommandType.Dispense)
             {
-                uint group, relTime, well, cur;
-                // The reply is parsed with the fourth and fifth values swapped relative to the
-                // later GetWellAndWellPoint call, so cur and well keep their meaning.
-                InstrumentCmdParser.ParseRpyDispense(response.ResponseString, out group, out relTime, out cur, out well);
+                uint dispenser, relTime, column, row;
+                // The reply gives the row before the column, while GetWellAndWellPoint takes the
+                // column (x) first.
+                InstrumentCmdParser.ParseRpyDispense(response.ResponseString, out dispenser, out relTime, out row, out column);
 
                 IMeasurementData data = new MeasurementData();
                 // A dispense gives no reading; the record only marks the well and time of the
@@ -242,7 +242,7 @@ namespace Brimerel.MIP.Reader.VarioskanFlash.Instrument
                 uint wellY;
                 int wellXPoint;
                 int wellYPoint;
-                GetWellAndWellPoint(well, cur, out wellX, out wellY, out wellXPoint, out wellYPoint);
+                GetWellAndWellPoint(column, row, out wellX, out wellY, out wellXPoint, out wellYPoint);
 
                 data.WellX = (int)wellX;
                 data.WellY = (int)wellY;
