@@ -117,14 +117,14 @@ namespace Brimerel.MIP.Reader.VarioskanFlash.Instrument
         {
             get
             {
-                ulong well = 0ul;
+                ulong interval = 0ul;
                 if (MeasurementParameters.WellInterval.HasValue)
                 {
                     // Times are sent in centiseconds, so 250 ms becomes 25; fractions are cut off.
-                    well = (ulong)(MeasurementParameters.WellInterval.Value.TotalMilliseconds / 10.0);
+                    interval = (ulong)(MeasurementParameters.WellInterval.Value.TotalMilliseconds / 10.0);
                 }
 
-                return well;
+                return interval;
             }
         }
 
