@@ -112,10 +112,10 @@ namespace Brimerel.MIP.Reader.VarioskanFlash.Instrument {
         private static ICommandInformation CreateUseSpectralResponseCorrectionCmd(bool use, IEnumerable<MeasureMethod> measurementMethods = null)
         {
             CommandType cmdType;
-            string cmdOut;
-            InstrumentCmdParser.SetSpectralResponseCorrection(use, out cmdType, out cmdOut);
+            string cmdStr;
+            InstrumentCmdParser.SetSpectralResponseCorrection(use, out cmdType, out cmdStr);
             
-            return new CommandInformation() { CommandType = cmdType, CommandString = cmdOut };
+            return new CommandInformation() { CommandType = cmdType, CommandString = cmdStr };
         }
     }
 }

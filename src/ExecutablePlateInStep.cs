@@ -66,8 +66,8 @@ namespace Brimerel.MIP.Reader.VarioskanFlash.Instrument
         /// <returns>true if success. otherwise false.</returns>
         protected override bool HandleReplyData(IResponse response)
         {
-            InstrumentCmdParser.ParseRpyPlateIn(response.ResponseString, out var retVal, out var wasteWellsInserted);
-            IsPlateIn = retVal;
+            InstrumentCmdParser.ParseRpyPlateIn(response.ResponseString, out var isPlateIn, out var wasteWellsInserted);
+            IsPlateIn = isPlateIn;
             IsWasteWellsInserted = wasteWellsInserted;
             // Without CheckPlateInserted the reply always succeeds, even when no plate is
             // reported; the plate and waste-well flags are still recorded.
