@@ -23,18 +23,18 @@ namespace Brimerel.MIP.Reader.VarioskanFlash.Instrument
         /// <param name="singleCmdMaxLength">Max allowed length of a command.</param>
         /// <param name="defaultTimer">Default timer.</param>
         /// <param name="numberOfWells">The number of wells.</param>
-        /// <param name="platetType">The plate type.</param>
+        /// <param name="plateType">The plate type.</param>
         public ExecutableShakeStep(
             IProtocolStep domainStep,
             uint singleCmdMaxLength,
             uint defaultTimer,
             uint numberOfWells,
-            PlateTemplateType platetType)
+            PlateTemplateType plateType)
             : base(domainStep, singleCmdMaxLength, defaultTimer)
         {
             // The well count is used for amplitude only when the plate type is not MicroWell96.
             this._numberOfWells = numberOfWells;
-            this._plateType = platetType;
+            this._plateType = plateType;
         }
 
         /// <summary>
