@@ -297,12 +297,12 @@ namespace Brimerel.MIP.Reader.VarioskanFlash.Instrument
 
             var photometricspectra = new List<Tuple<uint, uint, uint>>();
             var spectrumsteps = steps.Where(s => s.Type == StepType.AbsorbanceSpectrum);
-            foreach (PhotometricSpectrumMeasurementStep Step in spectrumsteps)
+            foreach (PhotometricSpectrumMeasurementStep step in spectrumsteps)
             {
                 photometricspectra.Add(new Tuple<uint, uint, uint>(
-                    (uint)Step.StartWavelength.Value,
-                    (uint)Step.EndWavelength.Value,
-                    (uint)Step.StepSize.Value));
+                    (uint)step.StartWavelength.Value,
+                    (uint)step.EndWavelength.Value,
+                    (uint)step.StepSize.Value));
             }
 
             // Photometric method selection is sent only when some step actually needs photometric
