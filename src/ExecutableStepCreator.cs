@@ -74,8 +74,7 @@ namespace Brimerel.MIP.Reader.VarioskanFlash.Instrument
         public override void SetLayout(LayoutData plateData)
         {
             // A layout of any other type becomes null here rather than failing at this point.
-            VarioPlateLayoutData vlayout = plateData as VarioPlateLayoutData;
-            _layoutData = vlayout;
+            _layoutData = plateData as VarioPlateLayoutData;
             return;
         }
 
