@@ -121,19 +121,19 @@ namespace Brimerel.MIP.Reader.VarioskanFlash.Instrument
                                                                     IEnumerable<IProtocolStep> dispenseSteps = null)
         {
 
-            IList<DispenseStep> dispStep = null;
+            IList<DispenseStep> dispenseStepList = null;
             // An empty sequence is treated the same as null, so no dispense parameters are set
             // from the loop.
             if ((dispenseSteps != null) && dispenseSteps.Any())
             {
-                dispStep = new List<DispenseStep>();
+                dispenseStepList = new List<DispenseStep>();
                 foreach (var item in dispenseSteps)
                 {
                     // The whole list is checked up front, so one wrong item rejects the call
                     // before any step is built.
                     if (item is DispenseStep)
                     {
-                        dispStep.Add(item as DispenseStep);
+                        dispenseStepList.Add(item as DispenseStep);
                     }
                     else
                     {
@@ -143,7 +143,7 @@ namespace Brimerel.MIP.Reader.VarioskanFlash.Instrument
             }
             // Loop steps of any other type become null through the casts and are ignored, with no
             // error.
-            return CreateExecutableStep(measurementStep, defaultTimer, 0, dispStep, kineticLoopStep as KineticLoopStep, wellLoopStep as WellLoopStep);
+            return CreateExecutableStep(measurementStep, defaultTimer, 0, dispenseStepList, kineticLoopStep as KineticLoopStep, wellLoopStep as WellLoopStep);
 
         }
 
