@@ -5,6 +5,7 @@ namespace Brimerel.MIP.Reader.VarioskanFlash.Simulator
     using System;
     using System.Collections.Generic;
     using System.Linq;
+    using Brimerel.MIP.Platform.Domain;
 
     public partial class SimulatedReader
     {
@@ -225,14 +226,14 @@ namespace Brimerel.MIP.Reader.VarioskanFlash.Simulator
             }
 
             var channels = new List<Channel>();
-            switch ((Brimerel.MIP.Platform.Domain.MeasureMethod)this.method)
+            switch ((MeasureMethod)this.method)
             {
-                case Brimerel.MIP.Platform.Domain.MeasureMethod.Photometric:
-                case Brimerel.MIP.Platform.Domain.MeasureMethod.LuminometricUsingFluoroEmissionOptics:
+                case MeasureMethod.Photometric:
+                case MeasureMethod.LuminometricUsingFluoroEmissionOptics:
                     var wavelengths = t.Length == 2 && t[0].Contains("-") ? Scan(t[0], t[1]) : t.Select(U).ToList();
                     channels.AddRange(wavelengths.Select(w => new Channel { Format = FormatPlain, Wavelength = CheckWavelength(w, true), Field = w }));
                     break;
-                case Brimerel.MIP.Platform.Domain.MeasureMethod.LuminometricUsingLuminoOptics:
+                case MeasureMethod.LuminometricUsingLuminoOptics:
                     foreach (var position in t.Select(U))
                     {
                         if (position != 0 && !this.luminoFilters.ContainsKey(position))
@@ -244,16 +245,16 @@ namespace Brimerel.MIP.Reader.VarioskanFlash.Simulator
                     }
 
                     break;
-                case Brimerel.MIP.Platform.Domain.MeasureMethod.FluorometricAbovePlate:
-                case Brimerel.MIP.Platform.Domain.MeasureMethod.FluorometricBelowPlate:
-                case Brimerel.MIP.Platform.Domain.MeasureMethod.TRF_AbovePlate:
-                case Brimerel.MIP.Platform.Domain.MeasureMethod.TRF_BelowPlate:
-                case Brimerel.MIP.Platform.Domain.MeasureMethod.TRF_UsingLuminoOptics:
-                case Brimerel.MIP.Platform.Domain.MeasureMethod.AlphaScreen:
-                case Brimerel.MIP.Platform.Domain.MeasureMethod.Polarisation:
-                case Brimerel.MIP.Platform.Domain.MeasureMethod.TRFDecay_AbovePlate:
-                case Brimerel.MIP.Platform.Domain.MeasureMethod.TRFDecay_BelowPlate:
-                case Brimerel.MIP.Platform.Domain.MeasureMethod.TRFDecay_UsingLuminoOptics:
+                case MeasureMethod.FluorometricAbovePlate:
+                case MeasureMethod.FluorometricBelowPlate:
+                case MeasureMethod.TRF_AbovePlate:
+                case MeasureMethod.TRF_BelowPlate:
+                case MeasureMethod.TRF_UsingLuminoOptics:
+                case MeasureMethod.AlphaScreen:
+                case MeasureMethod.Polarisation:
+                case MeasureMethod.TRFDecay_AbovePlate:
+                case MeasureMethod.TRFDecay_BelowPlate:
+                case MeasureMethod.TRFDecay_UsingLuminoOptics:
                     var pairs = new List<Tuple<uint, uint>>();
                     if (t.Length == 3 && t[0].Contains("-"))
                     {
@@ -275,8 +276,8 @@ namespace Brimerel.MIP.Reader.VarioskanFlash.Simulator
                         throw new Reject(ErrorBadParameter);
                     }
 
-                    int format = this.method == (int)Brimerel.MIP.Platform.Domain.MeasureMethod.Polarisation ? FormatPolarisation
-                        : this.method >= (int)Brimerel.MIP.Platform.Domain.MeasureMethod.TRFDecay_AbovePlate && this.method <= (int)Brimerel.MIP.Platform.Domain.MeasureMethod.TRFDecay_UsingLuminoOptics ? FormatDecay
+                    int format = this.method == (int)MeasureMethod.Polarisation ? FormatPolarisation
+                        : this.method >= (int)MeasureMethod.TRFDecay_AbovePlate && this.method <= (int)MeasureMethod.TRFDecay_UsingLuminoOptics ? FormatDecay
                         : FormatEmission;
                     var decays = format == FormatDecay && this.trfDecay != null ? Steps(this.trfDecay[0], this.trfDecay[1], this.trfDecay[2]) : new List<uint> { 0 };
                     foreach (var pair in pairs)
