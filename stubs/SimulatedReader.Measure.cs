@@ -6,11 +6,16 @@ namespace Brimerel.MIP.Reader.VarioskanFlash.Simulator
     using System.Collections.Generic;
     using System.Linq;
     using Brimerel.MIP.Platform.Domain;
+    using Brimerel.MIP.Reader.VarioskanFlash.Instrument;
 
     public partial class SimulatedReader
     {
-        // MEA reply layouts (InstrumentCmdParser.MEAFormats, token 1 of a MEA line).
-        private const int FormatPlain = 0, FormatEmission = 1, FormatPolarisation = 2, FormatDecay = 3, FormatDispensingEnd = 5;
+        // MEA reply layouts (token 1 of a MEA line).
+        private const int FormatPlain = (int)InstrumentCmdParser.MEAFormats.NoOptionalParametersPresent;
+        private const int FormatEmission = (int)InstrumentCmdParser.MEAFormats.EmissionWaveLength;
+        private const int FormatPolarisation = (int)InstrumentCmdParser.MEAFormats.Polarisation;
+        private const int FormatDecay = (int)InstrumentCmdParser.MEAFormats.TFRDecay;
+        private const int FormatDispensingEnd = (int)InstrumentCmdParser.MEAFormats.DispensingEnd;
 
         /// <summary>PLA values in force: the last PLA, or the default plate.</summary>
         private uint[] CurrentPlate => this.plate ?? this.defaultPlate;
