@@ -135,14 +135,14 @@ namespace Brimerel.MIP.Reader.VarioskanFlash.Simulator
             // SET 0 group size (the well loop): the wells, in the order of their first point, are
             // measured in blocks of that many, each block through every kinetic round before the next.
             var wells = points.Select(pt => Tuple.Create(pt.Item1 / p[6], pt.Item2 / p[7])).ToList();
-            var blocks = wells.Distinct().ToList();
-            int blockSize = this.measureParameters[0] == 0 ? blocks.Count : (int)this.measureParameters[0];
-            for (int g = 0; g * blockSize < blocks.Count; g++)
+            var distinctWells = wells.Distinct().ToList();
+            int blockSize = this.measureParameters[0] == 0 ? distinctWells.Count : (int)this.measureParameters[0];
+            for (int g = 0; g * blockSize < distinctWells.Count; g++)
             for (uint k = 0; k < rounds; k++)
             {
                 for (int i = 0; i < points.Count; i++)
                 {
-                    if (blocks.IndexOf(wells[i]) / blockSize != g)
+                    if (distinctWells.IndexOf(wells[i]) / blockSize != g)
                     {
                         continue;
                     }
