@@ -9,6 +9,8 @@ namespace Brimerel.MIP.Reader.VarioskanFlash.Simulator
     using System.Linq;
     using System.Text;
     using Brimerel.MIP.Platform.Domain;
+    using NonVolatileParameters = Brimerel.MIP.Reader.VarioskanFlash.Instrument.InstrumentCmdParser.NonVolatileParameters;
+    using VolatileParameters = Brimerel.MIP.Reader.VarioskanFlash.Instrument.InstrumentCmdParser.VolatileParameters;
 
     /// <summary>
     /// The simulated reader. <see cref="Send"/> takes one command line, carries it out and raises
@@ -459,13 +461,13 @@ namespace Brimerel.MIP.Reader.VarioskanFlash.Simulator
             }
 
             var rest = a.Skip(1).ToArray();
-            switch (U(a[0]))
+            switch ((NonVolatileParameters)U(a[0]))
             {
-                case 0: // serial number
+                case NonVolatileParameters.InstrumentSerialNumber:
                     Args(rest, 1);
                     this.instrumentSerial = rest[0];
                     break;
-                case 1: // default dispenser parameters: d slope start top aspirate cutoff syringe tipType tipPos [pullback]; 0 = not set, keep
+                case NonVolatileParameters.DefaultDispenserParameters: // d slope start top aspirate cutoff syringe tipType tipPos [pullback]; 0 = not set, keep
                     if (rest.Length != 9 && rest.Length != 10)
                     {
                         throw new Reject(ErrorBadParameter);
@@ -494,7 +496,7 @@ namespace Brimerel.MIP.Reader.VarioskanFlash.Simulator
 
                     d.Changed = this.Now;
                     break;
-                case 2: // instrument name: the rest of the line
+                case NonVolatileParameters.InstrumentName: // the rest of the line
                     if (rest.Length == 0)
                     {
                         throw new Reject(ErrorBadParameter);
@@ -502,27 +504,32 @@ namespace Brimerel.MIP.Reader.VarioskanFlash.Simulator
 
                     this.instrumentName = string.Join(" ", rest);
                     break;
-                case 3:
+                case NonVolatileParameters.HWAddressOfLANInterface:
                     Args(rest, 1);
                     this.macAddress = rest[0];
                     break;
-                case 4: // result scaling factor of the current method
+                case NonVolatileParameters.ResultScalingFactorForCurrentMeasurementMethod:
                     Args(rest, 1);
                     this.NeedMethod();
                     this.scalingFactors[this.method] = float.Parse(rest[0], NumberStyles.Float, Inv);
                     this.scalingDates[this.method] = this.Now;
                     break;
-                case 5: // default PMT voltage of the current method
+                case NonVolatileParameters.DefaultPMTVoltageForCurrentMeasurementMethod:
                     Args(rest, 1);
                     this.NeedMethod();
                     this.defaultPmt[this.method] = U(rest[0]);
                     break;
-                case 6: // current plate becomes the default plate
+                case NonVolatileParameters.SetCurrentPlateAsDefaultPlate:
                     Args(rest, 0);
                     this.defaultPlate = (uint[])this.CurrentPlate.Clone();
                     this.defaultPlateChanged = this.Now;
                     break;
-                case 7: case 9: case 10: case 11: case 12: case 13:
+                case NonVolatileParameters.TemperatureControlParametersForHeater:
+                case NonVolatileParameters.SerialPortBaudrate:
+                case NonVolatileParameters.PlateOutPositionAdjustment:
+                case NonVolatileParameters.EmissionSpectrumSmoothingValue:
+                case NonVolatileParameters.LANInterfaceIPAddress:
+                case NonVolatileParameters.DefinePlateSensingPosition:
                     if (rest.Length == 0)
                     {
                         throw new Reject(ErrorBadParameter);
@@ -544,23 +551,23 @@ namespace Brimerel.MIP.Reader.VarioskanFlash.Simulator
             }
 
             var v = a.Skip(1).Select(U).ToArray();
-            switch (U(a[0]))
+            switch ((VolatileParameters)U(a[0]))
             {
-                case 0: // measure parameters
+                case VolatileParameters.MeasureParameters:
                     Args(v, 9);
                     Range(v[1], 1, 8);
                     this.measureParameters = v;
                     break;
-                case 1: // plate move: acceleration, speed, settle delay
+                case VolatileParameters.PlateMoveParameters: // acceleration, speed, settle delay
                     Args(v, 3);
                     this.plateMove = v;
                     break;
-                case 2: // measurement method
+                case VolatileParameters.MeasureMethod:
                     Args(v, 1);
                     this.NeedInstalled((int)v[0]);
                     this.method = (int)v[0];
                     break;
-                case 3: // automatic calibration [methods]
+                case VolatileParameters.AutomaticCalibrationSelection: // on/off [methods]
                     if (v.Length < 1)
                     {
                         throw new Reject(ErrorBadParameter);
@@ -574,15 +581,15 @@ namespace Brimerel.MIP.Reader.VarioskanFlash.Simulator
                     this.autoCalibration = Flag(v[0]);
                     this.autoCalibrationMethods = v.Skip(1).Select(m => (int)m).ToList();
                     break;
-                case 4:
+                case VolatileParameters.StatusReporting:
                     Args(v, 1);
                     this.statusReporting = Flag(v[0]);
                     break;
-                case 5:
+                case VolatileParameters.PlateSensing:
                     Args(v, 1);
                     this.plateSensing = Flag(v[0]);
                     break;
-                case 6: // automatic tip priming: volume [limit]; 0 = off
+                case VolatileParameters.AutomaticDispenserTipPriming: // volume [limit]; 0 = off
                     if (v.Length != 1 && v.Length != 2)
                     {
                         throw new Reject(ErrorBadParameter);
@@ -591,7 +598,7 @@ namespace Brimerel.MIP.Reader.VarioskanFlash.Simulator
                     this.autoPrimeVolume = v[0];
                     this.autoPrimeLimit = v.Length == 2 ? v[1] : 0;
                     break;
-                case 7: // dispenser parameters: d slope start top aspirate cutoff
+                case VolatileParameters.DispenserParameters: // d slope start top aspirate cutoff
                     Args(v, 6);
                     var d = this.Installed(v[0]);
                     d.Slope = v[1];
@@ -600,7 +607,7 @@ namespace Brimerel.MIP.Reader.VarioskanFlash.Simulator
                     d.Aspirate = v[4];
                     d.Cutoff = v[5];
                     break;
-                case 8: // TRF timing pairs (delay, integration)
+                case VolatileParameters.TRF_TimingParameters: // pairs (delay, integration)
                     if (v.Length % 2 != 0)
                     {
                         throw new Reject(ErrorBadParameter);
@@ -616,11 +623,11 @@ namespace Brimerel.MIP.Reader.VarioskanFlash.Simulator
 
                     this.trfTimings = v.ToList();
                     break;
-                case 9:
+                case VolatileParameters.ExpandedDynamicRange:
                     Args(v, 1);
                     this.expandedDynamicRange = Flag(v[0]);
                     break;
-                case 10: // TRF decay: start stop step integration
+                case VolatileParameters.TFRDecay: // start stop step integration
                     Args(v, 4);
                     if (v[2] == 0 || v[1] < v[0])
                     {
@@ -629,11 +636,11 @@ namespace Brimerel.MIP.Reader.VarioskanFlash.Simulator
 
                     this.trfDecay = v;
                     break;
-                case 11:
+                case VolatileParameters.LuminometricDarkLevelInterpolation:
                     Args(v, 1);
                     this.darkLevelInterpolation = Range(v[0], 0, 2);
                     break;
-                case 12:
+                case VolatileParameters.SpectralResponseCorrection:
                     Args(v, 1);
                     this.spectralCorrection = Flag(v[0]);
                     break;
