@@ -9,6 +9,8 @@ namespace Brimerel.MIP.Reader.VarioskanFlash.Simulator
     using System.Linq;
     using System.Text;
     using Brimerel.MIP.Platform.Domain;
+    using Brimerel.MIP.Reader.VarioskanFlash.Instrument;
+    using Motor = Brimerel.MIP.Reader.VarioskanFlash.Instrument.InstrumentCmdParser.ActualMotorPosSteps;
     using NonVolatileParameters = Brimerel.MIP.Reader.VarioskanFlash.Instrument.InstrumentCmdParser.NonVolatileParameters;
     using VolatileParameters = Brimerel.MIP.Reader.VarioskanFlash.Instrument.InstrumentCmdParser.VolatileParameters;
 
@@ -265,7 +267,7 @@ namespace Brimerel.MIP.Reader.VarioskanFlash.Simulator
                     }
 
                     this.IsPlateIn = true;
-                    this.steppers[0] = this.steppers[1] = 0;
+                    this.steppers[(int)Motor.XMotor] = this.steppers[(int)Motor.YMotor] = 0;
                     data.Add(string.Format("PIN {0} {1}", this.settings.PlatePresent || !this.plateSensing ? 1 : 0, this.settings.WasteWellsInserted ? 1 : 0));
                     return StatusOk;
                 case "POU":
@@ -277,8 +279,8 @@ namespace Brimerel.MIP.Reader.VarioskanFlash.Simulator
 
                     this.IsPlateIn = false;
                     this.shake = null;
-                    this.steppers[0] = -2500;
-                    this.steppers[1] = 0;
+                    this.steppers[(int)Motor.XMotor] = -2500;
+                    this.steppers[(int)Motor.YMotor] = 0;
                     return StatusOk;
                 case "SHA":
                     return this.Shake(a);
@@ -351,7 +353,7 @@ namespace Brimerel.MIP.Reader.VarioskanFlash.Simulator
                     return StatusOk;
                 case "SRE":
                     Args(a, 0);
-                    data.Add("SRE 0"); // InstrumentStatusReport.Idle
+                    data.Add("SRE " + (int)InstrumentStatusReport.Idle);
                     return StatusOk;
                 case "TRA":
                     Args(a, 0);
@@ -699,7 +701,7 @@ namespace Brimerel.MIP.Reader.VarioskanFlash.Simulator
             }
 
             // Background mode keeps shaking; timed modes end with the command (no timing model).
-            this.shake = v[5] == 0 ? v : null;
+            this.shake = v[5] == (uint)InstrumentCmdParser.ShakeMode.Background ? v : null;
             return StatusOk;
         }
 
