@@ -33,7 +33,7 @@ namespace Brimerel.MIP.Reader.VarioskanFlash.Simulator
         public const uint ErrorNoSuchDispenser = 20;    // dispenser not installed
         public const uint ErrorNotReady = 4;            // measurement not set up: method, wavelengths, points
         public const uint ErrorMethodNotInstalled = 2;  // SET 2 / SET 3 with a method not in the settings
-        public const uint ErrorNoLuminoModule = 32;     // lumino command without the module (CM uses 32 for the same case)
+        public const uint ErrorNoLuminoModule = 32;     // lumino command without the module (CommandMapper uses 32 for the same case)
         public const uint WarningNotPrimed = 103;       // dispensing from a dispenser that was not primed
 
         private const string CrLf = "\r\n";
