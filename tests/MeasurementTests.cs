@@ -25,7 +25,7 @@ namespace Brimerel.MIP.Reader.VarioskanFlash.Instrument.Tests
         /// <summary>The reader's value for a well (SimulatedReader.Measure): well value times wavelength / 1000 (the well value when none), plus 1 % per kinetic round.</summary>
         private static double Expected(Point2D well, int wavelength, int round = 0)
         {
-            var value = Plate[(int)well.Y][(int)well.X];
+            var value = Plate[well.Y][well.X];
             return (wavelength == 0 ? value : value * wavelength / 1000.0) * (1 + (0.01 * round));
         }
 
@@ -56,7 +56,7 @@ namespace Brimerel.MIP.Reader.VarioskanFlash.Instrument.Tests
             Assert.Equal(expected.Count, rig.Results.Count);
             foreach (var (e, m) in expected.Zip(rig.Results.Cast<MeasurementData>()))
             {
-                Assert.Equal(((int)e.w.X, (int)e.w.Y, 0, 0, e.ex, e.em, 0), (m.WellX, m.WellY, m.WellPointX, m.WellPointY, m.ExcitationWavelength, m.EmissionWavelength, m.Iteration));
+                Assert.Equal((e.w.X, e.w.Y, 0, 0, e.ex, e.em, 0), (m.WellX, m.WellY, m.WellPointX, m.WellPointY, m.ExcitationWavelength, m.EmissionWavelength, m.Iteration));
                 Assert.Equal(Expected(e.w, e.at), m.MeasurementValue, 5);
                 Assert.Equal((step.Id, false), (m.StepID, m.Saturation));
             }
@@ -186,7 +186,7 @@ namespace Brimerel.MIP.Reader.VarioskanFlash.Instrument.Tests
             Assert.Empty(rig.StepErrors);
             var blocks = wells.Select((w, i) => (w, block: blockSize > 0 ? i / blockSize : 0));
             var expected = blocks.GroupBy(b => b.block).SelectMany(g => Enumerable.Range(0, Math.Max(1, rounds)).SelectMany(k => g.Select(b => (b.w, k)))).ToList();
-            Assert.Equal(expected.Select(e => ((int)e.w.X, (int)e.w.Y, e.k)), rig.Results.Select(m => (m.WellX, m.WellY, m.Iteration)));
+            Assert.Equal(expected.Select(e => (e.w.X, e.w.Y, e.k)), rig.Results.Select(m => (m.WellX, m.WellY, m.Iteration)));
             Assert.Equal(expected.Select(e => Math.Round(Expected(e.w, 405, e.k), 5)), rig.Results.Select(m => Math.Round(m.MeasurementValue, 5)));
             Assert.Equal(notifications, string.Join(" ", notes));
         }
