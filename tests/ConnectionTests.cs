@@ -14,7 +14,7 @@ namespace Brimerel.MIP.Reader.VarioskanFlash.Instrument.Tests
     {
         private const string LuminoFilter = "LFI 2 560 20 Green 15.01.2024 09:30:00";
 
-        // ---- 1. Handshake ----
+        // ---- Handshake ----
 
         [Fact]
         public void HandshakeStoresWhatTheReaderReports()
@@ -75,7 +75,7 @@ namespace Brimerel.MIP.Reader.VarioskanFlash.Instrument.Tests
             Assert.True(done.Last().Success && ins.TakingCommands);
         }
 
-        // ---- 2. Post-handshake ----
+        // ---- Post-handshake ----
 
         [Fact]
         public void PostHandshakeKeepsStoredSetPointAndResendsIt()
@@ -104,7 +104,7 @@ namespace Brimerel.MIP.Reader.VarioskanFlash.Instrument.Tests
             Assert.Equal(sent, rig.Reader.Sent.Skip(count).SingleOrDefault());
         }
 
-        // ---- 3. Instrument model ----
+        // ---- Instrument model ----
 
         [Fact]
         public void InstrumentModelShowsTheReadersModules()
@@ -158,7 +158,7 @@ namespace Brimerel.MIP.Reader.VarioskanFlash.Instrument.Tests
             Assert.DoesNotContain(rig.Instrument.GetInstrument().InstrumentModules, x => x.MeasurementMethods.HasFlag(MeasurementMethods.Lum) || x.MeasurementMethods.HasFlag(MeasurementMethods.LumiSens));
         }
 
-        // ---- 4. Status and temperature ----
+        // ---- Status and temperature ----
 
         [Fact]
         public void TemperatureReportFillsElementsTemperatureAndRunLog()
@@ -188,7 +188,7 @@ namespace Brimerel.MIP.Reader.VarioskanFlash.Instrument.Tests
             Assert.Equal(expected, Assert.Single(reports).RunLogData.Severity);
         }
 
-        // ---- 5. Errors ----
+        // ---- Errors ----
 
         [Fact]
         public void ErrorStatusGivesMessageWithInstrumentAndSerial()
@@ -213,7 +213,7 @@ namespace Brimerel.MIP.Reader.VarioskanFlash.Instrument.Tests
             Assert.Equal(new[] { true, false }, rig.Handshakes.Select(h => h.HasError));
         }
 
-        // ---- 6. Disconnect ----
+        // ---- Disconnect ----
 
         [Fact]
         public void ByebyeStopsStatusReportingAndTemperatureMonitoring()

@@ -8,7 +8,7 @@ namespace Brimerel.MIP.Reader.VarioskanFlash.Instrument.Tests
 
     public class InstrumentCmdParserTests
     {
-        // ---- 1. Reply classification (ParseResponse) ----
+        // ---- Reply classification (ParseResponse) ----
 
         private record Reply(CommandType Type, bool InfoOnly, bool HasData, bool Executing, bool Executed,
                              bool Error, bool Warning, uint Status);
@@ -53,7 +53,7 @@ namespace Brimerel.MIP.Reader.VarioskanFlash.Instrument.Tests
             Assert.Throws<NotImplementedException>(() => Classify("XYZ END 0"));
         }
 
-        // ---- 2. Command strings with format rules ----
+        // ---- Command strings with format rules ----
 
         [Theory]
         [InlineData(new uint[] { 405, 620 }, 11u, true, "FIL 405 620")]
@@ -120,7 +120,7 @@ namespace Brimerel.MIP.Reader.VarioskanFlash.Instrument.Tests
             Assert.Equal((2u, TimeSpan.FromSeconds(2.5)), (timer, wait));
         }
 
-        // ---- 3. Version reply (ParseResponseGetVersion) ----
+        // ---- Version reply (ParseResponseGetVersion) ----
 
         [Theory]
         [InlineData("VER Varioskan Flash 2.4.5 1234567", "Varioskan Flash", 2u, 4u, 5u, "1234567")]
@@ -142,7 +142,7 @@ namespace Brimerel.MIP.Reader.VarioskanFlash.Instrument.Tests
             Assert.Equal(("Varioskan Flash", 2u, 4u, 5u, "1.0-A"), (n, ma, mi, b, s));
         }
 
-        // ---- 4. Temperature reply (ParseTemperature) ----
+        // ---- Temperature reply (ParseTemperature) ----
 
         [Theory]
         [InlineData("TEM 370 372 374 999", 37.2)]    // internal temperature is not averaged
@@ -154,7 +154,7 @@ namespace Brimerel.MIP.Reader.VarioskanFlash.Instrument.Tests
             Assert.Equal(expected, P.ParseTemperature(reply), 3);
         }
 
-        // ---- 5. Filter definition (ParseCmdDefineFilter) ----
+        // ---- Filter definition (ParseCmdDefineFilter) ----
 
         [Theory]
         [InlineData(0u, 10, false)]
@@ -177,7 +177,7 @@ namespace Brimerel.MIP.Reader.VarioskanFlash.Instrument.Tests
             Assert.Equal("LFI 1 450 10 Blue&filter 02.01.2024 03:04:05", cmd);
         }
 
-        // ---- 6. Measure-point mask for a partial plate (ParseCmdSelectMeasurePoints) ----
+        // ---- Measure-point mask for a partial plate (ParseCmdSelectMeasurePoints) ----
 
         // Wells A1 (column 0, row 0) and B3 (column 2, row 1) of a 12x8 plate, one point per well:
         // 12 points a row = 3 hex digits, first point in the high bit -> "800" then "200", six empty rows.
