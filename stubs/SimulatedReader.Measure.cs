@@ -5,11 +5,17 @@ namespace Brimerel.MIP.Reader.VarioskanFlash.Simulator
     using System;
     using System.Collections.Generic;
     using System.Linq;
+    using Brimerel.MIP.Platform.Domain;
+    using Brimerel.MIP.Reader.VarioskanFlash.Instrument;
 
     public partial class SimulatedReader
     {
-        // MEA reply layouts (InstrumentCmdParser.MEAFormats, token 1 of a MEA line).
-        private const int FormatPlain = 0, FormatEmission = 1, FormatPolarisation = 2, FormatDecay = 3, FormatDispensingEnd = 5;
+        // MEA reply layouts (token 1 of a MEA line).
+        private const int FormatPlain = (int)InstrumentCmdParser.MEAFormats.NoOptionalParametersPresent;
+        private const int FormatEmission = (int)InstrumentCmdParser.MEAFormats.EmissionWaveLength;
+        private const int FormatPolarisation = (int)InstrumentCmdParser.MEAFormats.Polarisation;
+        private const int FormatDecay = (int)InstrumentCmdParser.MEAFormats.TFRDecay;
+        private const int FormatDispensingEnd = (int)InstrumentCmdParser.MEAFormats.DispensingEnd;
 
         /// <summary>PLA values in force: the last PLA, or the default plate.</summary>
         private uint[] CurrentPlate => this.plate ?? this.defaultPlate;
@@ -129,14 +135,14 @@ namespace Brimerel.MIP.Reader.VarioskanFlash.Simulator
             // SET 0 group size (the well loop): the wells, in the order of their first point, are
             // measured in blocks of that many, each block through every kinetic round before the next.
             var wells = points.Select(pt => Tuple.Create(pt.Item1 / p[6], pt.Item2 / p[7])).ToList();
-            var blocks = wells.Distinct().ToList();
-            int blockSize = this.measureParameters[0] == 0 ? blocks.Count : (int)this.measureParameters[0];
-            for (int g = 0; g * blockSize < blocks.Count; g++)
+            var distinctWells = wells.Distinct().ToList();
+            int blockSize = this.measureParameters[0] == 0 ? distinctWells.Count : (int)this.measureParameters[0];
+            for (int g = 0; g * blockSize < distinctWells.Count; g++)
             for (uint k = 0; k < rounds; k++)
             {
                 for (int i = 0; i < points.Count; i++)
                 {
-                    if (blocks.IndexOf(wells[i]) / blockSize != g)
+                    if (distinctWells.IndexOf(wells[i]) / blockSize != g)
                     {
                         continue;
                     }
@@ -225,14 +231,14 @@ namespace Brimerel.MIP.Reader.VarioskanFlash.Simulator
             }
 
             var channels = new List<Channel>();
-            switch ((Brimerel.MIP.Platform.Domain.MeasureMethod)this.method)
+            switch ((MeasureMethod)this.method)
             {
-                case Brimerel.MIP.Platform.Domain.MeasureMethod.Photometric:
-                case Brimerel.MIP.Platform.Domain.MeasureMethod.LuminometricUsingFluoroEmissionOptics:
+                case MeasureMethod.Photometric:
+                case MeasureMethod.LuminometricUsingFluoroEmissionOptics:
                     var wavelengths = t.Length == 2 && t[0].Contains("-") ? Scan(t[0], t[1]) : t.Select(U).ToList();
                     channels.AddRange(wavelengths.Select(w => new Channel { Format = FormatPlain, Wavelength = CheckWavelength(w, true), Field = w }));
                     break;
-                case Brimerel.MIP.Platform.Domain.MeasureMethod.LuminometricUsingLuminoOptics:
+                case MeasureMethod.LuminometricUsingLuminoOptics:
                     foreach (var position in t.Select(U))
                     {
                         if (position != 0 && !this.luminoFilters.ContainsKey(position))
@@ -244,16 +250,16 @@ namespace Brimerel.MIP.Reader.VarioskanFlash.Simulator
                     }
 
                     break;
-                case Brimerel.MIP.Platform.Domain.MeasureMethod.FluorometricAbovePlate:
-                case Brimerel.MIP.Platform.Domain.MeasureMethod.FluorometricBelowPlate:
-                case Brimerel.MIP.Platform.Domain.MeasureMethod.TRF_AbovePlate:
-                case Brimerel.MIP.Platform.Domain.MeasureMethod.TRF_BelowPlate:
-                case Brimerel.MIP.Platform.Domain.MeasureMethod.TRF_UsingLuminoOptics:
-                case Brimerel.MIP.Platform.Domain.MeasureMethod.AlphaScreen:
-                case Brimerel.MIP.Platform.Domain.MeasureMethod.Polarisation:
-                case Brimerel.MIP.Platform.Domain.MeasureMethod.TRFDecay_AbovePlate:
-                case Brimerel.MIP.Platform.Domain.MeasureMethod.TRFDecay_BelowPlate:
-                case Brimerel.MIP.Platform.Domain.MeasureMethod.TRFDecay_UsingLuminoOptics:
+                case MeasureMethod.FluorometricAbovePlate:
+                case MeasureMethod.FluorometricBelowPlate:
+                case MeasureMethod.TRF_AbovePlate:
+                case MeasureMethod.TRF_BelowPlate:
+                case MeasureMethod.TRF_UsingLuminoOptics:
+                case MeasureMethod.AlphaScreen:
+                case MeasureMethod.Polarisation:
+                case MeasureMethod.TRFDecay_AbovePlate:
+                case MeasureMethod.TRFDecay_BelowPlate:
+                case MeasureMethod.TRFDecay_UsingLuminoOptics:
                     var pairs = new List<Tuple<uint, uint>>();
                     if (t.Length == 3 && t[0].Contains("-"))
                     {
@@ -275,8 +281,8 @@ namespace Brimerel.MIP.Reader.VarioskanFlash.Simulator
                         throw new Reject(ErrorBadParameter);
                     }
 
-                    int format = this.method == (int)Brimerel.MIP.Platform.Domain.MeasureMethod.Polarisation ? FormatPolarisation
-                        : this.method >= (int)Brimerel.MIP.Platform.Domain.MeasureMethod.TRFDecay_AbovePlate && this.method <= (int)Brimerel.MIP.Platform.Domain.MeasureMethod.TRFDecay_UsingLuminoOptics ? FormatDecay
+                    int format = this.method == (int)MeasureMethod.Polarisation ? FormatPolarisation
+                        : this.method >= (int)MeasureMethod.TRFDecay_AbovePlate && this.method <= (int)MeasureMethod.TRFDecay_UsingLuminoOptics ? FormatDecay
                         : FormatEmission;
                     var decays = format == FormatDecay && this.trfDecay != null ? Steps(this.trfDecay[0], this.trfDecay[1], this.trfDecay[2]) : new List<uint> { 0 };
                     foreach (var pair in pairs)
