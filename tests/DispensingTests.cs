@@ -37,7 +37,7 @@ namespace Brimerel.MIP.Reader.VarioskanFlash.Instrument.Tests
             this.rig.Run(new PrimeProcedure { Dispensers = new[] { new KeyValuePair<uint, uint>(dispenser, volume) }, Speed = DispensingSpeedSelection.High });
         }
 
-        // ---- Jobs ----
+        // ---- Dispense step and dispenser procedures ----
 
         [Fact]
         public void DispenseStepDispensesIntoEachSelectedWell()

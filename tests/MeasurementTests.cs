@@ -62,7 +62,7 @@ namespace Brimerel.MIP.Reader.VarioskanFlash.Instrument.Tests
             }
         }
 
-        // ---- Jobs ----
+        // ---- Each measurement family ----
 
         [Fact]
         public void AbsorbanceAtSeveralWavelengthsGivesEachWellAtEach()
@@ -213,7 +213,7 @@ namespace Brimerel.MIP.Reader.VarioskanFlash.Instrument.Tests
             Assert.Equal(sent, rig.Reader.Sent.Count);
         }
 
-        // ---- Rules, branches and error paths the jobs rest on ----
+        // ---- Loops, statuses and command details ----
 
         /// <summary>
         /// A step run again after its last well block was partial (3 wells in blocks of 2) counts

@@ -31,7 +31,7 @@ namespace Brimerel.MIP.Reader.VarioskanFlash.Instrument.Tests
             return settings;
         }
 
-        // ---- the jobs ----
+        // ---- Lumino, settings and stepper procedures ----
 
         [Fact]
         public void DefineFiltersDeletesFirstThenAddsAndReadsTheListAgain()
@@ -122,7 +122,7 @@ namespace Brimerel.MIP.Reader.VarioskanFlash.Instrument.Tests
             Assert.Equal("POS 2 500", rig.Reader.Sent.Last());
         }
 
-        // ---- rules, branches and error paths ----
+        // ---- Failures and refusals ----
 
         [Fact]
         public void FailingFilterCommandEndsTheProcedureAndDropsTheRest()

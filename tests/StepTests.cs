@@ -40,7 +40,7 @@ namespace Brimerel.MIP.Reader.VarioskanFlash.Instrument.Tests
             return (ExecutableStepBase)step;
         }
 
-        // ---- Jobs ----
+        // ---- Each step ----
 
         [Theory]
         [InlineData(true, false, new[] { "EAK", "SET 3 1", "SET 12 1" })]
@@ -211,7 +211,7 @@ namespace Brimerel.MIP.Reader.VarioskanFlash.Instrument.Tests
             Assert.False(string.IsNullOrEmpty(this.rig.Instrument.GetErrorMessage(error.StatusCode, error.IsError, error.IsWarning)));
         }
 
-        // ---- Rules the jobs rest on ----
+        // ---- Shake, calibration and step-end rules ----
 
         [Theory]
         [InlineData(ShakeType.Continuous, ShakeEndType.OnTimeAtEnd, "SHA 1000 1000 0 20 10 2")]
