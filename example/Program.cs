@@ -83,7 +83,7 @@ namespace Brimerel.MIP.Reader.VarioskanFlash.Example
             foreach (var step in new[] { creator.CreatePlateInStep(0), creator.CreateExecutableStep(absorbance, 0), creator.CreatePlateOutStep(0) })
             {
                 IResponse error = null;
-                ((ExecutableStepBase)step).Error += (s, r) => error = r;
+                step.Error += (s, r) => error = r;
                 mapper.Execute(mapper.Map(step), step);
                 if (error != null)
                 {
@@ -92,9 +92,9 @@ namespace Brimerel.MIP.Reader.VarioskanFlash.Example
                 }
             }
 
-            foreach (var well in results.OrderBy(m => m.WellY).ThenBy(m => m.WellX).ThenBy(m => ((MeasurementData)m).ExcitationWavelength))
+            foreach (var well in results.OrderBy(m => m.WellY).ThenBy(m => m.WellX).ThenBy(m => m.ExcitationWavelength))
             {
-                Console.WriteLine("  well {0}{1} {2} nm: {3}", (char)('A' + well.WellY), well.WellX + 1, ((MeasurementData)well).ExcitationWavelength, well.MeasurementValue);
+                Console.WriteLine("  well {0}{1} {2} nm: {3}", (char)('A' + well.WellY), well.WellX + 1, well.ExcitationWavelength, well.MeasurementValue);
             }
 
             mapper.Execute(mapper.Byebye());

@@ -62,7 +62,7 @@ namespace Brimerel.MIP.Reader.VarioskanFlash.Instrument.Tests
             var second = new DispenseStep { Dispenser = 2, Volume = 30, MeasurementIteration = 2, IsInKineticLoop = true };
             var first = new DispenseStep { Dispenser = 1, Volume = 50, MeasurementIteration = 1, IsInKineticLoop = true, PrimeTip = true };
 
-            var step = (ExecutableStepBase)this.rig.Creator.CreateExecutableLoopStep(absorbance, 0, loop, null, new[] { second, first });
+            var step = this.rig.Creator.CreateExecutableLoopStep(absorbance, 0, loop, null, new[] { second, first });
             var iterations = new List<int>();
             step.StepIterationChanged += (s, e) => iterations.Add(e.Iteration);
 

@@ -54,7 +54,7 @@ namespace Brimerel.MIP.Reader.VarioskanFlash.Instrument.Tests
         {
             var expected = Wells.SelectMany(w => excitation.Select((ex, i) => (w, ex, em: emission[i], at: valueAt[i]))).ToList();
             Assert.Equal(expected.Count, rig.Results.Count);
-            foreach (var (e, m) in expected.Zip(rig.Results.Cast<MeasurementData>()))
+            foreach (var (e, m) in expected.Zip(rig.Results))
             {
                 Assert.Equal((e.w.X, e.w.Y, 0, 0, e.ex, e.em, 0), (m.WellX, m.WellY, m.WellPointX, m.WellPointY, m.ExcitationWavelength, m.EmissionWavelength, m.Iteration));
                 Assert.Equal(Expected(e.w, e.at), m.MeasurementValue, 5);
@@ -179,7 +179,7 @@ namespace Brimerel.MIP.Reader.VarioskanFlash.Instrument.Tests
             var kinetic = rounds > 0 ? new KineticLoopStep { LoopCount = rounds, IterationInterval = TimeSpan.FromSeconds(1) } : null;
             var executable = rig.Creator.CreateExecutableLoopStep(step, 0, kinetic, blockSize > 0 ? new WellLoopStep { WellCount = blockSize } : null);
             var notes = new List<string>();
-            ((ExecutableStepBase)executable).StepIterationChanged += (s, e) =>
+            executable.StepIterationChanged += (s, e) =>
                 notes.Add((e.IsKineticIterationChanged ? "K" : string.Empty) + (e.IsWellLoopIterationChanged ? "W" : string.Empty) + e.Iteration + "/" + e.WellLoopIteration);
             rig.Run(executable);
 
@@ -227,7 +227,7 @@ namespace Brimerel.MIP.Reader.VarioskanFlash.Instrument.Tests
             step.Wavelengths.Add(new SingleWavelength { Wavelength = 405 });
             var executable = rig.Creator.CreateExecutableLoopStep(step, 0, null, new WellLoopStep { WellCount = 2 });
             var notes = new List<int?>();
-            ((ExecutableStepBase)executable).StepIterationChanged += (s, e) => notes.Add(e.WellLoopIteration);
+            executable.StepIterationChanged += (s, e) => notes.Add(e.WellLoopIteration);
             rig.Run(executable);
             rig.Run(executable);
             Assert.Equal(new int?[] { 0, 1, -1, 0, 1, -1 }, notes);
@@ -292,7 +292,7 @@ namespace Brimerel.MIP.Reader.VarioskanFlash.Instrument.Tests
             var rig = PlateIn();
             var executable = rig.Creator.CreateExecutableStep(step, 0, 3);
             var notes = 0;
-            ((ExecutableStepBase)executable).StepIterationChanged += (s, e) => notes++;
+            executable.StepIterationChanged += (s, e) => notes++;
             rig.Run(executable);
             Assert.Equal(Enumerable.Repeat(3, Wells.Length), rig.Results.Select(m => m.Iteration));
             Assert.Equal(0, notes);

@@ -81,7 +81,7 @@ namespace Brimerel.MIP.Reader.VarioskanFlash.Instrument.Tests
         /// </summary>
         public void Run(IExecutableStep step)
         {
-            ((ExecutableStepBase)step).Error += (s, r) => this.StepErrors.Add(r);
+            step.Error += (s, r) => this.StepErrors.Add(r);
             this.Mapper.Execute(this.Mapper.Map(step), step);
         }
 
