@@ -179,31 +179,31 @@ namespace Brimerel.MIP.Reader.VarioskanFlash.Instrument
         /// </summary>
         protected ICommandInformation CreateSetTRFTimingsCmd()
         {
-            CommandType commandtype;
-            string parametersString;
+            CommandType commandType;
+            string commandString;
             string errMsg;
             if (!InstrumentCmdParser.SetTRFTimingParameters(Timings, SingleCmdMaxLength,
-                                                            out commandtype, out parametersString, out errMsg))
+                                                            out commandType, out commandString, out errMsg))
             {
                 throw new ArgumentOutOfRangeException(string.Format("ERROR: {0}", errMsg));
             }
             return new CommandInformation
                    {
-                       CommandType = commandtype,
-                       CommandString = parametersString
+                       CommandType = commandType,
+                       CommandString = commandString
                    };
         }
 
         protected ICommandInformation CreateBandwidthSelectionCmd()
         {
-            CommandType commandtype;
-            string parametersString;
+            CommandType commandType;
+            string commandString;
             InstrumentCmdParser.ParseCmdBandwithSelect(UseNormalExcitationBandWidth, UseNormalEmissionBandWidth,
-                                                       out commandtype, out parametersString);
+                                                       out commandType, out commandString);
             return new CommandInformation
                    {
-                       CommandType = commandtype,
-                       CommandString = parametersString
+                       CommandType = commandType,
+                       CommandString = commandString
                    };
         }
 

@@ -49,18 +49,18 @@ namespace Brimerel.MIP.Reader.VarioskanFlash.Instrument
         /// </summary>
         protected override ICommandInformation CreateSelectWavelengthsCmd()
         {
-            CommandType commandtype;
-            string parametersString;
+            CommandType commandType;
+            string commandString;
 
             if (!InstrumentCmdParser.ParseCmdSelectFluorometricWavelengths(Wavelengths, SingleCmdMaxLength,
-                                                                           out commandtype, out parametersString))
+                                                                           out commandType, out commandString))
             {
                 throw new ArgumentOutOfRangeException(String.Format("Command exceeds single command maximum length {0}. Too many wavelengths.", SingleCmdMaxLength));
             }
             return new CommandInformation
                    {
-                       CommandType = commandtype,
-                       CommandString = parametersString
+                       CommandType = commandType,
+                       CommandString = commandString
                    };
         }
 

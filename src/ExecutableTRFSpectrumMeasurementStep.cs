@@ -52,26 +52,26 @@ namespace Brimerel.MIP.Reader.VarioskanFlash.Instrument
 
         protected override ICommandInformation CreateSelectWavelengthsCmd()
         {
-            CommandType commandtype;
-            string parametersString;
+            CommandType commandType;
+            string commandString;
             // The fixed wavelength is the first parser argument for an emission spectrum (fixed
             // excitation) and the last for an excitation spectrum (fixed emission). The two
             // argument orders are not interchangeable.
             switch (((TRFSpectrumMeasurementStep)DomainStep).FixedWavelengthType)
             {
                 case WavelengthType.Excitation:
-                    InstrumentCmdParser.ParseCmdSelectFluorometricEmissionSpectrum(FixedWavelength, StartWavelength, EndWavelength, StepSize, out commandtype, out parametersString);
+                    InstrumentCmdParser.ParseCmdSelectFluorometricEmissionSpectrum(FixedWavelength, StartWavelength, EndWavelength, StepSize, out commandType, out commandString);
                     break;
                 case WavelengthType.Emission:
-                    InstrumentCmdParser.ParseCmdSelectFluorometricExcitationSpectrum(StartWavelength, EndWavelength, StepSize, FixedWavelength, out commandtype, out parametersString);
+                    InstrumentCmdParser.ParseCmdSelectFluorometricExcitationSpectrum(StartWavelength, EndWavelength, StepSize, FixedWavelength, out commandType, out commandString);
                     break;
                 default:
                     throw new ArgumentOutOfRangeException("Unknown spectrum type");
             }
             return new CommandInformation
                    {
-                       CommandType = commandtype,
-                       CommandString = parametersString
+                       CommandType = commandType,
+                       CommandString = commandString
                    };
         }
 
