@@ -277,7 +277,7 @@ namespace Brimerel.MIP.Reader.VarioskanFlash.Instrument
 
         /// <summary>
         /// Builds one calibration sequence for all steps. Photometric wavelengths and spectra are
-        /// calibrated first, under the Photo method. Then every other distinct method is selected
+        /// calibrated first, under the Photometric method. Then every other distinct method is selected
         /// and calibrated.
         /// </summary>
         protected IEnumerable<ICommandInformation> CreateCalibrationCmds(IEnumerable<IProtocolStep> steps, Func<IProtocolStep, MeasureMethod> measurementMethodMapper)
@@ -329,13 +329,13 @@ namespace Brimerel.MIP.Reader.VarioskanFlash.Instrument
             }
 
             var measurementMethods = GetMeasurementMethods(steps, measurementMethodMapper);
-            // Photo is skipped here because it was already handled above.
+            // Photometric is skipped here because it was already handled above.
             foreach (var measurementMethod in measurementMethods.Where(m => m != MeasureMethod.Photometric))
             {
                 cmds.Add(CreateSelectMeasurementMethodCmd(measurementMethod));
 
                 // Expanded dynamic range is turned on before calibrating every method except
-                // Lumino.
+                // LuminometricUsingLuminoOptics.
                 if (measurementMethod != MeasureMethod.LuminometricUsingLuminoOptics)
                 {
                     cmds.Add(CreateSetAutoGainOnCmd());
