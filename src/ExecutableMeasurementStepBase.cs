@@ -119,7 +119,7 @@ namespace Brimerel.MIP.Reader.VarioskanFlash.Instrument
                 }
 
                 // As handling of "EndDispensing" response can trigger 2 round well loop iteration together
-                // The "EndDispensing" response need to skip checking notification because it is handled separately in ExecutableTimedDispenseMeasureStep.cs
+                // The "EndDispensing" response need to skip checking notification because it is handled separately in ExecutablePlateMeasurementStepBase.cs
                 if (IsInstrumentLoops && (response.CommandType != CommandType.DispenseMeasure
                     || InstrumentCmdParser.GetMeasureResponseFormat(response.ResponseString) != InstrumentCmdParser.MEAFormats.DispensingEnd))
                 {
